@@ -1,0 +1,145 @@
+using System;
+using WMFSDKWrapper;
+using System.Runtime.InteropServices.ComTypes;
+
+namespace WMFMetadataReader
+{
+    public class MetaDataReader
+    {
+        IWMMetadataEditor MetadataEditor;
+        IWMHeaderInfo3 HeaderInfo3;
+
+        // Aquire WMSDK
+        // Creates new instance (file).
+        // Can be read using MetadataEditor & HeaderInfo
+        public void Open(string fileName)
+        {
+            WMFSDKFunctions.WMCreateEditor(out MetadataEditor);
+            MetadataEditor.Open(fileName);
+        }
+
+        // Close metadata editor instance
+        public void Close()
+        {
+            MetadataEditor.Close();
+        }
+
+        protected virtual void Dispose(bool disposing)
+        {
+        }
+
+        public void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+        
+        ~MetaDataReader()
+        {
+            Dispose(false);
+        }
+
+        public string GetFieldByName(string attrName)
+        {
+            string av = "";
+            try
+            {
+                //get dword length of value
+                ushort dw_stream = (ushort)0;
+                WMT_ATTR_DATATYPE t;
+                byte[] pbValue = null;
+                ushort dwValueLen = (ushort)0;
+                // The cast needs Open to have run first. If it fails or the name is not found, the
+                // exception is caught below and an empty string is returned.
+                HeaderInfo3 = (IWMHeaderInfo3)MetadataEditor;
+                // Stream number 0 asks for attributes of the whole file rather than of one stream.
+                // This first call passes no buffer, so it only fills in the value's length in
+                // bytes.
+                HeaderInfo3.GetAttributeByName(ref dw_stream, attrName, out t, pbValue, ref dwValueLen);
+                pbValue = new byte[dwValueLen];
+                // Second call with a buffer of the reported length fills in the value bytes and
+                // the data type.
+                HeaderInfo3.GetAttributeByName(ref dw_stream, attrName, out t, pbValue, ref dwValueLen);
+
+
+                switch (t)
+                {
+                    case WMT_ATTR_DATATYPE.WMT_TYPE_STRING:
+                        av = ConvertAttrToString(pbValue, dwValueLen); break;
+                    case WMT_ATTR_DATATYPE.WMT_TYPE_QWORD:
+                        UInt64 Duration = BitConverter.ToUInt64(pbValue, 0);
+                        // A zero value leaves the result empty.
+                        if (0 != Duration)
+                        {
+                            string strDuration;
+                            // The value is taken as 100-nanosecond ticks. For example, 1234567890
+                            // gives "00:02:03.4567890", which is cut at the last "." to
+                            // "00:02:03".
+                            TimeSpan result = new TimeSpan((long)Duration);
+                            strDuration = result.ToString();
+                            int iFirstPeriod = strDuration.LastIndexOf(".");
+                            av = strDuration;
+                            if (iFirstPeriod >= 0)
+                                av = strDuration.Substring(0, iFirstPeriod);
+                        }
+
+                        break;
+                }
+            }
+
+            catch (Exception e)
+            {
+                System.Diagnostics.Debug.WriteLine("ERROR: " + e.Message);
+            }
+            return av;
+        }
+        private string ConvertAttrToString(byte[] pbValue, ushort dwValueLen)
+        {
+            string av = "";
+            if (0 == dwValueLen) av = "";
+            else if (0xfe == System.Convert.ToInt16(pbValue[0]) 
+                && 0xff == System.Convert.ToInt16(pbValue[1]))
+            {
+                if (4 <= dwValueLen)
+                {
+                    // Characters are read two bytes at a time. The last two bytes, the terminator,
+                    // are left out.
+                    for (int temp = 0; temp < pbValue.Length - 2; temp += 2)
+                    {
+                        av += System.Convert.ToString(System.BitConverter.ToChar(pbValue, temp));
+                    }
+                }
+            }
+            else if (0xff == System.Convert.ToInt16(pbValue[0])
+                && 0xfe == System.Convert.ToInt16(pbValue[1]))
+            {
+                if (4 <= dwValueLen)
+                {
+                    for (int temp = 0; temp < pbValue.Length - 2; temp += 2)
+                    {
+                        av += System.Convert.ToString(System.BitConverter.ToChar(pbValue, temp));
+                    }
+                }
+            }
+            else
+            {
+                av = "";
+                if (2 <= dwValueLen)
+                {
+                    for (int temp = 0; temp < pbValue.Length - 2; temp += 2)
+                    {
+                        // Stops at the first null character.
+                        if (0 == pbValue[temp] && 0 == pbValue[temp + 1])
+                        {
+                            break;
+                        }
+                        av += System.Convert.ToString(System.BitConverter.ToChar(pbValue, temp));
+                    }
+                }
+            }
+
+
+            return av;
+        }
+    }
+}
