@@ -149,7 +149,7 @@ namespace USBObserver
             }
             if (reg.Match(strAntecedent).Success)
             {
-                strRootHubID = reg.Match(strDependent).Groups[1].Value;
+                strRootHubID = reg.Match(strAntecedent).Groups[1].Value;
             }
             int nDeviceID = 0;
             switch (e.NewEvent.ClassPath.ClassName)

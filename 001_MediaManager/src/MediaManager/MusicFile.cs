@@ -4,8 +4,6 @@ using System.Linq;
 using System.IO;
 using System.Xml.Serialization;
 
-using SQLDatabase;
-using AVL;
 using WMFMetadataReader;
 
 namespace MediaManager

@@ -381,12 +381,12 @@ namespace MediaManager.Dialog
             XmlNodeList nodes = doc.SelectNodes("/LanguageSetting/Window[@ID=\"VideoConvertDlg\"]/Variable");
             foreach (XmlNode node in nodes)
             {
-                mainWin.LocaleVariableNode(this, node);
+                mainWin.LocaleVariableNode(this, node, null);
             }
             nodes = doc.SelectNodes("/LanguageSetting/Window[@ID=\"VideoConvertDlg\"]/Resource");
             foreach (XmlNode node in nodes)
             {
-                mainWin.LocaleResource(this, node);
+                mainWin.LocaleResource(this, node, null);
             }
             {
                 XmlNode node = doc.SelectSingleNode("/LanguageSetting/Window[@ID=\"VideoConvertDlg\"]");
