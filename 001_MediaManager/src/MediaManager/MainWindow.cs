@@ -260,8 +260,8 @@ namespace MediaManager
         /// 
         public void UpdateUSBDevice(int nOperationID, int nDeviceHandle)
         {
-            // A device handle of 1 is dropped before any device lookup.
-            if (1 == nDeviceHandle)
+            // Handle 0 means no device: the observer numbers devices from 1.
+            if (0 == nDeviceHandle)
             {
                 return;
             }
@@ -329,7 +329,6 @@ namespace MediaManager
                             // queuing after the switch runs only for WPD.
                             BuildScanMediasCommandList(xmPD1, driveList, strExtensions1, strPlaylistExtensions, ref commandList);
                             commandManager.Add(strDevicePath, commandList, this, m_MediaManagerDatabase);
-                            m_MediaManagerDatabase.m_DataMaster.Document.Save("d:\\1.xml");
                             return;
 
                         case "ADFU":
@@ -372,6 +371,13 @@ namespace MediaManager
                         m_MediaManagerDatabase.AddPortableDevice("", "", false);// This will make sure that PCView root is not
                         MenuPCSynchronize.Visibility = Visibility.Collapsed;
                     }
+                    else if (m_CurrentPortableDevice != null && m_CurrentPortableDevice.ParentNode == null)
+                    {
+                        Details dDevices = new Details();
+                        m_MediaManagerDatabase.GetPortableDevices("UDisk|MTP", ref dDevices);
+                        m_CurrentPortableDevice = (dDevices.Count > 0) ? dDevices[0] : null;
+                    }
+                    m_strMP3Path = (m_CurrentPortableDevice == null) ? null : m_CurrentPortableDevice.GetAttribute("TargetFormat").Split(';')[0];
                     break;
             }
         }
@@ -1211,7 +1217,7 @@ namespace MediaManager
 
         private void TreeView_DragOver(object sender, DragEventArgs e)
         {
-            if (e.Data.GetDataPresent(typeof(MusicFile)))
+            if (e.Data.GetDataPresent(typeof(XmlElement)))
             {
                 e.Effects = DragDropEffects.Move;
                 return;
@@ -1274,6 +1280,12 @@ namespace MediaManager
 
         private void OnPCLibAddFile(object sender, RoutedEventArgs e)
         {
+            XmlElement xmPC = m_MediaManagerDatabase.GetDeviceNode("PCDevice");
+            if (xmPC == null)
+            {
+                return;
+            }
+            AddFile(xmPC);
         }
 
         private void OnPCMenuAddDirectory(object sender, RoutedEventArgs e)
@@ -1531,8 +1543,8 @@ namespace MediaManager
                 }
                 nIndex++;
             }
-            // The Tag holds the container. OnSavePlayList reads its "Playlists" type as meaning a
-            // new playlist.
+            // The Tag holds the container, a Playlists node or a device. OnSavePlayList reads any
+            // tag that is not a playlist as meaning a new playlist.
             CurrentPlaylistName.Tag = xmParent;
             CurrentPlaylistName.Text = strName;
             PlayListPanel.Visibility = Visibility.Visible;
@@ -1551,9 +1563,9 @@ namespace MediaManager
         {
             XmlElement xmTag = CurrentPlaylistName.Tag as XmlElement;
             bool bIsNew = false;
-            // A Playlists container in the Tag means a new playlist. Any other element is an
-            // existing playlist being edited.
-            if (xmTag.GetAttribute("Type") == "Playlists")
+            // A container in the Tag means a new playlist. A playlist is an existing one being
+            // edited.
+            if (xmTag.GetAttribute("Type") != "Playlist")
             {
                 bIsNew = true;
             }
@@ -1630,6 +1642,7 @@ namespace MediaManager
             UIElement placement = contextMenu.PlacementTarget;
             TreeViewItem treeItem = placement as TreeViewItem;
             XmlElement xmPlaylist = treeItem.Header as XmlElement;
+            m_PlaylistDetails.Clear();
             m_MediaManagerDatabase.GetAPlaylist(ref m_PlaylistDetails, xmPlaylist);
             PlayListPanel.Visibility = Visibility.Visible;
             // The Tag is the playlist itself, so saving takes the rename path.
@@ -3044,6 +3057,7 @@ namespace MediaManager
                     MenuPCSynchronize.Visibility = Visibility.Visible;
                 }
                 m_CurrentPortableDevice = m_MediaManagerDatabase.GetDeviceNodeParent(xmSelected);
+                m_strMP3Path = m_CurrentPortableDevice.GetAttribute("TargetFormat").Split(';')[0];
                 string strHeader = MP3LibMenuBtn.Header as string;
                 MP3LibMenuBtn.Header = RefreshHeader(strHeader, m_CurrentPortableDevice);
                 strHeader = MenuPCSynchronize.Header as string;
@@ -3773,8 +3787,8 @@ namespace MediaManager
                         {
                             CopyToMP3(strFileName);
                         }
-                        // The status save follows the type of the most recent XML download, not
-                        // the source of this file.
+                        // Each status save hands a download of the other kind to the other save,
+                        // by the download's own ItemType.
                         if (m_curXMLType == 1)
                         {
                             m_MediaManagerDatabase.SaveInternetStoreStatus(nID);
@@ -3907,6 +3921,10 @@ namespace MediaManager
                             break;
                         case "author":
                             xmMusicFile.SetAttribute("Artist", strText);
+                            break;
+                        case "guid":
+                            // Store downloads run under this ID, and a refresh keeps progress by it.
+                            xmMusicFile.SetAttribute("ID", strText);
                             break;
                         case "category":
                             // Store items take their file name from category. Podcast items take

@@ -530,6 +530,11 @@ namespace MediaManager
             XmlNode xmN2 = XmlDownloadDoc.SelectSingleNode(strQueryText);
             if (xmN2 == null) return;
             XmlElement xmDown2 = xmN2 as XmlElement;
+            if (xmDown2.GetAttribute("ItemType") == "1")
+            {
+                SaveInternetStoreStatus(ID);
+                return;
+            }
             int temp;
             string strDLStore = xmDown2.GetAttribute("DownloadStore");
             string strItemType = xmDown2.GetAttribute("ItemType");
@@ -574,6 +579,7 @@ namespace MediaManager
                         {
                             string newPath = strFullFN.Substring(0, temp + 1) + strFN;
                             File.Move(strFullFN, newPath);
+                            xmDown2.SetAttribute("FilePath", newPath);
                         }
                         xmMusic.SetAttribute("FileName", strFN);
                     }
@@ -620,6 +626,11 @@ namespace MediaManager
             XmlNode xmN = XmlDownloadDoc.SelectSingleNode(strQueryText);
             if (xmN == null) return;
             XmlElement xmDown = xmN as XmlElement;
+            if (xmDown.GetAttribute("ItemType") == "0")
+            {
+                SavePodcastStatus(ID);
+                return;
+            }
             int temp;
             string strDLStore = xmDown.GetAttribute("DownloadStore");
             string strItemType = xmDown.GetAttribute("ItemType");
@@ -726,9 +737,9 @@ namespace MediaManager
             string strLength = xmDown.GetAttribute("Length");
             int uLength = int.Parse(strLength);
             // The percentage uses integer maths and truncates: nCurSize 1500 of Length 4000 gives
-            // 150000 / 4000 = 37. Length must be a non-zero integer string. The multiply by 100 is
-            // done in int, so nCurSize must stay below about 21 million bytes before it overflows.
-            int progress = nCurSize * 100 / uLength;
+            // 150000 / 4000 = 37. Length must be a non-zero integer string. The multiply is done in
+            // long, so files over 21 million bytes do not overflow.
+            int progress = (int)((long)nCurSize * 100 / uLength);
             xmDown.SetAttribute("Progress", progress.ToString());
         }
         #endregion
@@ -2119,8 +2130,12 @@ namespace MediaManager
                 {
                     xmHreader = xmNode.ParentNode as XmlElement;
                     dummyKey = xmHreader.GetAttribute("Type");
+                    // A reference outside a grouping leaf, such as one in a playlist, goes alone.
                     if (!dic.TryGetValue(dummyKey, out dummyValue))
-                        return;
+                    {
+                        xmNode.ParentNode.RemoveChild(xmNode);
+                        continue;
+                    }
                     
                     // A leaf whose only child is this reference is removed whole, so no empty
                     // grouping leaves remain.
