@@ -1,6 +1,7 @@
 // Stand-in for the third-party split button Sheva.Windows.Controls.SplitButton, which has no
 // package. It is a small working split button for a Menu bar: a click on its text raises Click,
-// a click on its arrow opens its items as a drop-down menu. Header is the text shown.
+// a click on its arrow opens its items as a drop-down menu. Header is the text shown. The clicks
+// of its items bubble up to it as MenuItem clicks do.
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -10,17 +11,6 @@ namespace Sheva.Windows.Controls
     public class SplitButton : MenuItem
     {
         private const double ARROW_WIDTH = 18;
-
-        /// <summary>
-        /// Raised by the button part only; the clicks of the drop-down items stay MenuItem.Click.
-        /// </summary>
-        public static readonly new RoutedEvent ClickEvent = EventManager.RegisterRoutedEvent("Click", RoutingStrategy.Bubble, typeof(RoutedEventHandler), typeof(SplitButton));
-
-        public new event RoutedEventHandler Click
-        {
-            add { AddHandler(ClickEvent, value); }
-            remove { RemoveHandler(ClickEvent, value); }
-        }
 
         public SplitButton()
         {
@@ -42,7 +32,7 @@ namespace Sheva.Windows.Controls
         {
             if (Items.Count == 0 || e.GetPosition(this).X < ActualWidth - ARROW_WIDTH - Padding.Right)
             {
-                RaiseEvent(new RoutedEventArgs(ClickEvent, this));
+                RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent, this));
                 e.Handled = true;
                 return;
             }

@@ -143,7 +143,7 @@ namespace USBObserver
 
         private int ReadControllerDevices(string strControllerID)
         {
-            List<string> ids = new List<string>();
+            HashSet<string> ids = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(@"root\CIMV2", "SELECT * FROM Win32_USBControllerDevice"))
             {
                 foreach (ManagementBaseObject mbo in searcher.Get())
@@ -155,23 +155,24 @@ namespace USBObserver
                     }
                 }
             }
-            foreach (string strID in ids)
+            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(@"root\CIMV2", "SELECT DeviceID, PNPClass, Service, Name FROM Win32_PnPEntity"))
             {
-                DeviceNode node = new DeviceNode();
-                node.m_strParentID = GetParentID(strID);
-                string strQuery = string.Format("SELECT * FROM Win32_PnPEntity WHERE DeviceID='{0}'", strID.Replace(@"\", @"\\").Replace("'", @"\'"));
-                using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(@"root\CIMV2", strQuery))
+                foreach (ManagementBaseObject mbo in searcher.Get())
                 {
-                    foreach (ManagementBaseObject mbo in searcher.Get())
+                    string strID = (mbo["DeviceID"] ?? "").ToString();
+                    if (!ids.Contains(strID))
                     {
-                        node.m_strClass = (mbo["PNPClass"] ?? "").ToString();
-                        node.m_strService = (mbo["Service"] ?? "").ToString();
-                        node.m_strName = (mbo["Name"] ?? "").ToString();
+                        continue;
                     }
-                }
-                lock (m_Nodes)
-                {
-                    m_Nodes[strID] = node;
+                    DeviceNode node = new DeviceNode();
+                    node.m_strParentID = GetParentID(strID);
+                    node.m_strClass = (mbo["PNPClass"] ?? "").ToString();
+                    node.m_strService = (mbo["Service"] ?? "").ToString();
+                    node.m_strName = (mbo["Name"] ?? "").ToString();
+                    lock (m_Nodes)
+                    {
+                        m_Nodes[strID] = node;
+                    }
                 }
             }
             return ids.Count;
