@@ -33,6 +33,7 @@ namespace USBObserver
             public string m_strClass = "";
             public string m_strService = "";
             public string m_strName = "";
+            public string m_strDevicePath = "";
         }
 
         // Actions Semiconductor's USB vendor ID
@@ -315,12 +316,22 @@ namespace USBObserver
         }
 
         /// <summary>
-        /// The interface path of the device, made from its instance ID alone, so the same device
-        /// gives the same path at arrival and at removal. A portable device is reached through its
-        /// WPD function.
+        /// The interface path of the device, made from its instance ID; a portable device is
+        /// reached through its WPD function. It is the key of the device's node from arrival to
+        /// removal.
         /// </summary>
         public string GetDevicePathByInstanceID(string strInstanceID)
         {
+            DeviceNode node;
+            lock (m_Nodes)
+            {
+                // The functions of a device may go before it at removal, so its path is kept from
+                // the first time it is asked for.
+                if (m_Nodes.TryGetValue(strInstanceID, out node) && node.m_strDevicePath != "")
+                {
+                    return node.m_strDevicePath;
+                }
+            }
             string strID = strInstanceID;
             string strGuid = GUID_DEVINTERFACE_USB_DEVICE;
             List<string> nodes = GetDeviceNodes(strInstanceID);
@@ -330,7 +341,12 @@ namespace USBObserver
                 strID = strWPD;
                 strGuid = GUID_DEVINTERFACE_WPD;
             }
-            return (@"\\?\" + strID.Replace('\\', '#') + "#" + strGuid).ToLowerInvariant();
+            string strDevicePath = (@"\\?\" + strID.Replace('\\', '#') + "#" + strGuid).ToLowerInvariant();
+            if (node != null)
+            {
+                node.m_strDevicePath = strDevicePath;
+            }
+            return strDevicePath;
         }
 
         public string GetInstanceIDByDevicePath(string strDevicePath)
