@@ -222,7 +222,7 @@ namespace MediaManager
                 case "Refresh":
                     string strDeviceKey = xmCommand.GetAttribute("DeviceKey");
                     ShowProgress(command, true, strDeviceKey);
-                    owner.Dispatcher.Invoke(new Action(delegate() { owner.ActUSBObserver.RefreshPortableDevice(strDeviceKey); }));
+                    owner.Dispatcher.BeginInvoke(new Action(delegate() { owner.ActUSBObserver.RefreshPortableDevice(strDeviceKey); }));
                     break;
                 case "Upgrade":
                     string strFirmware = xmCommand.GetAttribute("Firmware");
