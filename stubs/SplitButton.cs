@@ -1,7 +1,7 @@
 // Stand-in for the third-party split button Sheva.Windows.Controls.SplitButton, which has no
 // package. It is a small working split button for a Menu bar: a click on its text raises Click,
 // a click on its arrow opens its items as a drop-down menu. Header is the text shown. The clicks
-// of its items bubble up to it as MenuItem clicks do.
+// of its items reach only their own handlers, never the button's Click.
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -26,6 +26,9 @@ namespace Sheva.Windows.Controls
             panel.AppendChild(arrow);
             HeaderTemplate = new DataTemplate();
             HeaderTemplate.VisualTree = panel;
+            // An item's MenuItem.Click bubbles up to the button and ends here, before the button's
+            // own Click handler; only the click the button raises itself goes on.
+            AddHandler(MenuItem.ClickEvent, new RoutedEventHandler(delegate(object sender, RoutedEventArgs e) { e.Handled = e.OriginalSource != this; }));
         }
 
         protected override void OnMouseLeftButtonDown(MouseButtonEventArgs e)

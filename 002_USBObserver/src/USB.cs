@@ -10,9 +10,9 @@ using System.Threading;
 namespace USBObserver
 {
     /// <summary>
-    /// USB总线数据库: the devices below the USB controllers, read from WMI and the configuration
-    /// manager. Each node is kept by its PnP instance ID with its parent, class, service and name,
-    /// so that a device can still be typed and keyed after it has been unplugged.
+    /// The devices below the USB controllers, read from WMI and the configuration manager. Each
+    /// node is kept by its PnP instance ID with its parent, class, service and name, so that a
+    /// device can still be typed and keyed after it has been unplugged.
     /// </summary>
     public class USB
     {

@@ -9,9 +9,9 @@ using System.Xml;
 namespace MediaManager
 {
     /// <summary>
-    /// 命令处理器: runs the queued Command elements one after another on a thread of its own, so
-    /// scanning, copying, saving playlists, upgrading and converting never block the window.
-    /// Everything that touches the window or the tree goes through the window's Dispatcher.
+    /// Runs the queued Command elements one after another on a thread of its own, so scanning,
+    /// copying, saving playlists, upgrading and converting never block the window. Everything
+    /// that touches the window or the tree goes through the window's Dispatcher.
     /// </summary>
     public class CommandManagerEngine
     {
