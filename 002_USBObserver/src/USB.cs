@@ -172,6 +172,12 @@ namespace USBObserver
                     node.m_strName = (mbo["Name"] ?? "").ToString();
                     lock (m_Nodes)
                     {
+                        // A node read again keeps the path it was keyed by at arrival.
+                        DeviceNode oldNode;
+                        if (m_Nodes.TryGetValue(strID, out oldNode))
+                        {
+                            node.m_strDevicePath = oldNode.m_strDevicePath;
+                        }
                         m_Nodes[strID] = node;
                     }
                 }

@@ -34,6 +34,12 @@ namespace MediaManager.Tests
                 Assert.Equal("Unknown Artist", xmMedia.GetAttribute("Artist"));
                 Assert.Equal("Unknown Album", xmMedia.GetAttribute("Album"));
                 Assert.Equal("Unknown Track", xmMedia.GetAttribute("Track"));
+
+                // A file on an MTP player is described from its path, with no size.
+                XmlElement xmDevice = new ActMediaInfo(Settings()).GetDescription(@"3:\MUSIC\Cage.mp3");
+                Assert.Equal("Music", xmDevice.GetAttribute("Type"));
+                Assert.Equal(@"3:\MUSIC\Cage.mp3", xmDevice.GetAttribute("Location"));
+                Assert.False(xmDevice.HasAttribute("Size"));
             }
         }
 

@@ -34,14 +34,18 @@ namespace MediaManager.Tests
             {
                 string strSong = files.Create(Path.Combine("MUSIC", "x", "b.MP3"));
                 string strPlaylist = files.Create("MYLIST.A3L");
+                // Hidden: the dot hides the folder on Linux, the attribute the file on Windows.
+                string strHidden = files.Create(Path.Combine(".MUSIC", "h.wma"));
+                File.SetAttributes(strHidden, FileAttributes.Hidden);
                 files.Create("c.txt");
                 StringCollection found = new StringCollection();
 
                 FileEx.GetFiles(files.Folder, "*.mp3;*.wma;MYLIST.A3L", ref found);
 
-                Assert.Equal(2, found.Count);
+                Assert.Equal(3, found.Count);
                 Assert.True(found.Contains(strSong));
                 Assert.True(found.Contains(strPlaylist));
+                Assert.True(found.Contains(strHidden));
             }
         }
 

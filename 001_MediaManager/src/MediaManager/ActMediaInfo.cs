@@ -19,9 +19,9 @@ namespace MediaManager
         }
 
         /// <summary>
-        /// A Media element with Type, Key ("Music_" and a new GUID for music), Location and Size;
-        /// music also gets its tags and other media the file name as Title. A file whose extension
-        /// is in no list gives null and is not added.
+        /// A Media element with Type, Key ("Music_" and a new GUID for music), Location and, for a
+        /// file on the PC, Size; music also gets its tags and other media the file name as Title.
+        /// A file whose extension is in no list gives null and is not added.
         /// </summary>
         public XmlElement GetDescription(string strPathName)
         {
@@ -50,7 +50,11 @@ namespace MediaManager
             {
                 xmMedia.SetAttribute("Title", Path.GetFileNameWithoutExtension(strPathName));
             }
-            xmMedia.SetAttribute("Size", new FileInfo(strPathName).Length.ToString());
+            // A file on an MTP player, such as 3:\MUSIC\a.mp3, has no size to read on the PC.
+            if (File.Exists(strPathName))
+            {
+                xmMedia.SetAttribute("Size", new FileInfo(strPathName).Length.ToString());
+            }
             xmMedia.SetAttribute("Type", strType);
             xmMedia.SetAttribute("Key", strType + "_" + Guid.NewGuid().ToString());
             xmMedia.SetAttribute("Location", strPathName);

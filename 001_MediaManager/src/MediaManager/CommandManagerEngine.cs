@@ -201,6 +201,21 @@ namespace MediaManager
                     if (!FileEx.Exists(strTarget))
                     {
                         FileEx.Copy(strSource, strTarget);
+                        // A file copied to an MTP player gets its tags from the source's library
+                        // entry.
+                        int nDrive;
+                        string strPath;
+                        if (FileEx.IsMTPPath(strTarget, out nDrive, out strPath))
+                        {
+                            MediaManagerCoreWrapper.MediaAttributes attributes = new MediaManagerCoreWrapper.MediaAttributes();
+                            db.GetMediaAttributes(strSource, ref attributes);
+                            MediaManagerCoreWrapper.MTPSetFileAttributesEx(nDrive, strPath, attributes);
+                        }
+                    }
+                    // Only a copy that reached the target is recorded.
+                    if (!FileEx.Exists(strTarget))
+                    {
+                        break;
                     }
                     db.DuplicateMediaElement(strSource, strTarget, command.m_XmHeader, owner.Dispatcher);
                     if ("Playlist" == xmCommand.GetAttribute("Type"))
@@ -227,6 +242,9 @@ namespace MediaManager
                 case "Upgrade":
                     string strFirmware = xmCommand.GetAttribute("Firmware");
                     ShowProgress(command, true, strFirmware);
+                    // Cleared here, not when the upgrade is queued, so that an earlier upgrade's
+                    // end message cannot end this wait.
+                    owner.m_bIsUpgradedComplete = false;
                     MediaManagerCoreWrapper.UpgradeDevice(xmCommand.GetAttribute("Device"), strFirmware);
                     // The upgrade module ends with message 1134, which sets the flag again; the
                     // device is left alone until then.

@@ -133,6 +133,8 @@ namespace MediaManager.ExternalDevicesAPI
             EnumerationOptions options = new EnumerationOptions();
             options.RecurseSubdirectories = true;
             options.IgnoreInaccessible = true;
+            // Hidden and system files are found too, as Directory.GetFiles finds them.
+            options.AttributesToSkip = 0;
             foreach (string strFile in Directory.EnumerateFiles(strFolder, "*", options))
             {
                 if (IsMatch(Path.GetFileName(strFile), patterns))
