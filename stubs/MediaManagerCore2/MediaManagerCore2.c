@@ -1,15 +1,18 @@
 /*
  * Stand-in for MediaManagerCore2.dll, the vendor's native core of Media Manager (MTP and ADFU
  * device access, firmware upgrade, the video transcoder, the players' playlist formats and the
- * HTTP downloader), which cannot be had. MediaManagerCore2.def exports every function under the
- * decorated name MediaManagerCoreWrapper.cs binds (MediaManagerCore2.def).
+ * HTTP downloader), which cannot be had. MediaManagerCore2.def exports the functions the program
+ * calls, under the decorated names MediaManagerCoreWrapper.cs binds.
  *
  * Devices, the transcoder and the device playlist formats are not rebuilt: those functions answer
  * "nothing there / not done". RegisterMTPDevice still numbers a device, so it gets its node, and
  * UpgradeDevice reports a failed upgrade. The downloader does the real work with WinINet: it
  * downloads a URL to a file on a thread of its own and posts WM_CURSIZE while it runs and WM_FIN
- * when the file is complete (WM_THREADSTOP when it fails), each with a _down_msg that
- * GetParameters hands over and frees.
+ * when the file is complete (WM_THREADSTOP when it fails or ends short of the length the server
+ * gave), each with a _down_msg that GetParameters hands over and frees. A store's media download
+ * (BeginDownloadMediaFile) also does the store server's part: it reads the store's list at the
+ * server URL, takes the <item> whose <guid> is the download ID and downloads that item's
+ * <enclosure url="...">; an ID the list does not hold ends with WM_THREADSTOP.
  */
 #include <windows.h>
 #include <wininet.h>
@@ -47,6 +50,7 @@ typedef struct
 {
     int nID;
     HWND hReceiver;
+    int bFromList;
     char szUrl[2048];
     char szFile[MAX_PATH];
     char szTime[64];
@@ -191,13 +195,76 @@ static void ReadServerFileName(HINTERNET hUrl, int nID, HWND hReceiver)
     PostMessageA(hReceiver, WM_NEWFILENAME, (WPARAM)nID, 0);
 }
 
+/* The URL opened for reading, or NULL when it cannot be reached or the server answers an error. */
+static HINTERNET OpenUrl(HINTERNET hInternet, const char *pszUrl)
+{
+    DWORD nStatus = 0, nSize = sizeof(nStatus);
+    HINTERNET hUrl = InternetOpenUrlA(hInternet, pszUrl, NULL, 0, INTERNET_FLAG_RELOAD | INTERNET_FLAG_NO_CACHE_WRITE, 0);
+    if (hUrl != NULL && HttpQueryInfoA(hUrl, HTTP_QUERY_STATUS_CODE | HTTP_QUERY_FLAG_NUMBER, &nStatus, &nSize, NULL) && nStatus >= 400)
+    {
+        InternetCloseHandle(hUrl);
+        hUrl = NULL;
+    }
+    return hUrl;
+}
+
+/* The store server's part of a media download: reads the store's list at szUrl, finds the <item>
+   whose <guid> is the download ID and puts that item's <enclosure url="..."> in szUrl. */
+static BOOL FindItemUrl(HINTERNET hInternet, DOWNLOAD_JOB *pJob)
+{
+    HINTERNET hList = OpenUrl(hInternet, pJob->szUrl);
+    char *pszList = NULL, *pszMore, *pszItem, *pszEnd, *pszValue;
+    DWORD nLength = 0, nRead = 0;
+    int n = 0;
+    char chQuote;
+    char buffer[16384];
+    if (hList == NULL)
+    {
+        return FALSE;
+    }
+    while (InternetReadFile(hList, buffer, sizeof(buffer), &nRead) && nRead > 0 && (pszMore = (char *)realloc(pszList, nLength + nRead + 1)) != NULL)
+    {
+        pszList = pszMore;
+        memcpy(pszList + nLength, buffer, nRead);
+        nLength += nRead;
+        pszList[nLength] = '\0';
+    }
+    InternetCloseHandle(hList);
+    for (pszItem = (pszList == NULL) ? NULL : strstr(pszList, "<item"); pszItem != NULL && n == 0; pszItem = strstr(pszEnd + 1, "<item"))
+    {
+        if ((pszEnd = strstr(pszItem, "</item>")) == NULL)
+        {
+            break;
+        }
+        *pszEnd = '\0';
+        /* The guid is read as a number, as the window reads the ID: "<guid> 12 </guid>" is 12. */
+        pszValue = strstr(pszItem, "<guid");
+        if (pszValue == NULL || (pszValue = strchr(pszValue, '>')) == NULL || strtol(pszValue + 1, &pszValue, 10) != pJob->nID
+            || pszValue[strspn(pszValue, " \t\r\n")] != '<' || (pszValue = strstr(pszItem, "<enclosure")) == NULL
+            || (pszValue = strstr(pszValue, "url=")) == NULL)
+        {
+            continue;
+        }
+        /* The value ends at its own quote; "&amp;" is the one escape a URL holds in XML. */
+        chQuote = pszValue[4];
+        for (pszValue += 5; *pszValue != chQuote && *pszValue != '\0' && n < (int)sizeof(pJob->szUrl) - 1; n++)
+        {
+            pJob->szUrl[n] = *pszValue;
+            pszValue += (strncmp(pszValue, "&amp;", 5) == 0) ? 5 : 1;
+        }
+        pJob->szUrl[n] = '\0';
+    }
+    free(pszList);
+    return n > 0;
+}
+
 static DWORD WINAPI DownloadThread(LPVOID pParameter)
 {
     DOWNLOAD_JOB *pJob = (DOWNLOAD_JOB *)pParameter;
     HINTERNET hInternet = NULL;
     HINTERNET hUrl = NULL;
     HANDLE hFile = INVALID_HANDLE_VALUE;
-    DWORD nStatus = 0, nTotal = 0, nRead = 0, nWritten = 0, nSize;
+    DWORD nTotal = 0, nRead = 0, nWritten = 0, nSize;
     DWORD nStart = GetTickCount();
     int nCurrent = 0;
     int bDone = 0;
@@ -205,18 +272,9 @@ static DWORD WINAPI DownloadThread(LPVOID pParameter)
 
     WaitForStartTime(pJob->szTime);
     hInternet = InternetOpenA("MediaManager", INTERNET_OPEN_TYPE_PRECONFIG, NULL, NULL, 0);
-    if (hInternet != NULL)
+    if (hInternet != NULL && (!pJob->bFromList || FindItemUrl(hInternet, pJob)))
     {
-        hUrl = InternetOpenUrlA(hInternet, pJob->szUrl, NULL, 0, INTERNET_FLAG_RELOAD | INTERNET_FLAG_NO_CACHE_WRITE, 0);
-    }
-    if (hUrl != NULL)
-    {
-        nSize = sizeof(nStatus);
-        if (HttpQueryInfoA(hUrl, HTTP_QUERY_STATUS_CODE | HTTP_QUERY_FLAG_NUMBER, &nStatus, &nSize, NULL) && nStatus >= 400)
-        {
-            InternetCloseHandle(hUrl);
-            hUrl = NULL;
-        }
+        hUrl = OpenUrl(hInternet, pJob->szUrl);
     }
     if (hUrl != NULL)
     {
@@ -234,7 +292,8 @@ static DWORD WINAPI DownloadThread(LPVOID pParameter)
         {
             if (nRead == 0)
             {
-                bDone = 1;
+                /* A stream that ends short of the length the server gave is a cut-off download. */
+                bDone = ((DWORD)nCurrent >= nTotal);
                 break;
             }
             if (!WriteFile(hFile, buffer, nRead, &nWritten, NULL) || nWritten != nRead)
@@ -273,7 +332,7 @@ static DWORD WINAPI DownloadThread(LPVOID pParameter)
     return 0;
 }
 
-static BOOL StartDownload(int nID, const char *pszUrl, const char *pszFile, const char *pszTime)
+static BOOL StartDownload(int nID, const char *pszUrl, const char *pszFile, const char *pszTime, int bFromList)
 {
     DOWNLOADER *pDownloader;
     DOWNLOAD_JOB *pJob;
@@ -289,6 +348,7 @@ static BOOL StartDownload(int nID, const char *pszUrl, const char *pszFile, cons
     {
         pJob->nID = nID;
         pJob->hReceiver = pDownloader->hReceiver;
+        pJob->bFromList = bFromList;
         pDownloader->szServerFileName[0] = '\0';
     }
     Unlock();
@@ -348,17 +408,17 @@ int CreateDownloader(void *hReceiver, int nDownloaderID)
 
 int BeginDownload(int nDownloaderID, const char *pszUrl, const char *pszLocalDest)
 {
-    return StartDownload(nDownloaderID, pszUrl, pszLocalDest, NULL);
+    return StartDownload(nDownloaderID, pszUrl, pszLocalDest, NULL, FALSE);
 }
 
 int BeginDownloadXML(int nDownloaderID, const char *pszLocalDest, const char *pszUrl)
 {
-    return StartDownload(nDownloaderID, pszUrl, pszLocalDest, NULL);
+    return StartDownload(nDownloaderID, pszUrl, pszLocalDest, NULL, FALSE);
 }
 
 int BeginDownloadMediaFile(int nDownloaderID, const char *pszTime, const char *pszLocalDest, const char *pszServerUrl)
 {
-    return StartDownload(nDownloaderID, pszServerUrl, pszLocalDest, pszTime);
+    return StartDownload(nDownloaderID, pszServerUrl, pszLocalDest, pszTime, TRUE);
 }
 
 int GetParameters(DOWN_MSG *pParameter, int *pnDownloadID, int *pnCurSize, int *pnTotalSize, int *pnSpeed)
@@ -442,11 +502,6 @@ int GetDeviceInfo(const char *pszDevice, const char *pszFirmware, char *pszBootD
     return FALSE;
 }
 
-int GetFirmwareInfo(const char *pszFirmware, char *pszBootDiskType, char *pszDeviceName, char *pszDeviceID, char *pszProductor, char *pszVersion)
-{
-    return FALSE;
-}
-
 /* No device is upgraded: the end message carries a negative result. */
 void UpgradeDevice(const char *pszDevice, const char *pszFirmware)
 {
@@ -456,12 +511,6 @@ void UpgradeDevice(const char *pszDevice, const char *pszFirmware)
 void ReleaseUpgradeModule(void)
 {
     g_hUpgradeReceiver = NULL;
-}
-
-int GetUsbDevice(char *pszDevice)
-{
-    CopyText(pszDevice, "");
-    return FALSE;
 }
 
 /* ---------------------------------------------------------------- MTP devices: not rebuilt */
@@ -496,11 +545,6 @@ int MTPGetFriendlyName(int nDrive, const char *pszDevicePath, char *pszName)
 
 void MTPCopy(int nDrive, const char *pszSource, const char *pszTarget, bool bOverwrite)
 {
-}
-
-void MTPCopy_ID(int nDrive, const char *pszSource, const char *pszTarget, bool bOverwrite, char *pszID)
-{
-    CopyText(pszID, "");
 }
 
 int MTPDelete(int nDrive, const char *pszPath)
@@ -557,11 +601,6 @@ void *MTPFindFirstFile(int nDrive, const char *pszPath, WIN32_FIND_DATAA *pFindD
     return INVALID_HANDLE_VALUE;
 }
 
-int MTPFindNextFile(int nDrive, void *hFind, WIN32_FIND_DATAA *pFindData)
-{
-    return FALSE;
-}
-
 int MTPFindNextFileName(int nDrive, void *hFind, char *pszName, int *pbIsDir)
 {
     CopyText(pszName, "");
@@ -572,12 +611,6 @@ int MTPFindNextFileName(int nDrive, void *hFind, char *pszName, int *pbIsDir)
 int MTPFindClose(int nDrive, void *hFind)
 {
     return TRUE;
-}
-
-int MTPConvertID2Path(int nDrive, const char *pszID, char *pszPath)
-{
-    CopyText(pszPath, "");
-    return FALSE;
 }
 
 int MTPConvertPath2ID(int nDrive, const char *pszPath, char *pszID)
@@ -610,17 +643,7 @@ int MTPSavePlayList_ID(int nDrive)
     return FALSE;
 }
 
-int MTPAddPlaylistItem(int nDrive, const char *pszPlaylist, const char *pszPath)
-{
-    return FALSE;
-}
-
 int MTPAddPlaylistItem_ID(int nDrive, const char *pszID)
-{
-    return FALSE;
-}
-
-int MTPCreatePlaylist(int nDrive, const char *pszPath)
 {
     return FALSE;
 }
@@ -668,7 +691,7 @@ int SavePlaylist(void)
     return FALSE;
 }
 
-/* ---------------------------------------------------------------- shell and dialog helpers */
+/* ---------------------------------------------------------------- shell helper */
 
 void OpenFileProperty(const char *pszFileName)
 {
@@ -680,33 +703,4 @@ void OpenFileProperty(const char *pszFileName)
     info.lpFile = pszFileName;
     info.nShow = SW_SHOW;
     ShellExecuteExA(&info);
-}
-
-int SelectDirectory(char *pszDirectory)
-{
-    CopyText(pszDirectory, "");
-    return FALSE;
-}
-
-int SelectFile(const char *pszFilter, const char *pszInitialPath)
-{
-    return FALSE;
-}
-
-int GetNextFile(char *pszPath, unsigned int *pnIndex)
-{
-    CopyText(pszPath, "");
-    *pnIndex = 0;
-    return FALSE;
-}
-
-/* ---------------------------------------------------------------- test helpers */
-
-void TestMessage(HWND hReceiver)
-{
-    PostMessageA(hReceiver, 5555, 0, 0);
-}
-
-void TestException(void)
-{
 }

@@ -3333,6 +3333,15 @@ namespace MediaManager
         #region 网络商店及Podcast
         private void InitializeNetTreeItems(string strXmlPath)
         {
+            // The store or podcast shown is listed again when its list file is the one just
+            // written, as selecting it does.
+            XmlElement xmSelected = treeView.SelectedItem as XmlElement;
+            string strType = (xmSelected == null) ? "" : xmSelected.GetAttribute("Type");
+            if ((strType == "InternetStore" || strType == "Podcast") && m_MediaManagerDatabase.GetCurrrentInternetDetailsLoc(xmSelected) == strXmlPath)
+            {
+                m_MediaManagerDatabase.Details.Clear();
+                m_MediaManagerDatabase.UpdateDetails(xmSelected);
+            }
         }
 
         private void OnSubscribePodcast(object sender, RoutedEventArgs e)
@@ -3674,6 +3683,12 @@ namespace MediaManager
 
         private void BeginDownload()
         {
+            // Podcast episodes are fetched from their own URLs, by the podcast download.
+            if ((treeView.SelectedItem as XmlElement).GetAttribute("Type") == "Podcast")
+            {
+                BeginDownloadPodcastFile();
+                return;
+            }
             DownloadSettingDlg settingDlg = new DownloadSettingDlg();
             settingDlg.Owner = this;
             bool? result = settingDlg.ShowDialog();
@@ -3735,8 +3750,10 @@ namespace MediaManager
 
         private void CopyToMP3(string strFileName)
         {
-            strFileName = GetLocalFileName(strFileName);
-            string strSource = m_strCurrentExeDir + "\\WebMusic\\" + strFileName;
+            // A finished download gives the file it wrote (a podcast episode sits in the podcast
+            // folder); a store item downloaded earlier gives its name in WebMusic.
+            string strSource = Path.IsPathRooted(strFileName) ? strFileName : m_strCurrentExeDir + "\\WebMusic\\" + GetLocalFileName(strFileName);
+            strFileName = Path.GetFileName(strSource);
             // m_strMP3Path is concatenated directly, so it has to end with a backslash.
             string strTarget = m_strMP3Path + "Video";
             if (!Directory.Exists(strTarget))

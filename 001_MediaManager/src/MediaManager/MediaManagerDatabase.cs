@@ -411,7 +411,8 @@ namespace MediaManager
         #region Download
         /// <summary>
         /// True only when the download with this ID is bound for the device ("MP3" destination).
-        /// filename is then set to its FileName; otherwise it is left untouched.
+        /// filename is then set to its FilePath, the file the download wrote; otherwise it is left
+        /// untouched.
         /// </summary>
         public bool IsDownToDevice(int ID, ref string filename)
         {
@@ -422,7 +423,7 @@ namespace MediaManager
             string strDes = xmMusic.GetAttribute("Destination");
             if (strDes == "MP3")
             {
-                filename = xmMusic.GetAttribute("FileName");
+                filename = xmMusic.GetAttribute("FilePath");
                 return true;
             }
             return false;
