@@ -240,8 +240,12 @@ static BOOL FindItemUrl(HINTERNET hInternet, DOWNLOAD_JOB *pJob)
         /* The guid is read as a number, as the window reads the ID: "<guid> 12 </guid>" is 12. */
         pszValue = strstr(pszItem, "<guid");
         if (pszValue == NULL || (pszValue = strchr(pszValue, '>')) == NULL || strtol(pszValue + 1, &pszValue, 10) != pJob->nID
-            || pszValue[strspn(pszValue, " \t\r\n")] != '<' || (pszValue = strstr(pszItem, "<enclosure")) == NULL
-            || (pszValue = strstr(pszValue, "url=")) == NULL)
+            || pszValue[strspn(pszValue, " \t\r\n")] != '<')
+        {
+            continue;
+        }
+        pszValue = strstr(pszItem, "<enclosure");
+        if (pszValue == NULL || (pszValue = strstr(pszValue, "url=")) == NULL)
         {
             continue;
         }
