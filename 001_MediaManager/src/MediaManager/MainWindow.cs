@@ -1468,9 +1468,46 @@ namespace MediaManager
             (image.LayoutTransform as RotateTransform).Angle -= 90;
         }
 
+        /// <summary>
+        /// Writes the previewed picture back to its file, turned by the preview's angle, in the
+        /// format its extension names; the preview then shows the saved file upright.
+        /// </summary>
         private void fix_Save_Click(object sender, RoutedEventArgs e)
         {
-            MessageBox.Show("NYI");
+            BitmapSource bitmap = image.Source as BitmapSource;
+            XmlElement xmMedia = CommonView.SelectedItem as XmlElement;
+            if (bitmap == null || xmMedia == null)
+            {
+                return;
+            }
+            string strLocation = xmMedia.GetAttribute("Location");
+            RotateTransform rotate = image.LayoutTransform as RotateTransform;
+            BitmapEncoder encoder = new JpegBitmapEncoder();
+            string strExtension = Path.GetExtension(strLocation).ToLower();
+            if (".png" == strExtension)
+            {
+                encoder = new PngBitmapEncoder();
+            }
+            else if (".bmp" == strExtension)
+            {
+                encoder = new BmpBitmapEncoder();
+            }
+            encoder.Frames.Add(BitmapFrame.Create(new TransformedBitmap(bitmap, new RotateTransform((rotate.Angle % 360 + 360) % 360))));
+            try
+            {
+                using (FileStream stream = new FileStream(strLocation, FileMode.Create))
+                {
+                    encoder.Save(stream);
+                }
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message);
+                return;
+            }
+            rotate.Angle = 0;
+            image.GetBindingExpression(Image.SourceProperty).UpdateTarget();
+            zoomImage.GetBindingExpression(Image.SourceProperty).UpdateTarget();
         }
         #endregion
 

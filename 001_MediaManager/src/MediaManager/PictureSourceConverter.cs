@@ -9,6 +9,7 @@ namespace MediaManager
     /// Turns the Location of the selected row into the preview picture. The picture is read
     /// whole when it loads, so the file is not kept open while it is shown and can be deleted.
     /// A Location that is no picture gives no image, as the plain binding did.
+    /// It is read past WPF's picture cache, so a picture saved turned shows as saved.
     /// </summary>
     public class PictureSourceConverter : IValueConverter
     {
@@ -19,6 +20,7 @@ namespace MediaManager
                 BitmapImage bitmap = new BitmapImage();
                 bitmap.BeginInit();
                 bitmap.CacheOption = BitmapCacheOption.OnLoad;
+                bitmap.CreateOptions = BitmapCreateOptions.IgnoreImageCache;
                 bitmap.UriSource = new Uri(value as string);
                 bitmap.EndInit();
                 return bitmap;
