@@ -48,12 +48,13 @@ namespace MediaManager
 
         /// <summary>
         /// Entry points are bound by decorated C++ names, so any change to a native signature
-        /// changes the name and breaks the binding at the first call, not at load.
+        /// changes the name and breaks the binding at the first call, not at load. The names mark
+        /// __cdecl functions, so every import is declared Cdecl.
         /// </summary>
-        [DllImport("MediaManagerCore2.dll", EntryPoint = "?TestMessage@@YAXPAUHWND__@@@Z")]
+        [DllImport("MediaManagerCore2.dll", EntryPoint = "?TestMessage@@YAXPAUHWND__@@@Z", CallingConvention = CallingConvention.Cdecl)]
         public static extern void TestWin32Message(IntPtr hwnd);
 
-        [DllImport("MediaManagerCore2.dll", EntryPoint = "?StopVideoTransfer@@YAHXZ")]
+        [DllImport("MediaManagerCore2.dll", EntryPoint = "?StopVideoTransfer@@YAHXZ", CallingConvention = CallingConvention.Cdecl)]
         public static extern bool StopVideoTransfer();
 
         /// <summary>
@@ -89,75 +90,75 @@ namespace MediaManager
         /// <summary>
         /// filetime is passed by reference, so the native side can write a value back into it.
         /// </summary>
-        [DllImport("MediaManagerCore2.dll", EntryPoint = "?VideoTransfer@@YAHPAU_MOVIE_INFO_CSHARP@@AAK@Z")]
+        [DllImport("MediaManagerCore2.dll", EntryPoint = "?VideoTransfer@@YAHPAU_MOVIE_INFO_CSHARP@@AAK@Z", CallingConvention = CallingConvention.Cdecl)]
         public static extern bool VideoTransfer(ref MovieInfoCSharp mi, ref UInt32 filetime);
 
-        [DllImport("MediaManagerCore2.dll", EntryPoint = "?ReleaseVideoTransferModule@@YAXXZ")]
+        [DllImport("MediaManagerCore2.dll", EntryPoint = "?ReleaseVideoTransferModule@@YAXXZ", CallingConvention = CallingConvention.Cdecl)]
         public static extern void ReleaseVideoTransferModule();
 
-        [DllImport("MediaManagerCore2.dll", EntryPoint = "?InitialVideoTransferModule@@YAHPAUHWND__@@@Z")]
+        [DllImport("MediaManagerCore2.dll", EntryPoint = "?InitialVideoTransferModule@@YAHPAUHWND__@@@Z", CallingConvention = CallingConvention.Cdecl)]
         public static extern bool InitialVideoTransferModule(IntPtr hReciever);
 
-        [DllImport("MediaManagerCore2.dll", EntryPoint = "?MMCopyFile2PD@@YAHPBD0@Z")]
+        [DllImport("MediaManagerCore2.dll", EntryPoint = "?MMCopyFile2PD@@YAHPBD0@Z", CallingConvention = CallingConvention.Cdecl)]
         public static extern bool MMCopyFile2PD(string strSrc, string strDest);
 
         /// <summary>
         /// The StringBuilder capacity the caller passes is the only buffer size the native side
         /// sees; it receives no length, so the caller must size it large enough.
         /// </summary>
-        [DllImport("MediaManagerCore2.dll", EntryPoint = "?GetDefaultFileNameFromServer@@YAHHPAD@Z")]
+        [DllImport("MediaManagerCore2.dll", EntryPoint = "?GetDefaultFileNameFromServer@@YAHHPAD@Z", CallingConvention = CallingConvention.Cdecl)]
         public static extern bool GetDefaultFileNameFromServer(int nDownloaderID, [MarshalAs(UnmanagedType.LPStr)] StringBuilder strNewFileName);
 
-        [DllImport("MediaManagerCore2.dll", EntryPoint = "?BeginDownloadXML@@YAHHPBD0@Z")]
+        [DllImport("MediaManagerCore2.dll", EntryPoint = "?BeginDownloadXML@@YAHHPBD0@Z", CallingConvention = CallingConvention.Cdecl)]
         public static extern bool BeginDownloadXML(int nDownloaderID, string strLocalDest, string strUrl);
-        [DllImport("MediaManagerCore2.dll", EntryPoint = "?BeginDownloadMediaFile@@YAHHPBD00@Z")]
+        [DllImport("MediaManagerCore2.dll", EntryPoint = "?BeginDownloadMediaFile@@YAHHPBD00@Z", CallingConvention = CallingConvention.Cdecl)]
         public static extern bool BeginDownloadMediaFile(int nDownloaderID, string strTimeString, string strLocalDest, string strServerUrl);
-        [DllImport("MediaManagerCore2.dll", EntryPoint = "?GetParameters@@YAHPAU_down_msg@@AAH111@Z")]
+        [DllImport("MediaManagerCore2.dll", EntryPoint = "?GetParameters@@YAHPAU_down_msg@@AAH111@Z", CallingConvention = CallingConvention.Cdecl)]
         public static extern bool GetParameters(IntPtr pParameter, out int nDownloadID, out int nCurSize, out int nTotalsize, out int nSpeed);
-        [DllImport("MediaManagerCore2.dll", EntryPoint = "?FinalizeDownloadModule@@YAHXZ")]
+        [DllImport("MediaManagerCore2.dll", EntryPoint = "?FinalizeDownloadModule@@YAHXZ", CallingConvention = CallingConvention.Cdecl)]
         public static extern bool FinalizeDownloadModule();
-        [DllImport("MediaManagerCore2.dll", EntryPoint = "?InitialDownloadModule@@YAHXZ")]
+        [DllImport("MediaManagerCore2.dll", EntryPoint = "?InitialDownloadModule@@YAHXZ", CallingConvention = CallingConvention.Cdecl)]
         public static extern bool InitialDownloadModule();
 
-        [DllImport("MediaManagerCore2.dll", EntryPoint = "?CreateDownloader@@YAHPAXH@Z", CallingConvention = CallingConvention.StdCall)]
+        [DllImport("MediaManagerCore2.dll", EntryPoint = "?CreateDownloader@@YAHPAXH@Z", CallingConvention = CallingConvention.Cdecl)]
         public static extern bool CreateDownloader(IntPtr hReciever, int nDownloaderID);
-        [DllImport("MediaManagerCore2.dll", EntryPoint = "?BeginDownload@@YAHHPBD0@Z")]
+        [DllImport("MediaManagerCore2.dll", EntryPoint = "?BeginDownload@@YAHHPBD0@Z", CallingConvention = CallingConvention.Cdecl)]
         public static extern bool BeginDownload(int nDownloaderID, string strURL, string strLocalDest);
-        [DllImport("MediaManagerCore2.dll", EntryPoint = "?ReleaseDownloader@@YAHH@Z")]
+        [DllImport("MediaManagerCore2.dll", EntryPoint = "?ReleaseDownloader@@YAHH@Z", CallingConvention = CallingConvention.Cdecl)]
         public static extern bool ReleaseDownloader(int nDownloaderID);
 
-        [DllImport("MediaManagerCore2.dll", EntryPoint = "?SelectDirectory@@YAHPAD@Z")]
+        [DllImport("MediaManagerCore2.dll", EntryPoint = "?SelectDirectory@@YAHPAD@Z", CallingConvention = CallingConvention.Cdecl)]
         public static extern bool SelectDirectory([MarshalAs(UnmanagedType.LPStr)]StringBuilder strDir);
 
-        [DllImport("MediaManagerCore2.dll", EntryPoint = "?GetUsbDevice@@YAHPAD@Z")]
+        [DllImport("MediaManagerCore2.dll", EntryPoint = "?GetUsbDevice@@YAHPAD@Z", CallingConvention = CallingConvention.Cdecl)]
         public static extern bool GetUsbInfo([MarshalAs(UnmanagedType.LPStr)] StringBuilder strDir);
 
-        [DllImport("MediaManagerCore2.dll", EntryPoint = "?OpenFileProperty@@YAXPBD@Z")]
+        [DllImport("MediaManagerCore2.dll", EntryPoint = "?OpenFileProperty@@YAXPBD@Z", CallingConvention = CallingConvention.Cdecl)]
         public static extern void ShowFilePropertiesVC6(string Filename);
 
-        [DllImport("MediaManagerCore2.dll", EntryPoint = "?SelectFile@@YAHPBD0@Z")]
+        [DllImport("MediaManagerCore2.dll", EntryPoint = "?SelectFile@@YAHPBD0@Z", CallingConvention = CallingConvention.Cdecl)]
         public static extern bool SelectFile(string strFilter, string strIntialPath);
 
         /// <summary>
         /// Iterator-style calls: each call fills the buffer with the next entry and returns false
         /// when none remain, so callers loop until false.
         /// </summary>
-        [DllImport("MediaManagerCore2.dll", EntryPoint = "?GetNextFile@@YAHPADAAI@Z")]
+        [DllImport("MediaManagerCore2.dll", EntryPoint = "?GetNextFile@@YAHPADAAI@Z", CallingConvention = CallingConvention.Cdecl)]
         public static extern bool GetNextFile([MarshalAs(UnmanagedType.LPStr)] StringBuilder strPathname, out UInt32 nIndex);
 
-        [DllImport("MediaManagerCore2.dll", EntryPoint = "?InitialPlaylist@@YAHPBDD@Z")]
+        [DllImport("MediaManagerCore2.dll", EntryPoint = "?InitialPlaylist@@YAHPBDD@Z", CallingConvention = CallingConvention.Cdecl)]
         public static extern bool InitialPlaylist(string strPathname, char chDrive);
-        [DllImport("MediaManagerCore2.dll", EntryPoint = "?GetNextCatItem@@YAHPADAAI@Z")]
+        [DllImport("MediaManagerCore2.dll", EntryPoint = "?GetNextCatItem@@YAHPADAAI@Z", CallingConvention = CallingConvention.Cdecl)]
         public static extern bool GetNextCatItem([MarshalAs(UnmanagedType.LPStr)] StringBuilder strItem, out UInt32 nIndex);
-        [DllImport("MediaManagerCore2.dll", EntryPoint = "?GetNextItemByCat@@YAHPBDPADAAI@Z")]
+        [DllImport("MediaManagerCore2.dll", EntryPoint = "?GetNextItemByCat@@YAHPBDPADAAI@Z", CallingConvention = CallingConvention.Cdecl)]
         public static extern bool GetNextItemByCat(string strCat, [MarshalAs(UnmanagedType.LPStr)] StringBuilder strCatItem, out UInt32 nIndex);
-        [DllImport("MediaManagerCore2.dll", EntryPoint = "?ReleasePlaylist@@YAXXZ")]
+        [DllImport("MediaManagerCore2.dll", EntryPoint = "?ReleasePlaylist@@YAXXZ", CallingConvention = CallingConvention.Cdecl)]
         public static extern void ReleasePlaylist();
-        [DllImport("MediaManagerCore2.dll", EntryPoint = "?AddPlaylistItem@@YAHPBD0@Z")]
+        [DllImport("MediaManagerCore2.dll", EntryPoint = "?AddPlaylistItem@@YAHPBD0@Z", CallingConvention = CallingConvention.Cdecl)]
         public static extern bool AddPlaylistItem(string strCat, string strPathname);
-        [DllImport("MediaManagerCore2.dll", EntryPoint = "?CreatePlaylist@@YAXPBDD@Z")]
-        public static extern bool CreatePlaylist(string strName, char chDrive);
-        [DllImport("MediaManagerCore2.dll", EntryPoint = "?SavePlaylist@@YAHXZ")]
+        [DllImport("MediaManagerCore2.dll", EntryPoint = "?CreatePlaylist@@YAXPBDD@Z", CallingConvention = CallingConvention.Cdecl)]
+        public static extern void CreatePlaylist(string strName, char chDrive);
+        [DllImport("MediaManagerCore2.dll", EntryPoint = "?SavePlaylist@@YAHXZ", CallingConvention = CallingConvention.Cdecl)]
         public static extern void SavePlaylist();
 
         /// <summary>
@@ -187,59 +188,59 @@ namespace MediaManager
         [DllImport("shell32.dll")]
         static extern bool ShellExecuteEx(ref SHELLEXECUTEINFO lpExecInfo);
         [DllImport("shell32.dll")]
-        static extern Int64 ShellExecute(IntPtr hWnd, string lpOperation, string lpFile, string lpParameters, string lpDirectory, Int64 nShowCmd);
+        static extern IntPtr ShellExecute(IntPtr hWnd, string lpOperation, string lpFile, string lpParameters, string lpDirectory, int nShowCmd);
         const int SW_SHOW = 5;
         const uint SEE_MASK_INVOKEIDLIST = 12;
 
-        [DllImport("MediaManagerCore2.dll", EntryPoint = "?InitialUpgradeModule@@YAHPAUHWND__@@@Z", CallingConvention = CallingConvention.StdCall)]
+        [DllImport("MediaManagerCore2.dll", EntryPoint = "?InitialUpgradeModule@@YAHPAUHWND__@@@Z", CallingConvention = CallingConvention.Cdecl)]
         public static extern bool InitialUpgradeModule(IntPtr hReciever);
-        [DllImport("MediaManagerCore2.dll", EntryPoint = "?GetDeviceInfo@@YAHPBD0PAD1111@Z", CallingConvention = CallingConvention.StdCall)]
+        [DllImport("MediaManagerCore2.dll", EntryPoint = "?GetDeviceInfo@@YAHPBD0PAD1111@Z", CallingConvention = CallingConvention.Cdecl)]
         public static extern bool GetDeviceInfo(string strDevice, string strFWFullName, 
             [MarshalAs(UnmanagedType.LPStr)] StringBuilder strBootDiskType, [MarshalAs(UnmanagedType.LPStr)] StringBuilder strDeviceName, [MarshalAs(UnmanagedType.LPStr)] StringBuilder strDeviceID,
             [MarshalAs(UnmanagedType.LPStr)] StringBuilder strProductor, [MarshalAs(UnmanagedType.LPStr)] StringBuilder strVersion);
-        [DllImport("MediaManagerCore2.dll", EntryPoint = "?GetFirmwareInfo@@YAHPBDPAD1111@Z", CallingConvention = CallingConvention.StdCall)]
+        [DllImport("MediaManagerCore2.dll", EntryPoint = "?GetFirmwareInfo@@YAHPBDPAD1111@Z", CallingConvention = CallingConvention.Cdecl)]
         public static extern bool GetFirmwareInfo(string strFWFullName,
             [MarshalAs(UnmanagedType.LPStr)] StringBuilder strBootDiskType, [MarshalAs(UnmanagedType.LPStr)] StringBuilder strDeviceName, [MarshalAs(UnmanagedType.LPStr)] StringBuilder strDeviceID,
             [MarshalAs(UnmanagedType.LPStr)] StringBuilder strProductor, [MarshalAs(UnmanagedType.LPStr)] StringBuilder strVersion);
-        [DllImport("MediaManagerCore2.dll", EntryPoint = "?UpgradeDevice@@YAXPBD0@Z", CallingConvention = CallingConvention.StdCall)]
+        [DllImport("MediaManagerCore2.dll", EntryPoint = "?UpgradeDevice@@YAXPBD0@Z", CallingConvention = CallingConvention.Cdecl)]
         public static extern void UpgradeDevice(string strDevice, string strFWFullName);
-        [DllImport("MediaManagerCore2.dll", EntryPoint = "?ReleaseUpgradeModule@@YAXXZ", CallingConvention = CallingConvention.StdCall)]
-        public static extern bool ReleaseUpgradeModule();
+        [DllImport("MediaManagerCore2.dll", EntryPoint = "?ReleaseUpgradeModule@@YAXXZ", CallingConvention = CallingConvention.Cdecl)]
+        public static extern void ReleaseUpgradeModule();
 
         /// <summary>
         /// Returns the drive number assigned to the device; the MTP* calls below take that number
         /// as their nDriveLetter.
         /// </summary>
-        [DllImport("MediaManagerCore2.dll", EntryPoint = "?MTPRegisterDevice@@YAHPBD@Z", CallingConvention = CallingConvention.StdCall)]
+        [DllImport("MediaManagerCore2.dll", EntryPoint = "?MTPRegisterDevice@@YAHPBD@Z", CallingConvention = CallingConvention.Cdecl)]
         private static extern int DllRegisterMTPDevice(string strDevicePath);
-        [DllImport("MediaManagerCore2.dll", EntryPoint = "?MTPCopy_ID@@YAXHPBD0_NPAD@Z", CallingConvention = CallingConvention.StdCall)]
+        [DllImport("MediaManagerCore2.dll", EntryPoint = "?MTPCopy_ID@@YAXHPBD0_NPAD@Z", CallingConvention = CallingConvention.Cdecl)]
         internal static extern void MTPCopy_ID(int nDriveLetter, string sourceFileName, string destFileName, bool overwrite,
             [MarshalAs(UnmanagedType.LPStr)]
             StringBuilder pszID);
 
-        [DllImport("MediaManagerCore2.dll", EntryPoint = "?MTPCopy@@YAXHPBD0_N@Z", CallingConvention = CallingConvention.StdCall)]
+        [DllImport("MediaManagerCore2.dll", EntryPoint = "?MTPCopy@@YAXHPBD0_N@Z", CallingConvention = CallingConvention.Cdecl)]
         internal static extern void MTPCopy(int nDriveLetter, string sourceFileName, string destFileName, bool overwrite);
-        [DllImport("MediaManagerCore2.dll", EntryPoint = "?MTPDelete@@YAHHPBD@Z", CallingConvention = CallingConvention.StdCall)]
+        [DllImport("MediaManagerCore2.dll", EntryPoint = "?MTPDelete@@YAHHPBD@Z", CallingConvention = CallingConvention.Cdecl)]
         internal static extern void MTPDelete(int nDriveLetter, string path);
-        [DllImport("MediaManagerCore2.dll", EntryPoint = "?MTPDelete_ID@@YAHHPBD@Z", CallingConvention = CallingConvention.StdCall)]
+        [DllImport("MediaManagerCore2.dll", EntryPoint = "?MTPDelete_ID@@YAHHPBD@Z", CallingConvention = CallingConvention.Cdecl)]
         internal static extern void MTPDelete_ID(int nDriveLetter, string path);
-        [DllImport("MediaManagerCore2.dll", EntryPoint = "?MTPExists_ID@@YAHHPBD@Z", CallingConvention = CallingConvention.StdCall)]
+        [DllImport("MediaManagerCore2.dll", EntryPoint = "?MTPExists_ID@@YAHHPBD@Z", CallingConvention = CallingConvention.Cdecl)]
         internal static extern bool MTPExists_ID(int nDriveLetter, string path);
-        [DllImport("MediaManagerCore2.dll", EntryPoint = "?MTPExists@@YAHHPBD@Z", CallingConvention = CallingConvention.StdCall)]
+        [DllImport("MediaManagerCore2.dll", EntryPoint = "?MTPExists@@YAHHPBD@Z", CallingConvention = CallingConvention.Cdecl)]
         internal static extern bool MTPExists(int nDriveLetter, string path);
-        [DllImport("MediaManagerCore2.dll", EntryPoint = "?MTPCreateDirectory@@YAXHPBD@Z", CallingConvention = CallingConvention.StdCall)]
+        [DllImport("MediaManagerCore2.dll", EntryPoint = "?MTPCreateDirectory@@YAXHPBD@Z", CallingConvention = CallingConvention.Cdecl)]
         internal static extern void MTPCreateDirectory(int nDriveLetter, string path);
 
-        [DllImport("MediaManagerCore2.dll", EntryPoint = "?MTPGetFileAtrribute_ID@@YAHHPBDAA_K1AAKPAD33333@Z", CallingConvention = CallingConvention.StdCall)]
+        [DllImport("MediaManagerCore2.dll", EntryPoint = "?MTPGetFileAtrribute_ID@@YAHHPBDAA_K1AAKPAD33333@Z", CallingConvention = CallingConvention.Cdecl)]
         public static extern bool MTPGetFileAtrribute_ID(int nDriveLetter, string path, out ulong ulDuration, out ulong ulFileSize, out UInt32 dwModifyDate,
             [MarshalAs(UnmanagedType.LPStr)] StringBuilder pszAlbum, [MarshalAs(UnmanagedType.LPStr)] StringBuilder pszArtist, [MarshalAs(UnmanagedType.LPStr)] StringBuilder pszGenre,
             [MarshalAs(UnmanagedType.LPStr)] StringBuilder pszComposer, [MarshalAs(UnmanagedType.LPStr)] StringBuilder pszTitle, [MarshalAs(UnmanagedType.LPStr)] StringBuilder pszOrignalFileName);
-        [DllImport("MediaManagerCore2.dll", EntryPoint = "?MTPSetFileAtrribute@@YAHHPBD_K00000@Z", CallingConvention = CallingConvention.StdCall)]
+        [DllImport("MediaManagerCore2.dll", EntryPoint = "?MTPSetFileAtrribute@@YAHHPBD_K00000@Z", CallingConvention = CallingConvention.Cdecl)]
         public static extern bool MTPSetFileAtrribute(int nDriveLetter, string path, ulong ulDuration,
             string strAlbum, string strArtist,
             string strGenre, string strComposer, string strTitle);
 
-        [DllImport("MediaManagerCore2.dll", EntryPoint = "?MTPSetFileAtrribute_ID@@YAHHPBD_K00000@Z", CallingConvention = CallingConvention.StdCall)]
+        [DllImport("MediaManagerCore2.dll", EntryPoint = "?MTPSetFileAtrribute_ID@@YAHHPBD_K00000@Z", CallingConvention = CallingConvention.Cdecl)]
         public static extern bool MTPSetFileAtrribute_ID(int nDriveLetter, string path, ulong ulDuration,
             string strAlbum, string strArtist,
             string strGenre, string strComposer, string strTitle);
@@ -248,47 +249,47 @@ namespace MediaManager
         /// Find handles come back as SafeFindHandle so they are released even if enumeration
         /// throws; MTPFindClose takes the same drive number used to open them.
         /// </summary>
-        [DllImport("MediaManagerCore2.dll", EntryPoint = "?MTPFindFirstFile@@YAPAXHPBDPAU_WIN32_FIND_DATAA@@@Z", CallingConvention = CallingConvention.StdCall)]
+        [DllImport("MediaManagerCore2.dll", EntryPoint = "?MTPFindFirstFile@@YAPAXHPBDPAU_WIN32_FIND_DATAA@@@Z", CallingConvention = CallingConvention.Cdecl)]
         internal static extern FindFiles.Win32.SafeFindHandle MTPFindFirstFile(int nDriveLetter, string p, FindFiles.Win32.FindData findData);
-        [DllImport("MediaManagerCore2.dll", EntryPoint = "?MTPFindNextFile@@YAHHPAXPAU_WIN32_FIND_DATAA@@@Z", CallingConvention = CallingConvention.StdCall)]
+        [DllImport("MediaManagerCore2.dll", EntryPoint = "?MTPFindNextFile@@YAHHPAXPAU_WIN32_FIND_DATAA@@@Z", CallingConvention = CallingConvention.Cdecl)]
         internal static extern bool MTPFindNextFile(int nDriveLetter, FindFiles.Win32.SafeFindHandle handle, FindFiles.Win32.FindData findData);
-        [DllImport("MediaManagerCore2.dll", EntryPoint = "?MTPFindClose@@YAHHPAX@Z", CallingConvention = CallingConvention.StdCall)]
+        [DllImport("MediaManagerCore2.dll", EntryPoint = "?MTPFindClose@@YAHHPAX@Z", CallingConvention = CallingConvention.Cdecl)]
         internal static extern bool MTPFindClose(int nDriveLetter, FindFiles.Win32.SafeFindHandle handle);
         /// <summary>
         /// Overload of the same export name with a different decorated signature: it returns the
         /// name in a buffer plus a directory flag instead of filling a FindData.
         /// </summary>
-        [DllImport("MediaManagerCore2.dll", EntryPoint = "?MTPFindNextFile@@YAHHPAXPADAAH@Z", CallingConvention = CallingConvention.StdCall)]
+        [DllImport("MediaManagerCore2.dll", EntryPoint = "?MTPFindNextFile@@YAHHPAXPADAAH@Z", CallingConvention = CallingConvention.Cdecl)]
         internal static extern bool MTPFindNextFile(int nDriveLetter, FindFiles.Win32.SafeFindHandle safeFindHandle, [MarshalAs(UnmanagedType.LPStr)] StringBuilder sb, out int bIsDir);
 
-        [DllImport("MediaManagerCore2.dll", EntryPoint = "?MTPOpenPlaylist_ID@@YAHHPBD@Z", CallingConvention = CallingConvention.StdCall)]
+        [DllImport("MediaManagerCore2.dll", EntryPoint = "?MTPOpenPlaylist_ID@@YAHHPBD@Z", CallingConvention = CallingConvention.Cdecl)]
         internal static extern bool MTPOpenPlaylist_ID(int nDrive, string strID);
-        [DllImport("MediaManagerCore2.dll", EntryPoint = "?MTPClosePlayList_ID@@YAHH@Z", CallingConvention = CallingConvention.StdCall)]
+        [DllImport("MediaManagerCore2.dll", EntryPoint = "?MTPClosePlayList_ID@@YAHH@Z", CallingConvention = CallingConvention.Cdecl)]
         internal static extern bool MTPClosePlayList_ID(int nDrive);
-        [DllImport("MediaManagerCore2.dll", EntryPoint = "?MTPSavePlayList_ID@@YAHH@Z", CallingConvention = CallingConvention.StdCall)]
+        [DllImport("MediaManagerCore2.dll", EntryPoint = "?MTPSavePlayList_ID@@YAHH@Z", CallingConvention = CallingConvention.Cdecl)]
         internal static extern bool MTPSavePlayList_ID(int nDrive);
-        [DllImport("MediaManagerCore2.dll", EntryPoint = "?MTPGetPlaylistItem_ID@@YAHHPADAAI@Z", CallingConvention = CallingConvention.StdCall)]
+        [DllImport("MediaManagerCore2.dll", EntryPoint = "?MTPGetPlaylistItem_ID@@YAHHPADAAI@Z", CallingConvention = CallingConvention.Cdecl)]
         internal static extern bool MTPGetNextPlaylistItem_ID(int nDrive, [MarshalAs(UnmanagedType.LPStr)] StringBuilder strCatBuilder, out UInt32 nIndex);
-        [DllImport("MediaManagerCore2.dll", EntryPoint = "?MTPAddPlaylistItem@@YAHHPBD0@Z", CallingConvention = CallingConvention.StdCall)]
+        [DllImport("MediaManagerCore2.dll", EntryPoint = "?MTPAddPlaylistItem@@YAHHPBD0@Z", CallingConvention = CallingConvention.Cdecl)]
         internal static extern bool MTPAddPlaylistItem(int nDriveLetter, string strMTPPath, string strPathname);
-        [DllImport("MediaManagerCore2.dll", EntryPoint = "?MTPAddPlaylistItem_ID@@YAHHPBD@Z", CallingConvention = CallingConvention.StdCall)]
+        [DllImport("MediaManagerCore2.dll", EntryPoint = "?MTPAddPlaylistItem_ID@@YAHHPBD@Z", CallingConvention = CallingConvention.Cdecl)]
         internal static extern bool MTPAddPlaylistItem_ID(int nDriveLetter, string strPathname);
-        [DllImport("MediaManagerCore2.dll", EntryPoint = "?MTPConvertID2Path@@YAHHPBDPAD@Z", CallingConvention = CallingConvention.StdCall)]
+        [DllImport("MediaManagerCore2.dll", EntryPoint = "?MTPConvertID2Path@@YAHHPBDPAD@Z", CallingConvention = CallingConvention.Cdecl)]
         public static extern bool MTPConvertID2Path(int nDriveLetter, string strID, [MarshalAs(UnmanagedType.LPStr)] StringBuilder strPathname);
-        [DllImport("MediaManagerCore2.dll", EntryPoint = "?MTPConvertPath2ID@@YAHHPBDPAD@Z", CallingConvention = CallingConvention.StdCall)]
+        [DllImport("MediaManagerCore2.dll", EntryPoint = "?MTPConvertPath2ID@@YAHHPBDPAD@Z", CallingConvention = CallingConvention.Cdecl)]
         public static extern bool MTPConvertPath2ID(int nDriveLetter, string strPathname, [MarshalAs(UnmanagedType.LPStr)] StringBuilder strID);
-        [DllImport("MediaManagerCore2.dll", EntryPoint = "?MTPCreatePlaylist@@YAHHPBD@Z", CallingConvention = CallingConvention.StdCall)]
+        [DllImport("MediaManagerCore2.dll", EntryPoint = "?MTPCreatePlaylist@@YAHHPBD@Z", CallingConvention = CallingConvention.Cdecl)]
         internal static extern bool MTPCreatePlaylist(int nDriveLetter, string strMTPPath);
-        [DllImport("MediaManagerCore2.dll", EntryPoint = "?MTPCreatePlaylist_ID@@YAHHPBDPAD@Z", CallingConvention = CallingConvention.StdCall)]
+        [DllImport("MediaManagerCore2.dll", EntryPoint = "?MTPCreatePlaylist_ID@@YAHHPBDPAD@Z", CallingConvention = CallingConvention.Cdecl)]
         internal static extern bool MTPCreatePlaylist_ID(int nDriveLetter, string strMTPPath, [MarshalAs(UnmanagedType.LPStr)] StringBuilder pszID);
 
-        [DllImport("MediaManagerCore2.dll", EntryPoint = "?MTPGetFriendlyName@@YAHHPBDPAD@Z", CallingConvention = CallingConvention.StdCall)]
+        [DllImport("MediaManagerCore2.dll", EntryPoint = "?MTPGetFriendlyName@@YAHHPBDPAD@Z", CallingConvention = CallingConvention.Cdecl)]
         private static extern int MTPGetFriendlyName(int nDriveLetter, string strDevicePath, [MarshalAs(UnmanagedType.LPStr)] StringBuilder strFriendlyName);
 
-        [DllImport("MediaManagerCore2.dll", EntryPoint = "?UnregisterMTPDevice@@YAXH@Z", CallingConvention = CallingConvention.StdCall)]
+        [DllImport("MediaManagerCore2.dll", EntryPoint = "?UnregisterMTPDevice@@YAXH@Z", CallingConvention = CallingConvention.Cdecl)]
         public static extern void UnregisterMTPDevice(int nDriveLetter);
 
-        [DllImport("MediaManagerCore2.dll", EntryPoint = "?TestException@@YAXXZ", CallingConvention = CallingConvention.StdCall)]
+        [DllImport("MediaManagerCore2.dll", EntryPoint = "?TestException@@YAXXZ", CallingConvention = CallingConvention.Cdecl)]
         public static extern void TestException();
 
         /// <summary>
