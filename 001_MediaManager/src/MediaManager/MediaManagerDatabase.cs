@@ -441,7 +441,8 @@ namespace MediaManager
             {
                 string strKey = xmMedia.GetAttribute("Key");
                 strQueryText = string.Format(".//MediaRef[@Key=\"{0}\"]", strKey);
-                XmlElement xmParent = (m_DataMaster.Document.SelectSingleNode(strQueryText) as XmlElement).ParentNode as XmlElement;
+                XmlNode xmRef = m_DataMaster.Document.SelectSingleNode(strQueryText);
+                XmlElement xmParent = (xmRef == null) ? null : xmRef.ParentNode as XmlElement;
                 if (xmParent != null)
                 {
                     xmMedia.SetAttribute("Name", strTitle);
@@ -495,7 +496,8 @@ namespace MediaManager
                 XmlElement xmMediaRef = m_DataMaster.Document.CreateElement("MediaRef");
                 xmMediaRef.SetAttribute("Key", strNewKey);
                 xmNodeLocalMusic.AppendChild(xmMediaRef);
-                string strCurrentMasterAttrValue = m_CurrentMaster.GetAttribute("LocType");
+                // With no current node, as after the system info view, nothing is shown.
+                string strCurrentMasterAttrValue = (m_CurrentMaster == null) ? "" : m_CurrentMaster.GetAttribute("LocType");
                 // Only views that list local music show the new entry straight away.
                 if (strCurrentMasterAttrValue == "PCDevice" || strCurrentMasterAttrValue == "MediaLib" || strCurrentMasterAttrValue == "Music")
                 {
@@ -589,7 +591,7 @@ namespace MediaManager
                 // file agree.
                 docInfo.Save(strLocation);
                 string stCuNo = "";
-                XmlElement xmRef = m_CurrentMaster.SelectSingleNode(".//MediaRef") as XmlElement;
+                XmlElement xmRef = (m_CurrentMaster == null) ? null : m_CurrentMaster.SelectSingleNode(".//MediaRef") as XmlElement;
                 if (xmRef != null)
                     stCuNo = xmRef.GetAttribute("Key");
                 // The visible rows are patched only when the current node is this same podcast.
@@ -1240,12 +1242,17 @@ namespace MediaManager
                     if (xmTargetHeader != null)
                     {
                         bIsNewNode = false;
-                        // Double quotes become single quotes because the value sits inside a
-                        // double-quoted XPath literal. A new leaf still keeps the original value
-                        // as its header.
-                        string strKeyTmp = xmAttribute.Value.Replace('"', '\'');
-                        strQueryText = string.Format(".//*[@Header=\"{0}\"]", strKeyTmp);
-                        XmlNode xmTargetHeaderNode = xmTargetHeader.SelectSingleNode(strQueryText);
+                        // The leaf is found by comparing headers, not by an XPath literal, so a
+                        // value holding a quote finds the leaf made with that same value.
+                        XmlNode xmTargetHeaderNode = null;
+                        foreach (XmlElement xmHeaderNode in xmTargetHeader.SelectNodes(".//*[@Header]"))
+                        {
+                            if (xmHeaderNode.GetAttribute("Header") == xmAttribute.Value)
+                            {
+                                xmTargetHeaderNode = xmHeaderNode;
+                                break;
+                            }
+                        }
                         if (xmTargetHeaderNode == null)
                         {
                             XmlElement xmLeaf = GetTemplateLeaf("Attribute", xmHeader);
@@ -2057,7 +2064,9 @@ namespace MediaManager
                 strQueryText = string.Format("descendant-or-self::*[@Type='Playlists']");
                 xmPs = xmPlaylist.SelectSingleNode(strQueryText);
             }
-            strQueryText = string.Format("descendant-or-self::*[@Type='Playlist' and @Header='{0}']", strPlaylistName);
+            // The name goes in double quotes, as AddPlaylist looks it up, so a name such as
+            // "Tom's mix" can be checked.
+            strQueryText = string.Format("descendant-or-self::*[@Type='Playlist' and @Header=\"{0}\"]", strPlaylistName);
             bool bExist = (null != xmPs.SelectSingleNode(strQueryText));
             return bExist;
         }
@@ -2080,6 +2089,9 @@ namespace MediaManager
                 else
                     strCondition += string.Format(" or @Key='{0}'", strKey);
             }
+            // No media, as for a path the database does not hold, means nothing to remove.
+            if (string.IsNullOrEmpty(strCondition))
+                return;
             XmlNodeList xnList = null;
             string strQueryText = "";
             if (xmParent != null && !bIsDelMediaElement)
@@ -2122,7 +2134,7 @@ namespace MediaManager
                     xmEle.ParentNode.RemoveChild(xmEle);
                 }
                 strQueryText = string.Format("//MediaRef[{0}]", strCondition);
-                xnList = xmParent.OwnerDocument.SelectNodes(strQueryText);
+                xnList = m_DataMaster.Document.SelectNodes(strQueryText);
                 string dummyValue="";
                 XmlElement xmHreader;
                 string dummyKey;
