@@ -330,6 +330,13 @@ namespace MediaManager
             bool nResult=false;
             MainWindow pWin = this.Owner as MainWindow;
 
+            // A type with no size table leaves the size list empty. Nothing is stored then, and
+            // the dialog stays open for another type.
+            if (comboBoxClipVideoSize.Text.IndexOf(" ") == -1)
+            {
+                System.Windows.MessageBox.Show("Video size can not be empty.");
+                return;
+            }
             nValue = comboBoxClipVideoType.Text;
             if (nValue == "RMVB")
             {
@@ -360,7 +367,7 @@ namespace MediaManager
 
             nValue = comboBoxClipVideoSize.Text;
             // Width is the text before the first space, and height is the text after the second
-            // space. "640 X 480" gives "640" and "480". An empty text throws here.
+            // space. "640 X 480" gives "640" and "480".
             nPos = nValue.IndexOf(" ");
             strTemp = nValue.Substring(0, nPos);
             pWin.m_GlobalSetting["vcVwidth"] = strTemp;
@@ -582,8 +589,9 @@ namespace MediaManager
                 }
                 if (string.IsNullOrEmpty(strAudioSplRates))
                 {
-                    // With no rate setting, the current audio list is kept. The quality refresh at
-                    // the end is also skipped.
+                    // With no rate setting, the current audio list is kept. The rates still follow
+                    // the new size.
+                    OncomboBoxClipVideoQuality_SelChanged(sender, e);
                     return;
                 }
                 comboBoxAudioBitRate.Items.Clear();

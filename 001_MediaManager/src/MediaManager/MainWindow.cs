@@ -312,11 +312,11 @@ namespace MediaManager
                         case "DiskDrive":
                             int ord = 0;
                             string UDISK_strDrvs = ActUSBObserver.GetDriverLetterByDeviceHandle(nDeviceHandle, ref ord);
-                            // Drive letters arrive one per line and are turned into a ';' list. A
-                            // trailing separator leaves an empty last entry after the split, and
-                            // BuildScanMediasCommandList skips empty entries.
+                            // Drive letters arrive one per line and are turned into a ';' list.
+                            // The trailing separator is trimmed, so the header ends with the last
+                            // drive; BuildScanMediasCommandList skips empty entries anyway.
                             UDISK_strDrvs = UDISK_strDrvs.Replace('\n', ';');
-                            UDISK_strDrvs.TrimEnd(new char[] { ';' });
+                            UDISK_strDrvs = UDISK_strDrvs.TrimEnd(new char[] { ';' });
                             xmPD1.SetAttribute("Header", string.Format("{0}( {1} )", strHeader, UDISK_strDrvs));
 
                             driveList = UDISK_strDrvs.Split(new char[] { ';' });
@@ -1079,9 +1079,15 @@ namespace MediaManager
             try
             {
                 // When the setting file is missing, defaults are filled in and an exception is
-                // thrown. The catch shows it, and the rest of this block, including the tree view
-                // mouse handler, is skipped.
+                // thrown. The catch shows it, and the block below still runs on the defaults.
                 InitializeSetting(m_strCurrentExeDir + "\\MediaManagerSetting.xml");
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message, "Exception");
+            }
+            try
+            {
                 switch (m_GlobalSetting["PlayMode2"])
                 {
                     case "Sequential":
@@ -1899,6 +1905,12 @@ namespace MediaManager
         {
             // The dialog is never shown here, so the values are the ones its controls start with.
             MediaManager.Dialog.VideoCovertDlg convertDlg = new MediaManager.Dialog.VideoCovertDlg(this, m_strCurrentIni);
+            // A stored type with no size table gives no size to convert to.
+            if (convertDlg.comboBoxClipVideoSize.Text.IndexOf(" ") == -1)
+            {
+                MessageBox.Show("Video size can not be empty.");
+                return;
+            }
             XmlElement xmTarget = treeView.SelectedItem as XmlElement;
             Details dCommands = new Details();
             XmlElement commandItem = null;
@@ -2070,6 +2082,19 @@ namespace MediaManager
             movieInfo.bitrate = Convert.ToInt32(xmCommand.GetAttribute("bitrate"));
 
             uint nTotalTime = 0;
+            // A semaphore left over from an earlier conversion is released before it is
+            // replaced, so any thread still waiting on it wakes up instead of hanging.
+            if (m_semVideoConvert != null)
+            {
+                m_semVideoConvert.Release();
+            }
+            // A fresh semaphore with no free slot makes WaitOne block this thread until
+            // WndProc releases it on message 1084. WndProc runs on the window's thread, so
+            // this method has to be called from another thread. If it waited on the window's
+            // thread, that message would never be dispatched. It is made before the converter
+            // starts, so a 1084 that comes at once still finds it.
+            Semaphore semVideoConvert = new Semaphore(0, 1);
+            m_semVideoConvert = semVideoConvert;
             // When the converter does not accept the job, 0 is returned at once and nothing waits
             // on the semaphore.
             if (MediaManagerCoreWrapper.VideoTransfer(ref movieInfo, ref nTotalTime))
@@ -2080,18 +2105,7 @@ namespace MediaManager
                 m_bUserStopVideoConvert = false;
                 m_VideoTotalFileTime = nTotalTime;
                 m_VideoCurrentFileTime = 0;
-                // A semaphore left over from an earlier conversion is released before it is
-                // replaced, so any thread still waiting on it wakes up instead of hanging.
-                if (m_semVideoConvert != null)
-                {
-                    m_semVideoConvert.Release();
-                }
-                // A fresh semaphore with no free slot makes WaitOne block this thread until
-                // WndProc releases it on message 1084. WndProc runs on the window's thread, so
-                // this method has to be called from another thread. If it waited on the window's
-                // thread, that message would never be dispatched.
-                m_semVideoConvert = new Semaphore(0, 1);
-                m_semVideoConvert.WaitOne();
+                semVideoConvert.WaitOne();
                 // The field is cleared once the wait ends. A later 1084 message then finds no
                 // semaphore from this run.
                 m_semVideoConvert = null;
@@ -3892,8 +3906,14 @@ namespace MediaManager
                     RefreshPortableDevice(strDeviceKey);
                     break;
                 case 1084: // 视频转换结束
-                    // This wakes the thread blocked in OnVideoConverting.
-                    m_semVideoConvert.Release();
+                    // This wakes the thread blocked in OnVideoConverting. A message with no
+                    // conversion waiting finds no semaphore and is dropped.
+                    Semaphore semVideoConvert = m_semVideoConvert;
+                    m_semVideoConvert = null;
+                    if (semVideoConvert != null)
+                    {
+                        semVideoConvert.Release();
+                    }
                     break;
                 case 1040: // 视频转换进度
                     // Each message adds one unit. With a total of 250, the 50th message shows 50 *
@@ -3937,14 +3957,15 @@ namespace MediaManager
             XmlDocument rssDoc = new XmlDocument();
             // With no resolver, external DTDs and entities in the downloaded file are not fetched.
             rssDoc.XmlResolver = null;
-            // A file that fails to load leaves no items. An empty MediaSet is still written to the
-            // destination.
+            // A file that fails to load, such as a cut-off download, leaves the destination as it
+            // was, so the items listed before are kept.
             try
             {
                 rssDoc.Load(strTempPath);
             }
             catch (Exception)
             {
+                return strDesPath;
             }
             // Both "rss" and "RSS" root names are accepted.
             XmlNodeList items = rssDoc.SelectNodes("/rss/channel/item|/RSS/channel/item");

@@ -308,6 +308,13 @@ namespace MediaManager.Dialog
 
         void OnVideoCovertDlgOK_Click(object sender, EventArgs e)
         {
+            // A type with no size table leaves the size list empty, and there is nothing to
+            // convert to.
+            if (comboBoxClipVideoSize.Text.IndexOf(" ") == -1)
+            {
+                System.Windows.MessageBox.Show("Video size can not be empty.");
+                return;
+            }
             string strTemp = textBoxAudioFile.Text;
             // An empty audio path is allowed and means no replacement audio.
             if (strTemp != "")
@@ -510,8 +517,13 @@ namespace MediaManager.Dialog
                             strAudioSampleRate = mainWin.m_GlobalSetting["vcAVISAudioSampleRate"];
                         }
                     }
+                    // With no rate setting the audio list is kept, and the rates still follow
+                    // the new size.
                     if (strAudioSampleRate == "")
+                    {
+                        OncomboBoxClipVideoQuality_SelChanged(sender, e);
                         return;
+                    }
                     comboBoxAudioBitRate.Items.Clear();
                     // A comma-separated setting such as "22050, 44100" becomes the items "22050"
                     // and "44100". Empty pieces are skipped and the first item is selected.
