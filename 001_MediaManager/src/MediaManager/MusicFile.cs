@@ -331,13 +331,17 @@ namespace MediaManager
                 m_strComposer = reader.GetFieldByName("WM/Composer");          //composer
 
                 // Any exception from Open or a field read jumps past Close and leaves the fields
-                // set up to that point.
+                // set up to that point; the reader is still released below.
                 reader.Close();
             }
             catch (Exception)
             {
                 //filter all exception of the media files
-            }		
+            }
+            finally
+            {
+                reader.Dispose();
+            }
         }
 
         /// <summary>

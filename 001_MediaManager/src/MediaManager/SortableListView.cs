@@ -301,13 +301,19 @@ namespace MediaManager
 
                         case "int":
                             // Compares numerically, so "9" sorts before "10". A string comparison
-                            // would put it after.
-                            result = int.Parse(x.Attributes[attributeToCompare].Value) - int.Parse(y.Attributes[attributeToCompare].Value);
+                            // would put it after. A value that is not a number, such as "Unknown
+                            // Track", sorts before the numbers, as an empty one does.
+                            long nX, nY;
+                            bool bX = long.TryParse(x.Attributes[attributeToCompare].Value, out nX);
+                            bool bY = long.TryParse(y.Attributes[attributeToCompare].Value, out nY);
+                            result = (bX && bY) ? nX.CompareTo(nY) : Convert.ToInt32(bX) - Convert.ToInt32(bY);
                             break;
 
                         case "DateTime":
-                            result = DateTime.Compare(System.DateTime.Parse(x.Attributes[attributeToCompare].Value),
-                                DateTime.Parse(y.Attributes[attributeToCompare].Value));
+                            DateTime dtX, dtY;
+                            bX = DateTime.TryParse(x.Attributes[attributeToCompare].Value, out dtX);
+                            bY = DateTime.TryParse(y.Attributes[attributeToCompare].Value, out dtY);
+                            result = (bX && bY) ? DateTime.Compare(dtX, dtY) : Convert.ToInt32(bX) - Convert.ToInt32(bY);
                             break;
                     }
                 }
@@ -316,8 +322,7 @@ namespace MediaManager
             {
             }
             // The whole result is negated, so missing and empty values move to the end when
-            // descending. A value that fails to parse leaves the result at 0, and the pair
-            // compares equal.
+            // descending.
             if (ListSortDirection.Descending == this.SortDirection)
             {
                 result *= -1;

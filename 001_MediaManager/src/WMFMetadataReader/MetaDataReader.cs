@@ -26,6 +26,14 @@ namespace WMFMetadataReader
 
         protected virtual void Dispose(bool disposing)
         {
+            // Releasing the editor frees it and any file it still holds open, whether or not
+            // Close ran.
+            if (disposing && MetadataEditor != null)
+            {
+                System.Runtime.InteropServices.Marshal.ReleaseComObject(MetadataEditor);
+                MetadataEditor = null;
+                HeaderInfo3 = null;
+            }
         }
 
         public void Dispose()
@@ -102,9 +110,9 @@ namespace WMFMetadataReader
             {
                 if (4 <= dwValueLen)
                 {
-                    // Characters are read two bytes at a time. The last two bytes, the terminator,
-                    // are left out.
-                    for (int temp = 0; temp < pbValue.Length - 2; temp += 2)
+                    // Characters are read two bytes at a time after the byte-order mark. The last
+                    // two bytes, the terminator, are left out.
+                    for (int temp = 2; temp < pbValue.Length - 2; temp += 2)
                     {
                         av += System.Convert.ToString(System.BitConverter.ToChar(pbValue, temp));
                     }
@@ -115,7 +123,7 @@ namespace WMFMetadataReader
             {
                 if (4 <= dwValueLen)
                 {
-                    for (int temp = 0; temp < pbValue.Length - 2; temp += 2)
+                    for (int temp = 2; temp < pbValue.Length - 2; temp += 2)
                     {
                         av += System.Convert.ToString(System.BitConverter.ToChar(pbValue, temp));
                     }
