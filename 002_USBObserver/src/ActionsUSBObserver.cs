@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Management;
@@ -81,9 +82,10 @@ namespace USBObserver
         private int m_nWindowHandle;
         /// <summary>
         /// Maps a device instance ID to the handle given to the window. Handles start at 1, so 0
-        /// always means "no device".
+        /// always means "no device". The WMI thread changes it while the window's calls walk it,
+        /// so it is a concurrent map.
         /// </summary>
-        private Dictionary<string, int> m_DevHandle2DeviceID = new Dictionary<string, int>();
+        private ConcurrentDictionary<string, int> m_DevHandle2DeviceID = new ConcurrentDictionary<string, int>();
         /// <summary>
         /// The counter only grows and removed entries never give their number back. A replugged
         /// device therefore gets a new handle, for example 3 after it once had 1.
@@ -192,7 +194,7 @@ namespace USBObserver
                         }
                         // The entry is dropped after the message is sent, so the window can still
                         // look the handle up while it handles that message.
-                        m_DevHandle2DeviceID.Remove(strDeviceID);
+                        m_DevHandle2DeviceID.TryRemove(strDeviceID, out nDeviceID);
                     }
                     m_USBBusDatabase.RemoveDeviceNode(strDeviceID);
                     break;
