@@ -4091,9 +4091,15 @@ namespace MediaManager
                 XmlElement xmNew = node as XmlElement;
                 string strID = xmNew.GetAttribute("ID");
                 string strXPath = string.Format("//MediaSet/MusicFile[@ID='{0}']", strID);
+                // An item whose feed gives no guid has no ID; it is matched by its URL, as its
+                // finished podcast download is.
+                if (string.IsNullOrEmpty(strID))
+                {
+                    strXPath = string.Format("//MediaSet/MusicFile[@URL=\"{0}\"]", xmNew.GetAttribute("URL"));
+                }
                 XmlElement xmOld = oldDoc.SelectSingleNode(strXPath) as XmlElement;
                 // Destination and Progress are taken over only from an old entry with the same ID
-                // that had a destination.
+                // (or URL) that had a destination.
                 if (xmOld != null)
                 {
                     string strDestination = xmOld.GetAttribute("Destination");
