@@ -2106,9 +2106,6 @@ namespace MediaManager
                 m_VideoTotalFileTime = nTotalTime;
                 m_VideoCurrentFileTime = 0;
                 semVideoConvert.WaitOne();
-                // The field is cleared once the wait ends. A later 1084 message then finds no
-                // semaphore from this run.
-                m_semVideoConvert = null;
                 MediaManagerCoreWrapper.ReleaseVideoTransferModule();
                 // A user stop returns 0 without moving anything, so the converted temp file stays
                 // in m_strTempDataDir.
@@ -3906,8 +3903,9 @@ namespace MediaManager
                     RefreshPortableDevice(strDeviceKey);
                     break;
                 case 1084: // 视频转换结束
-                    // This wakes the thread blocked in OnVideoConverting. A message with no
-                    // conversion waiting finds no semaphore and is dropped.
+                    // This wakes the thread blocked in OnVideoConverting. The field is cleared
+                    // here, so a later message with no conversion waiting finds no semaphore and
+                    // is dropped.
                     Semaphore semVideoConvert = m_semVideoConvert;
                     m_semVideoConvert = null;
                     if (semVideoConvert != null)
