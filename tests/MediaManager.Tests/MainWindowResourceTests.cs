@@ -24,7 +24,7 @@ namespace MediaManager.Tests
             {
                 dir = dir.Parent;
             }
-            return Path.Combine(dir.FullName, "001_MediaManager", "src", "MediaManager");
+            return Path.Combine(dir.FullName, "src", "MediaManager");
         }
 
         private static XmlDocument Load(string strFile)
