@@ -246,8 +246,8 @@ namespace MediaManager
                     // end message cannot end this wait.
                     owner.m_bIsUpgradedComplete = false;
                     MediaManagerCoreWrapper.UpgradeDevice(xmCommand.GetAttribute("Device"), strFirmware);
-                    // The upgrade module ends with message 1134, which sets the flag again; the
-                    // device is left alone until then.
+                    // The upgrade module ends with WM_UPGRADE_ONEFINISH, which sets the flag
+                    // again; the device is left alone until then.
                     while (!owner.m_bIsUpgradedComplete && !m_bCancelCurrent)
                     {
                         Thread.Sleep(500);

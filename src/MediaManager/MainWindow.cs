@@ -279,7 +279,7 @@ namespace MediaManager
                     //以及对应的设备是否需要重新注册接入,更新UI;
                     //创建该UI,将对应的设备信息反馈到设备列表中去;
                     //同时自建该设备的命令单树结构,并且与获取到的设备信息进行绑定关联
-                case 1: // Device Arrive
+                case (int)USB.DBT.DEVICE_ARRIVAL:
                     // The entry with an empty key pairs with the AddPortableDevice("", "", false)
                     // calls made when no device is connected. It is removed before the real device
                     // is added.
@@ -346,7 +346,7 @@ namespace MediaManager
                     
                     break;
                     
-                case 2: // Device Remove
+                case (int)USB.DBT.DEVICE_REMOVE_COMPLETE:
                     
                     XmlElement xmNode = m_MediaManagerDatabase.GetDeviceNodeByDeviceKey(strDevicePath);
                     
@@ -909,7 +909,7 @@ namespace MediaManager
                 commandElement.SetAttribute("Device", strDevicePath);
                 string strFirmwareFilePath = xmSelectFW.GetAttribute("Location");
                 commandElement.SetAttribute("Firmware", strFirmwareFilePath);
-                // The flag stays false from here until WndProc handles message 1134.
+                // The flag stays false from here until WndProc handles WM_UPGRADE_ONEFINISH.
                 m_bIsUpgradedComplete = false;
                 commandList.Add(commandElement);
                 commandManager.Add(strDevicePath, commandList, this, m_MediaManagerDatabase);
@@ -1874,23 +1874,23 @@ namespace MediaManager
                 // set and 11 when it is 0.
                 if (strValue == "AMV")
                 {
-                    commandItem.SetAttribute("vType", "10");
+                    commandItem.SetAttribute("vType", MediaManagerCoreWrapper.vt_AMV.ToString());
                 }
                 else if (strValue == "WMV")
                 {
-                    commandItem.SetAttribute("vType", "1");
+                    commandItem.SetAttribute("vType", MediaManagerCoreWrapper.vt_WMV.ToString());
                 }
                 else if (strValue == "RMVB")
                 {
-                    commandItem.SetAttribute("vType", "2");
+                    commandItem.SetAttribute("vType", MediaManagerCoreWrapper.vt_RMVB.ToString());
                 }
                 else if (convertDlg.m_bitrate != 0)
                 {
-                    commandItem.SetAttribute("vType", "0");
+                    commandItem.SetAttribute("vType", MediaManagerCoreWrapper.vt_AVI.ToString());
                 }
                 else
                 {
-                    commandItem.SetAttribute("vType", "11");
+                    commandItem.SetAttribute("vType", MediaManagerCoreWrapper.vt_AVIS.ToString());
                 }
                 dCommands.Add(commandItem);
             }
@@ -1967,23 +1967,23 @@ namespace MediaManager
                 strValue = convertDlg.comboBoxClipVideoType.Text;
                 if (strValue == "AMV")
                 {
-                    commandItem.SetAttribute("vType", "10");
+                    commandItem.SetAttribute("vType", MediaManagerCoreWrapper.vt_AMV.ToString());
                 }
                 else if (strValue == "WMV")
                 {
-                    commandItem.SetAttribute("vType", "1");
+                    commandItem.SetAttribute("vType", MediaManagerCoreWrapper.vt_WMV.ToString());
                 }
                 else if (strValue == "RMVB")
                 {
-                    commandItem.SetAttribute("vType", "2");
+                    commandItem.SetAttribute("vType", MediaManagerCoreWrapper.vt_RMVB.ToString());
                 }
                 else if (convertDlg.m_bitrate != 0)
                 {
-                    commandItem.SetAttribute("vType", "0");
+                    commandItem.SetAttribute("vType", MediaManagerCoreWrapper.vt_AVI.ToString());
                 }
                 else
                 {
-                    commandItem.SetAttribute("vType", "11");
+                    commandItem.SetAttribute("vType", MediaManagerCoreWrapper.vt_AVIS.ToString());
                 }
                 dCommands.Add(commandItem);
             }
@@ -2017,19 +2017,19 @@ namespace MediaManager
             // This maps the vType codes written by the convert handlers back to an output
             // extension. "2" gives RMVB, "0" and "11" give AVI, "1" gives WMV, and every other
             // code, "10" included, gives AMV.
-            if (strValue == "2")
+            if (strValue == MediaManagerCoreWrapper.vt_RMVB.ToString())
             {
                 strExtension = "RMVB";
             }
-            else if (strValue == "0")
+            else if (strValue == MediaManagerCoreWrapper.vt_AVI.ToString())
             {
                 strExtension = "AVI";
             }
-            else if (strValue == "11")
+            else if (strValue == MediaManagerCoreWrapper.vt_AVIS.ToString())
             {
                 strExtension = "AVI";
             }
-            else if (strValue == "1")
+            else if (strValue == MediaManagerCoreWrapper.vt_WMV.ToString())
             {
                 strExtension = "WMV";
             }
@@ -2089,10 +2089,10 @@ namespace MediaManager
                 m_semVideoConvert.Release();
             }
             // A fresh semaphore with no free slot makes WaitOne block this thread until
-            // WndProc releases it on message 1084. WndProc runs on the window's thread, so
+            // WndProc releases it on WM_FINTRAN. WndProc runs on the window's thread, so
             // this method has to be called from another thread. If it waited on the window's
             // thread, that message would never be dispatched. It is made before the converter
-            // starts, so a 1084 that comes at once still finds it.
+            // starts, so a WM_FINTRAN that comes at once still finds it.
             Semaphore semVideoConvert = new Semaphore(0, 1);
             m_semVideoConvert = semVideoConvert;
             // When the converter does not accept the job, 0 is returned at once and nothing waits
@@ -3820,7 +3820,7 @@ namespace MediaManager
             handled = true;
             switch (msg)
             {
-                case 2124: // 下载进度
+                case MediaManagerCoreWrapper.WM_CURSIZE: // 下载进度
                     if (!MediaManagerCoreWrapper.GetParameters(wParam, out nID, out nCurrentSize, out nLength, out nSpeed))
                     {
                         return IntPtr.Zero;
@@ -3832,7 +3832,7 @@ namespace MediaManager
                     }
                     m_MediaManagerDatabase.UpdateDownloadStatus(nID, nCurrentSize);
                     break;
-                case 2224: // 下载完成
+                case MediaManagerCoreWrapper.WM_FIN: // 下载完成
                     if (!MediaManagerCoreWrapper.GetParameters(wParam, out nID, out nCurrentSize, out nLength, out nSpeed))
                     {
                         return IntPtr.Zero;
@@ -3870,12 +3870,12 @@ namespace MediaManager
                     handled = true;
                     MessageBox.Show("Message Arrive!");
                     break;
-                case 1280: // USB设备变化
+                case (int)USB.DBT.DEVICE_CHANGE: // USB设备变化
                     // wParam carries the operation ID and lParam the device handle for
                     // UpdateUSBDevice.
                     UpdateUSBDevice(wParam.ToInt32(), lParam.ToInt32());
                     break;
-                case 1134: // 固件升级结束
+                case MediaManagerCoreWrapper.WM_UPGRADE_ONEFINISH: // 固件升级结束
                     int nResult = wParam.ToInt32();
                     string strMessage;
                     // A negative result counts as failure. The localized text is used when
@@ -3902,7 +3902,7 @@ namespace MediaManager
                     MediaManagerCoreWrapper.Log(strLog);
                     RefreshPortableDevice(strDeviceKey);
                     break;
-                case 1084: // 视频转换结束
+                case MediaManagerCoreWrapper.WM_FINTRAN: // 视频转换结束
                     // This wakes the thread blocked in OnVideoConverting. The field is cleared
                     // here, so a later message with no conversion waiting finds no semaphore and
                     // is dropped.
@@ -3913,7 +3913,7 @@ namespace MediaManager
                         semVideoConvert.Release();
                     }
                     break;
-                case 1040: // 视频转换进度
+                case MediaManagerCoreWrapper.WM_SENDTOPROGRESS: // 视频转换进度
                     // Each message adds one unit. With a total of 250, the 50th message shows 50 *
                     // 100 / 250 = 20 percent.
                     m_VideoCurrentFileTime++;
@@ -3925,7 +3925,7 @@ namespace MediaManager
                     int nPercent = (int)(m_VideoCurrentFileTime * 100 / m_VideoTotalFileTime);
                     SetStepProgressBarPanel(false, nPercent, "");
                     break;
-                case 2524: // 服务器提供的文件名
+                case MediaManagerCoreWrapper.WM_NEWFILENAME: // 服务器提供的文件名
                     StringBuilder sbFileName = new StringBuilder(256);
                     if (!MediaManagerCoreWrapper.GetDefaultFileNameFromServer(wParam.ToInt32(), sbFileName))
                     {
@@ -3933,7 +3933,7 @@ namespace MediaManager
                     }
                     m_MediaManagerDatabase.SetDownloadStatus(wParam.ToInt32(), "FileName", sbFileName.ToString());
                     break;
-                case 2424:
+                case MediaManagerCoreWrapper.WM_THREADSTOP:
                     break;
                 default:
                     handled = false;
