@@ -100,7 +100,7 @@ namespace MediaManager
         /// <summary>
         /// 设置显示图片尺寸为初始值的n倍
         /// </summary>
-        ScaleTransform st = new ScaleTransform(3.0, 3.0);
+        ScaleTransform m_ScaleTransform = new ScaleTransform(3.0, 3.0);
 
         /// <summary>
         /// 媒体播放器: Playing Media file
@@ -231,12 +231,12 @@ namespace MediaManager
             m_PlaylistViewDrgMgr = new WPF.JoshSmith.ServiceProviders.UI.ListViewDragDropManager<XmlElement>(PlayListView);
 
             DownloadManager.Hash2MD5("Actions");
-            ContextMenuConverter cmcss = this.FindResource("cmConverter") as ContextMenuConverter;
-            cmcss.wParent = this;
+            ContextMenuConverter cmConverter = this.FindResource("cmConverter") as ContextMenuConverter;
+            cmConverter.wParent = this;
 
             //客户评分
-            MediaRefCountConverter mrCountC = this.FindResource("MediaRefCountConverterInstance") as MediaRefCountConverter;
-            mrCountC.wParent = this;
+            MediaRefCountConverter mrConverter = this.FindResource("MediaRefCountConverterInstance") as MediaRefCountConverter;
+            mrConverter.wParent = this;
         }
 
         private void IntinalUSBObserver()
@@ -284,9 +284,9 @@ namespace MediaManager
                     // calls made when no device is connected. It is removed before the real device
                     // is added.
                     m_MediaManagerDatabase.RemovePortableDevice("", false);
-                    XmlElement xmPD1 = m_MediaManagerDatabase.AddPortableDevice(strDeviceType, strDevicePath, true);
-                    string strExtensions1 = m_MediaManagerDatabase.GetExtensions(xmPD1);
-                    string strHeader = xmPD1.GetAttribute("Header");
+                    XmlElement xmPD = m_MediaManagerDatabase.AddPortableDevice(strDeviceType, strDevicePath, true);
+                    string strExtensions = m_MediaManagerDatabase.GetExtensions(xmPD);
+                    string strHeader = xmPD.GetAttribute("Header");
                     string[] driveList = null;
                     string strPlaylistExtensions = "";
 
@@ -300,34 +300,34 @@ namespace MediaManager
                             // "drive" for scanning, and as its TargetFormat.
                             string strFormatType = MediaManagerCoreWrapper.RegisterMTPDevice(strDevicePath);
                             string strFriendlyName = MediaManagerCoreWrapper.MTPGetFriendlyName(strFormatType, strDevicePath);
-                            xmPD1.SetAttribute("FriendlyName", strFriendlyName);
-                            xmPD1.SetAttribute("Header", string.Format("{0}( {1} )", strFriendlyName, strFormatType));
+                            xmPD.SetAttribute("FriendlyName", strFriendlyName);
+                            xmPD.SetAttribute("Header", string.Format("{0}( {1} )", strFriendlyName, strFormatType));
 
-                            xmPD1.SetAttribute("TargetFormat", strFormatType);
+                            xmPD.SetAttribute("TargetFormat", strFormatType);
 
                             driveList = new string[1];
                             driveList[0] = strFormatType;
                             break;
 
                         case "DiskDrive":
-                            int ord = 0;
-                            string UDISK_strDrvs = ActUSBObserver.GetDriverLetterByDeviceHandle(nDeviceHandle, ref ord);
+                            int nCount = 0;
+                            string strDrives = ActUSBObserver.GetDriverLetterByDeviceHandle(nDeviceHandle, ref nCount);
                             // Drive letters arrive one per line and are turned into a ';' list.
                             // The trailing separator is trimmed, so the header ends with the last
                             // drive; BuildScanMediasCommandList skips empty entries anyway.
-                            UDISK_strDrvs = UDISK_strDrvs.Replace('\n', ';');
-                            UDISK_strDrvs = UDISK_strDrvs.TrimEnd(new char[] { ';' });
-                            xmPD1.SetAttribute("Header", string.Format("{0}( {1} )", strHeader, UDISK_strDrvs));
+                            strDrives = strDrives.Replace('\n', ';');
+                            strDrives = strDrives.TrimEnd(new char[] { ';' });
+                            xmPD.SetAttribute("Header", string.Format("{0}( {1} )", strHeader, strDrives));
 
-                            driveList = UDISK_strDrvs.Split(new char[] { ';' });
+                            driveList = strDrives.Split(new char[] { ';' });
                             // The first drive becomes TargetFormat. CreateDeviceInfo and
                             // UpgradeDevice take its first character as the volume letter.
-                            xmPD1.SetAttribute("TargetFormat", driveList[0]);
+                            xmPD.SetAttribute("TargetFormat", driveList[0]);
                             strPlaylistExtensions = "MYLIST.A3L";
 
                             // The DiskDrive case queues its own scan and returns, so the shared
                             // queuing after the switch runs only for WPD.
-                            BuildScanMediasCommandList(xmPD1, driveList, strExtensions1, strPlaylistExtensions, ref commandList);
+                            BuildScanMediasCommandList(xmPD, driveList, strExtensions, strPlaylistExtensions, ref commandList);
                             commandManager.Add(strDevicePath, commandList, this, m_MediaManagerDatabase);
                             return;
 
@@ -335,13 +335,13 @@ namespace MediaManager
                         case "ADFU_WINUSB":
                             // The same device path always gets the same number, which is shown in
                             // the header. No scan is queued for ADFU.
-                            string Ndevid = RegisterADFUDevice(strDevicePath);
-                            xmPD1.SetAttribute("Header", string.Format("{0}( ADFU{1} )", strHeader, Ndevid));
+                            string strADFUNumber = RegisterADFUDevice(strDevicePath);
+                            xmPD.SetAttribute("Header", string.Format("{0}( ADFU{1} )", strHeader, strADFUNumber));
                             return;
                         default:
                             return;
                     }
-                    BuildScanMediasCommandList(xmPD1, driveList, strExtensions1, strPlaylistExtensions, ref commandList);
+                    BuildScanMediasCommandList(xmPD, driveList, strExtensions, strPlaylistExtensions, ref commandList);
                     commandManager.Add(strDevicePath, commandList, this, m_MediaManagerDatabase);
                     
                     break;
@@ -388,11 +388,11 @@ namespace MediaManager
             // No header element is given, because the device node is removed from the database
             // right after this list is queued.
             commandList.XmHeader = null;
-            XmlElement commandItem1 = m_ComandDocument.CreateElement("Command");
-            commandItem1.SetAttribute("Action", "DevCancel");
-            commandItem1.SetAttribute("DeviceKey", strDeviceKey);
+            XmlElement commandItem = m_ComandDocument.CreateElement("Command");
+            commandItem.SetAttribute("Action", "DevCancel");
+            commandItem.SetAttribute("DeviceKey", strDeviceKey);
            
-            commandList.Add(commandItem1);
+            commandList.Add(commandItem);
         }
 
         #region 系统信息的创建
@@ -869,14 +869,13 @@ namespace MediaManager
             /// <summary>
             /// Check firmware...
             /// <summary>
-            strXPath = string.Format(@".//Media[@Type=""Firmware""]", "", "");
+            strXPath = string.Format(@".//Media[@Type=""Firmware""]");
             XmlNodeList sysUpgradeList = m_MediaManagerDatabase.GetNodeListFromMediaDB(strXPath);
 
             MediaManager.Dialog.UpgradeWindow upgradeWindow = new MediaManager.Dialog.UpgradeWindow(this, m_strCurrentIni, devsList, sysUpgradeList, xmSource, xmTarget);
             
-            bool? closeResult;
-            closeResult=upgradeWindow.ShowDialog();
-            if(closeResult!=null && (bool)closeResult == true)
+            bool? closeResult = upgradeWindow.ShowDialog();
+            if (closeResult == true)
             {
                 XmlElement xmSelectDev = upgradeWindow.xmDev;
                 XmlElement xmSelectFW = upgradeWindow.xmFW;
@@ -1446,8 +1445,7 @@ namespace MediaManager
 
         private void textboxSearch_LostFocus(object sender, RoutedEventArgs e)
         {
-            string strDefault = "";
-            strDefault = m_GlobalLocaleStringDictionary["SearchBoxText"];
+            string strDefault = m_GlobalLocaleStringDictionary["SearchBoxText"];
             string strText = textboxSearch.Text.Trim();
             // Text shorter than two characters is replaced by the placeholder. The foreground is
             // set first, so the TextChanged this raises sees DarkGray and does not filter.
