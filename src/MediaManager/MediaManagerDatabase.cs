@@ -416,8 +416,7 @@ namespace MediaManager
         /// </summary>
         public bool IsDownToDevice(int ID, ref string filename)
         {
-            string sID = string.Format("{0}", ID);
-            string strQueryText = string.Format(".//DownloadFile[@ID=\"{0}\"]", sID);
+            string strQueryText = string.Format(".//DownloadFile[@ID=\"{0}\"]", ID);
             XmlElement xmMusic = XmlDownloadDoc.SelectSingleNode(strQueryText) as XmlElement;
             if (xmMusic == null) return false;
             string strDes = xmMusic.GetAttribute("Destination");
@@ -515,8 +514,7 @@ namespace MediaManager
         /// </summary>
         public void SetDownloadStatus(int ID, string strAttrib, string strValue)
         {
-            string sID = string.Format("{0}", ID);
-            string strQueryText = string.Format(".//DownloadFile[@ID=\"{0}\"]", sID);
+            string strQueryText = string.Format(".//DownloadFile[@ID=\"{0}\"]", ID);
             XmlElement xmDownload = XmlDownloadDoc.SelectSingleNode(strQueryText) as XmlElement;
             if (xmDownload == null) return;
             xmDownload.SetAttribute(strAttrib, strValue);
@@ -528,19 +526,18 @@ namespace MediaManager
         /// </summary>
         public void SavePodcastStatus(int ID)
         {
-            string sID = string.Format("{0}", ID);
-            string strQueryText = string.Format(".//DownloadFile[@ID=\"{0}\"]", sID);
-            XmlNode xmN2 = XmlDownloadDoc.SelectSingleNode(strQueryText);
-            if (xmN2 == null) return;
-            XmlElement xmDown2 = xmN2 as XmlElement;
-            if (xmDown2.GetAttribute("ItemType") == "1")
+            string strQueryText = string.Format(".//DownloadFile[@ID=\"{0}\"]", ID);
+            XmlNode xmN = XmlDownloadDoc.SelectSingleNode(strQueryText);
+            if (xmN == null) return;
+            XmlElement xmDown = xmN as XmlElement;
+            if (xmDown.GetAttribute("ItemType") == "1")
             {
                 SaveInternetStoreStatus(ID);
                 return;
             }
-            int temp;
-            string strDLStore = xmDown2.GetAttribute("DownloadStore");
-            string strItemType = xmDown2.GetAttribute("ItemType");
+            int nIndex;
+            string strDLStore = xmDown.GetAttribute("DownloadStore");
+            string strItemType = xmDown.GetAttribute("ItemType");
             string type = "";
             // ItemType "0" means a podcast; any other value, including a missing one, is treated
             // as a store item.
@@ -548,8 +545,8 @@ namespace MediaManager
                 type = "Podcast";
             else
                 type = "InternetStore";
-            string strFN = xmDown2.GetAttribute("FileName");
-            string strURL = xmDown2.GetAttribute("URL");
+            string strFN = xmDown.GetAttribute("FileName");
+            string strURL = xmDown.GetAttribute("URL");
             // Downloads with no store name skip the file update and only leave the queue.
             if (strDLStore != "")
             {
@@ -565,24 +562,24 @@ namespace MediaManager
                 strQueryText = string.Format(".//MusicFile[@URL=\"{0}\"]", strURL);
                 XmlElement xmMusic = docInfo.SelectSingleNode(strQueryText) as XmlElement;
                 if (xmMusic == null) return;
-                string strDes = xmDown2.GetAttribute("Destination");
+                string strDes = xmDown.GetAttribute("Destination");
                 xmMusic.SetAttribute("Progress", "100");
                 xmMusic.SetAttribute("Destination", strDes);
-                string strFullFN = xmDown2.GetAttribute("FilePath");
-                temp = strFullFN.LastIndexOf('\\');
+                string strFullFN = xmDown.GetAttribute("FilePath");
+                nIndex = strFullFN.LastIndexOf('\\');
                 // A file is renamed only when the path contains a backslash and its last part
                 // differs from FileName. The XML FileName is updated even if the file was not
                 // there to move.
-                if (temp != -1)
+                if (nIndex != -1)
                 {
-                    string tempPath = strFullFN.Substring(temp + 1);
-                    if (tempPath != strFN)
+                    string strSavedName = strFullFN.Substring(nIndex + 1);
+                    if (strSavedName != strFN)
                     {
                         if (File.Exists(strFullFN))
                         {
-                            string newPath = strFullFN.Substring(0, temp + 1) + strFN;
+                            string newPath = strFullFN.Substring(0, nIndex + 1) + strFN;
                             File.Move(strFullFN, newPath);
-                            xmDown2.SetAttribute("FilePath", newPath);
+                            xmDown.SetAttribute("FilePath", newPath);
                         }
                         xmMusic.SetAttribute("FileName", strFN);
                     }
@@ -590,17 +587,17 @@ namespace MediaManager
                 // The podcast file is saved before the shown list is patched, so the list and the
                 // file agree.
                 docInfo.Save(strLocation);
-                string stCuNo = "";
+                string strCurrentKey = "";
                 XmlElement xmRef = (m_CurrentMaster == null) ? null : m_CurrentMaster.SelectSingleNode(".//MediaRef") as XmlElement;
                 if (xmRef != null)
-                    stCuNo = xmRef.GetAttribute("Key");
+                    strCurrentKey = xmRef.GetAttribute("Key");
                 // The visible rows are patched only when the current node is this same podcast.
-                if (stCuNo == strKey)
+                if (strCurrentKey == strKey)
                 {
                     foreach (XmlElement node in m_DataDetails)
                     {
-                        string strURL2 = node.GetAttribute("URL");
-                        if (strURL == strURL2)
+                        string strNodeURL = node.GetAttribute("URL");
+                        if (strURL == strNodeURL)
                         {
                             node.SetAttribute("Progress", "100");
                             node.SetAttribute("FileName", strFN);
@@ -608,14 +605,14 @@ namespace MediaManager
                         }
                     }
                 }
-                AddDownloadMedia2DB(xmDown2);
+                AddDownloadMedia2DB(xmDown);
             }
             // The finished entry leaves both the shown list and the download set.
-            temp = m_DataDetails.IndexOf(xmDown2);
-            if (temp != -1)
-                m_DataDetails.RemoveAt(temp);
-            XmlNode xmlParentNode1 = xmN2.ParentNode;
-            xmlParentNode1.RemoveChild(xmN2);
+            nIndex = m_DataDetails.IndexOf(xmDown);
+            if (nIndex != -1)
+                m_DataDetails.RemoveAt(nIndex);
+            XmlNode xmlParentNode = xmN.ParentNode;
+            xmlParentNode.RemoveChild(xmN);
         }
 		
         /// <summary>
@@ -624,8 +621,7 @@ namespace MediaManager
         /// </summary>
         public void SaveInternetStoreStatus(int ID)
         {
-            string sID = string.Format("{0}", ID);
-            string strQueryText = string.Format(".//DownloadFile[@ID=\"{0}\"]", sID);
+            string strQueryText = string.Format(".//DownloadFile[@ID=\"{0}\"]", ID);
             XmlNode xmN = XmlDownloadDoc.SelectSingleNode(strQueryText);
             if (xmN == null) return;
             XmlElement xmDown = xmN as XmlElement;
@@ -634,7 +630,7 @@ namespace MediaManager
                 SavePodcastStatus(ID);
                 return;
             }
-            int temp;
+            int nIndex;
             string strDLStore = xmDown.GetAttribute("DownloadStore");
             string strItemType = xmDown.GetAttribute("ItemType");
             string type = "";
@@ -666,11 +662,11 @@ namespace MediaManager
                 UpdateInternetDetails();
                 AddDownloadMedia2DB(xmDown);
             }
-            temp = m_DataDetails.IndexOf(xmDown);
-            if (temp != -1)
-                m_DataDetails.RemoveAt(temp);
-            XmlNode xmlParentNode2 = xmN.ParentNode;
-            xmlParentNode2.RemoveChild(xmN);
+            nIndex = m_DataDetails.IndexOf(xmDown);
+            if (nIndex != -1)
+                m_DataDetails.RemoveAt(nIndex);
+            XmlNode xmlParentNode = xmN.ParentNode;
+            xmlParentNode.RemoveChild(xmN);
         }
 
         /// <summary>
@@ -689,7 +685,7 @@ namespace MediaManager
             string strProgress = "0";
             string strLength = xmEle.GetAttribute("Length");
             string strURL = xmEle.GetAttribute("URL");
-            string strID3 = xmEle.GetAttribute("Destination");
+            string strDestination = xmEle.GetAttribute("Destination");
             string strType = xmEle.GetAttribute("ItemType");
 
             if (!string.IsNullOrEmpty(strSongTitle)) xmNew.SetAttribute("SongTitle", strSongTitle);
@@ -701,7 +697,7 @@ namespace MediaManager
             if (!string.IsNullOrEmpty(strLength)) xmNew.SetAttribute("Length", strLength);
             if (!string.IsNullOrEmpty(strID)) xmNew.SetAttribute("ID", strID);
             if (!string.IsNullOrEmpty(strURL)) xmNew.SetAttribute("URL", strURL);
-            if (!string.IsNullOrEmpty(strID3)) xmNew.SetAttribute("Destination", strID3);
+            if (!string.IsNullOrEmpty(strDestination)) xmNew.SetAttribute("Destination", strDestination);
             if (!string.IsNullOrEmpty(strFilePath)) xmNew.SetAttribute("FilePath", strFilePath);
             if (!string.IsNullOrEmpty(strType)) xmNew.SetAttribute("ItemType", strType);
             root.AppendChild(xmNew);
@@ -712,12 +708,12 @@ namespace MediaManager
             // Download IDs count up from the ID of the last DownloadFile child. An empty list
             // starts at 10, so with a last ID of "12" the next is 13. The last child must hold a
             // numeric ID.
-            int t = XmlDownloadDoc.DocumentElement.ChildNodes.Count;
-            if (t == 0) return 10;
-            XmlElement dEle = XmlDownloadDoc.DocumentElement.ChildNodes[t - 1] as XmlElement;
-            string strDown = dEle.GetAttribute("ID");
-            int pos = int.Parse(strDown);
-            return pos + 1;
+            int nCount = XmlDownloadDoc.DocumentElement.ChildNodes.Count;
+            if (nCount == 0) return 10;
+            XmlElement xmLast = XmlDownloadDoc.DocumentElement.ChildNodes[nCount - 1] as XmlElement;
+            string strLastID = xmLast.GetAttribute("ID");
+            int nLastID = int.Parse(strLastID);
+            return nLastID + 1;
         }
 		
         private void UpdateDownloadDetails()
@@ -732,17 +728,16 @@ namespace MediaManager
 
         public void UpdateDownloadStatus(int ID, int nCurSize)
         {
-            string sID = string.Format("{0}", ID);
-            string strQueryText = string.Format(".//DownloadFile[@ID=\"{0}\"]", sID);
+            string strQueryText = string.Format(".//DownloadFile[@ID=\"{0}\"]", ID);
             XmlNode xmN = XmlDownloadDoc.SelectSingleNode(strQueryText);
             if (xmN == null) return;
             XmlElement xmDown = xmN as XmlElement;
             string strLength = xmDown.GetAttribute("Length");
-            int uLength = int.Parse(strLength);
+            int nLength = int.Parse(strLength);
             // The percentage uses integer maths and truncates: nCurSize 1500 of Length 4000 gives
             // 150000 / 4000 = 37. Length must be a non-zero integer string. The multiply is done in
             // long, so files over 21 million bytes do not overflow.
-            int progress = (int)((long)nCurSize * 100 / uLength);
+            int progress = (int)((long)nCurSize * 100 / nLength);
             xmDown.SetAttribute("Progress", progress.ToString());
         }
         #endregion
@@ -795,8 +790,8 @@ namespace MediaManager
         public void UpdateInternetDetails()
         {
             // update the Internet Store list
-            int uC = m_DataDetails.Count;
-            for (int i = 0; i < uC; i++)
+            int nCount = m_DataDetails.Count;
+            for (int i = 0; i < nCount; i++)
             {
                 XmlElement xm = m_DataDetails[i];
                 if (xm != null)
@@ -1034,8 +1029,7 @@ namespace MediaManager
             strQueryText = string.Format("//TreeNode/Node[@DeviceKey='{0}']", (xmDevice as XmlElement).GetAttribute("DeviceKey"));
             xmDevice = m_DataMaster.Document.SelectSingleNode(strQueryText);
             strQueryText = string.Format("descendant-or-self::*[@Type='{0}' and @Header='{1}']", xmContextMenu.GetAttribute("Type"), xmContextMenu.GetAttribute("Header"));
-            XmlElement xmMenuToReverse = xmDevice.SelectSingleNode(strQueryText) as XmlElement;
-            return xmMenuToReverse;
+            return xmDevice.SelectSingleNode(strQueryText) as XmlElement;
         }
 
 
@@ -1099,7 +1093,7 @@ namespace MediaManager
             // ancestor with a TargetFormat gives the path instead.
             if (xmFormat == null)
             {
-                strQueryText = string.Format("ancestor-or-self::*[@Type='Playlists' and @TargetFormat]", xmMedia.GetAttribute("Type"));
+                strQueryText = string.Format("ancestor-or-self::*[@Type='Playlists' and @TargetFormat]");
                 xmFormat = xmTarget.SelectSingleNode(strQueryText) as XmlElement;
             }
             string targetPath = "";
@@ -1145,20 +1139,20 @@ namespace MediaManager
 		//This function is not thread-safe, thread which calls this function have to check the access first!!
         internal bool GetExtensions(XmlElement xmHeader, ref Dictionary<string, string> dt)
         {
-            string str = xmHeader.GetAttribute("FileExtensions");
-            if (!string.IsNullOrEmpty(str))
+            string strExtensions = xmHeader.GetAttribute("FileExtensions");
+            if (!string.IsNullOrEmpty(strExtensions))
             {
-                string str2 = xmHeader.GetAttribute("Header");
-                dt[str2] = str;
+                string strHeader = xmHeader.GetAttribute("Header");
+                dt[strHeader] = strExtensions;
                 return true;
             }
             string strQueryText = string.Format(".//*[@FileExtensions]");
             XmlNodeList xnList = xmHeader.SelectNodes(strQueryText);
             foreach (XmlNode xmNode in xnList)
             {
-                str = (xmNode as XmlElement).GetAttribute("FileExtensions");
-                string str2 = (xmNode as XmlElement).GetAttribute("Header");
-                dt[str2] = str;
+                strExtensions = (xmNode as XmlElement).GetAttribute("FileExtensions");
+                string strHeader = (xmNode as XmlElement).GetAttribute("Header");
+                dt[strHeader] = strExtensions;
             }
             return dt.Count > 0;
         }
@@ -1369,8 +1363,7 @@ namespace MediaManager
             if (m_CurrentMaster == xmHeader)
                 return true;
             string strQueryText = string.Format("//*[@Type=\"{0}\"]", xmHeader.GetAttribute("Type"));
-            XmlNode xn = m_CurrentMaster.SelectSingleNode(strQueryText);
-            return (!(null == m_CurrentMaster.SelectSingleNode(strQueryText)));
+            return null != m_CurrentMaster.SelectSingleNode(strQueryText);
         }
         
         internal bool IsPortableDeviceExist(string strType)
@@ -1388,8 +1381,7 @@ namespace MediaManager
         {
             strType = strType.ToUpper();
             string[] strTypes = strType.Split('|');
-            string strQueryText="";
-            strQueryText = "";
+            string strQueryText = "";
             string strTmp = "";
             foreach (string s in strTypes)
             {
@@ -1530,10 +1522,8 @@ namespace MediaManager
 
         internal XmlElement GetTreeItem(string strLocType, string strType)
         {
-            XmlElement ti = null;
             string strQueryText = string.Format(".//Leaf[@LocType=\"{0}\" and @Type=\"{1}\"]",strLocType, strType);
-            ti = m_DataMaster.Document.SelectSingleNode(strQueryText) as XmlElement;
-            return ti;
+            return m_DataMaster.Document.SelectSingleNode(strQueryText) as XmlElement;
         }
         /*
          * This method is not thread safe, if you want this method called by other thread instead of principal thread, you MUST invoke it!
@@ -1567,8 +1557,7 @@ namespace MediaManager
             XmlElement xmNewPList = xmHeader.SelectSingleNode(strQueryText) as XmlElement;
             if (xmNewPList == null) 
                 throw new Exception("Template Empty!");
-            XmlElement xmLeaf = (xmNewPList.CloneNode(true)) as XmlElement;
-            return xmLeaf;
+            return xmNewPList.CloneNode(true) as XmlElement;
         }
         /*
          * This method is not thread safe, if you want this method called by other thread instead of principal thread, you MUST invoke it!
@@ -1610,16 +1599,16 @@ namespace MediaManager
         /// </summary>
         internal void Save2Playlist(Details PlaylistDetails, XmlElement xmPlaylist)
         {
-            string strMed;
-            string strQueryText3;
+            string strKey;
+            string strQueryText;
             foreach (XmlElement xmMedia in PlaylistDetails)
             {
-                strMed = xmMedia.GetAttribute("Key");
-                strQueryText3 = string.Format(".//MediaRef[@Key='{0}']", strMed);
-                if (xmPlaylist.SelectSingleNode(strQueryText3) == null)
+                strKey = xmMedia.GetAttribute("Key");
+                strQueryText = string.Format(".//MediaRef[@Key='{0}']", strKey);
+                if (xmPlaylist.SelectSingleNode(strQueryText) == null)
                 {
                     XmlElement xmMediaRef = m_DataMaster.Document.CreateElement("MediaRef");
-                    xmMediaRef.SetAttribute("Key", strMed);
+                    xmMediaRef.SetAttribute("Key", strKey);
                     xmPlaylist.AppendChild(xmMediaRef);
                 }
             }
@@ -1672,25 +1661,25 @@ namespace MediaManager
         //This function is not thread safe, thread which calls this function have to check the access first!!
         internal string GetExtensions(XmlElement xmHeader)
         {
-            string s = "";
+            string strAllExtensions = "";
             Dictionary<string, string> dt = new Dictionary<string, string>();
             if (!GetExtensions(xmHeader, ref dt))
-                return s;
-            string strDummyExtensions;
+                return strAllExtensions;
+            string strPattern;
             foreach (string key in dt.Keys)
             {
-                strDummyExtensions = dt[key];
-                strDummyExtensions = strDummyExtensions.Replace(".", "*.");
-                if (string.IsNullOrEmpty(s))
+                strPattern = dt[key];
+                strPattern = strPattern.Replace(".", "*.");
+                if (string.IsNullOrEmpty(strAllExtensions))
                 {
-                    s = strDummyExtensions;
+                    strAllExtensions = strPattern;
                 }
                 else
                 {
-                    s = s + ";" + strDummyExtensions;
+                    strAllExtensions = strAllExtensions + ";" + strPattern;
                 }
             }
-            return s;
+            return strAllExtensions;
         }
 
         //Asyn function to access the UI tree of TreeView, so it must be called by "dispatcher"
@@ -1740,23 +1729,23 @@ namespace MediaManager
         {
             //find m_MMDatabase
             string strQueryText = string.Format("//Media[@Key=\"{0}\"]", strKey);
-            XmlElement xm = m_MMDatabase.SelectSingleNode(strQueryText) as XmlElement;
-            if (xm == null) return false;
-            if (xm.ParentNode == null) return false;
-            string strPath = xm.GetAttribute("Location");
+            XmlElement xmMedia = m_MMDatabase.SelectSingleNode(strQueryText) as XmlElement;
+            if (xmMedia == null) return false;
+            if (xmMedia.ParentNode == null) return false;
+            string strPath = xmMedia.GetAttribute("Location");
             if (File.Exists(strPath))
             {
                 File.Delete(strPath);
             }
-            xm.ParentNode.RemoveChild(xm);
+            xmMedia.ParentNode.RemoveChild(xmMedia);
 
             //find tree
             strQueryText = string.Format(".//MediaRef[@Key=\"{0}\"]", strKey);
-            XmlElement xm2 = m_DataMaster.Document.SelectSingleNode(strQueryText) as XmlElement;
-            if (xm2 == null) return false;
-            if (xm2.ParentNode == null) return false;
-            if (xm2.ParentNode.ParentNode == null) return false;
-            xm2.ParentNode.ParentNode.RemoveChild(xm2.ParentNode);
+            XmlElement xmRef = m_DataMaster.Document.SelectSingleNode(strQueryText) as XmlElement;
+            if (xmRef == null) return false;
+            if (xmRef.ParentNode == null) return false;
+            if (xmRef.ParentNode.ParentNode == null) return false;
+            xmRef.ParentNode.ParentNode.RemoveChild(xmRef.ParentNode);
             SaveDatabase();
             return true;
         }
@@ -1792,11 +1781,11 @@ namespace MediaManager
         {
             string strKey = xm.GetAttribute("Key");
             string strQueryText = string.Format(".//MediaRef[@Key=\"{0}\"]", strKey);
-            XmlElement xmHead = m_DataMaster.Document.SelectSingleNode(strQueryText) as XmlElement;
-            if (xmHead == null) return false;
-            if (xmHead.ParentNode == null) return false;
+            XmlElement xmRef = m_DataMaster.Document.SelectSingleNode(strQueryText) as XmlElement;
+            if (xmRef == null) return false;
+            if (xmRef.ParentNode == null) return false;
 
-            (xmHead.ParentNode as XmlElement).SetAttribute("Header", xm.GetAttribute("Name"));
+            (xmRef.ParentNode as XmlElement).SetAttribute("Header", xm.GetAttribute("Name"));
             return true;
         }
 
@@ -1807,8 +1796,7 @@ namespace MediaManager
             {
                 return "";
             }
-            string loc = xmMedia.GetAttribute("Location");
-            return loc;
+            return xmMedia.GetAttribute("Location");
         }
         /// <summary>
         /// The podcast's XML file is named from the new key, so it never collides with another;
@@ -2067,8 +2055,7 @@ namespace MediaManager
             // The name goes in double quotes, as AddPlaylist looks it up, so a name such as
             // "Tom's mix" can be checked.
             strQueryText = string.Format("descendant-or-self::*[@Type='Playlist' and @Header=\"{0}\"]", strPlaylistName);
-            bool bExist = (null != xmPs.SelectSingleNode(strQueryText));
-            return bExist;
+            return null != xmPs.SelectSingleNode(strQueryText);
         }
 
         /// <summary>
@@ -2113,7 +2100,7 @@ namespace MediaManager
             }
             else
             {
-                Dictionary<string, string> dic = new Dictionary<string, string>();
+                Dictionary<string, string> attributes = new Dictionary<string, string>();
                 foreach (XmlElement xmEle in dMedias)
                 {
                     try
@@ -2129,22 +2116,22 @@ namespace MediaManager
                     foreach(XmlAttribute xmAttr in xmEle.Attributes)
                     {
                         if(!string.IsNullOrEmpty(xmAttr.Name) && !string.IsNullOrEmpty(xmAttr.Value))
-                            dic[xmAttr.Name] = xmAttr.Value;
+                            attributes[xmAttr.Name] = xmAttr.Value;
                     }
                     xmEle.ParentNode.RemoveChild(xmEle);
                 }
                 strQueryText = string.Format("//MediaRef[{0}]", strCondition);
                 xnList = m_DataMaster.Document.SelectNodes(strQueryText);
-                string dummyValue="";
-                XmlElement xmHreader;
-                string dummyKey;
+                string strValue="";
+                XmlElement xmLeaf;
+                string strType;
                 // Delete  from Tree
                 foreach (XmlNode xmNode in xnList)
                 {
-                    xmHreader = xmNode.ParentNode as XmlElement;
-                    dummyKey = xmHreader.GetAttribute("Type");
+                    xmLeaf = xmNode.ParentNode as XmlElement;
+                    strType = xmLeaf.GetAttribute("Type");
                     // A reference outside a grouping leaf, such as one in a playlist, goes alone.
-                    if (!dic.TryGetValue(dummyKey, out dummyValue))
+                    if (!attributes.TryGetValue(strType, out strValue))
                     {
                         xmNode.ParentNode.RemoveChild(xmNode);
                         continue;
@@ -2152,9 +2139,9 @@ namespace MediaManager
                     
                     // A leaf whose only child is this reference is removed whole, so no empty
                     // grouping leaves remain.
-                    if (xmHreader.ChildNodes.Count == 1)
+                    if (xmLeaf.ChildNodes.Count == 1)
                     {
-                        xmHreader.ParentNode.RemoveChild(xmHreader);
+                        xmLeaf.ParentNode.RemoveChild(xmLeaf);
                     }
                     else
                     {
@@ -2178,7 +2165,7 @@ namespace MediaManager
             mAttributes.strGenre = xmMedia.GetAttribute("Genre");
 
             mAttributes.strTitle = xmMedia.GetAttribute("Title");
-            mAttributes.uDuration = (UInt64)0;
+            mAttributes.uDuration = 0;
             if (!string.IsNullOrEmpty(xmMedia.GetAttribute("Duration")))
             {
                 TimeSpan t = TimeSpan.Parse(xmMedia.GetAttribute("Duration"));
@@ -2189,8 +2176,7 @@ namespace MediaManager
         internal bool IsDescendantOfDeviceNode(XmlElement xmHeader, string strDeviceType)
         {
             string strQueryText = string.Format("ancestor-or-self::*[@DeviceKey and @Type='{0}']", strDeviceType);
-            bool di = !(null == xmHeader.SelectSingleNode(strQueryText));
-            return di;
+            return null != xmHeader.SelectSingleNode(strQueryText);
         }
 
         /// <summary>
@@ -2224,8 +2210,7 @@ namespace MediaManager
         internal XmlElement GetDeviceNodeParent(XmlElement xmHeader)
         {
             string strQueryText = string.Format("ancestor-or-self::*[@DeviceKey]");
-            XmlElement xmDevice = xmHeader.SelectSingleNode(strQueryText) as XmlElement;
-            return xmDevice;
+            return xmHeader.SelectSingleNode(strQueryText) as XmlElement;
         }
         #endregion
     }
