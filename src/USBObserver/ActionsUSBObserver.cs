@@ -85,15 +85,15 @@ namespace USBObserver
         /// always means "no device". The WMI thread changes it while the window's calls walk it,
         /// so it is a concurrent map.
         /// </summary>
-        private ConcurrentDictionary<string, int> m_DevHandle2DeviceID = new ConcurrentDictionary<string, int>();
+        private ConcurrentDictionary<string, int> m_DeviceID2DevHandle = new ConcurrentDictionary<string, int>();
         /// <summary>
         /// The counter only grows and removed entries never give their number back. A replugged
         /// device therefore gets a new handle, for example 3 after it once had 1.
         /// </summary>
         private int m_nCurrentSequence = 1;
         //注册监控事件
-        ManagementEventWatcher w;
-        WqlEventQuery q = new WqlEventQuery();
+        ManagementEventWatcher watcher;
+        WqlEventQuery query = new WqlEventQuery();
         ManagementOperationObserver observer = new ManagementOperationObserver();
         ManagementScope scope = new ManagementScope(@"root\CIMV2");
         private USB m_USBBusDatabase = new USB();
@@ -109,10 +109,10 @@ namespace USBObserver
             int nDeviceID = 0;
             foreach (string strInstanceID in devices)
             {
-                if (!m_DevHandle2DeviceID.TryGetValue(strInstanceID, out nDeviceID))
+                if (!m_DeviceID2DevHandle.TryGetValue(strInstanceID, out nDeviceID))
                 {
                     nDeviceID = m_nCurrentSequence;
-                    m_DevHandle2DeviceID[strInstanceID] = m_nCurrentSequence++;
+                    m_DeviceID2DevHandle[strInstanceID] = m_nCurrentSequence++;
                 }
             }
 
@@ -121,14 +121,14 @@ namespace USBObserver
             scope.Options.EnablePrivileges = true;
             // The operation event class matches creation, deletion and modification events alike;
             // the switch below acts only on the first two, so modifications do nothing.
-            q.EventClassName = "__InstanceOperationEvent";
+            query.EventClassName = "__InstanceOperationEvent";
             // WMI polls for these changes every 3 seconds, so a notification can arrive up to
             // about that long after the device is plugged or unplugged.
-            q.WithinInterval = new TimeSpan(0, 0, 3);
-            q.Condition = "TargetInstance ISA 'Win32_USBControllerDevice' ";
-            w = new ManagementEventWatcher(scope, q);
-            w.EventArrived += DiskEventArrived;
-            w.Start();
+            query.WithinInterval = new TimeSpan(0, 0, 3);
+            query.Condition = "TargetInstance ISA 'Win32_USBControllerDevice' ";
+            watcher = new ManagementEventWatcher(scope, query);
+            watcher.EventArrived += DiskEventArrived;
+            watcher.Start();
         }
 
         //上层热插拔事件响应函数，这里做了消息分发
@@ -168,10 +168,10 @@ namespace USBObserver
                         strDeviceID = m_USBBusDatabase.GetRootDeviceID(strDeviceID);
                         // A root ID already in the map keeps its old handle; only an unseen ID
                         // takes the next sequence number.
-                        if (!m_DevHandle2DeviceID.TryGetValue(strDeviceID, out nDeviceID))
+                        if (!m_DeviceID2DevHandle.TryGetValue(strDeviceID, out nDeviceID))
                         {
                             nDeviceID = m_nCurrentSequence;
-                            m_DevHandle2DeviceID[strDeviceID] = m_nCurrentSequence++;
+                            m_DeviceID2DevHandle[strDeviceID] = m_nCurrentSequence++;
                         }
                         //过滤掉非Actions设备
                         if (m_nWindowHandle > 0 && m_USBBusDatabase.IsActionsDeviceByInstanceID(strDeviceID))
@@ -185,7 +185,7 @@ namespace USBObserver
                     USB.Run_Log("__InstanceDeletionEvent");
                     // Only IDs that hold a handle cause a message and a map removal; the database
                     // node below is removed either way.
-                    if (m_DevHandle2DeviceID.TryGetValue(strDeviceID, out nDeviceID))
+                    if (m_DeviceID2DevHandle.TryGetValue(strDeviceID, out nDeviceID))
                     {
                         if (m_nWindowHandle > 0 && m_USBBusDatabase.IsActionsDeviceByInstanceID(strDeviceID))
                         {
@@ -194,7 +194,7 @@ namespace USBObserver
                         }
                         // The entry is dropped after the message is sent, so the window can still
                         // look the handle up while it handles that message.
-                        m_DevHandle2DeviceID.TryRemove(strDeviceID, out nDeviceID);
+                        m_DeviceID2DevHandle.TryRemove(strDeviceID, out nDeviceID);
                     }
                     m_USBBusDatabase.RemoveDeviceNode(strDeviceID);
                     break;
@@ -226,9 +226,9 @@ namespace USBObserver
 
             // Hooking a window replays an arrival message for every vendor device already known.
             // The window does not need to have seen the earlier plug events.
-            foreach (string strInstanceID in m_DevHandle2DeviceID.Keys)
+            foreach (string strInstanceID in m_DeviceID2DevHandle.Keys)
             {
-                nDeviceHandle = m_DevHandle2DeviceID[strInstanceID];
+                nDeviceHandle = m_DeviceID2DevHandle[strInstanceID];
                 if (m_nWindowHandle > 0 && m_USBBusDatabase.IsActionsDeviceByInstanceID(strInstanceID))
                 {
                     USB.SendMessage(m_nWindowHandle, (int)USB.DBT.DEVICE_CHANGE, (int)USB.DBT.DEVICE_ARRIVAL, nDeviceHandle);
@@ -253,15 +253,13 @@ namespace USBObserver
         /// <returns>盘符数组</returns>
         public string GetDriverLetterByDeviceHandle(Int32 nDeviceHandle, ref Int32 nCount)
         {
-            string strValue;
             // This is a linear search by value. It finds at most one match, because each handle is
             // given out only once.
-            foreach (string strInstanceID in m_DevHandle2DeviceID.Keys)
+            foreach (string strInstanceID in m_DeviceID2DevHandle.Keys)
             {
-                if (m_DevHandle2DeviceID[strInstanceID] == nDeviceHandle)
+                if (m_DeviceID2DevHandle[strInstanceID] == nDeviceHandle)
                 {
-                    strValue = m_USBBusDatabase.GetDriveLetterByInstanceID(strInstanceID, ref nCount);
-                    return strValue;
+                    return m_USBBusDatabase.GetDriveLetterByInstanceID(strInstanceID, ref nCount);
                 }
             }
             // When nothing matches, the count is reset to 0 and an empty string is returned.
@@ -276,13 +274,11 @@ namespace USBObserver
         /// <returns>DevicePath字符串</returns>
         public string GetDevicePathByDeviceHandle(Int32 nDeviceHandle)
         {
-            string strValue;
-            foreach (string strInstanceID in m_DevHandle2DeviceID.Keys)
+            foreach (string strInstanceID in m_DeviceID2DevHandle.Keys)
             {
-                if (m_DevHandle2DeviceID[strInstanceID] == nDeviceHandle)
+                if (m_DeviceID2DevHandle[strInstanceID] == nDeviceHandle)
                 {
-                    strValue = m_USBBusDatabase.GetDevicePathByInstanceID(strInstanceID);
-                    return strValue;
+                    return m_USBBusDatabase.GetDevicePathByInstanceID(strInstanceID);
                 }
             }
             return "";
@@ -306,13 +302,11 @@ namespace USBObserver
         /// <returns>设备类型字符串</returns>
         public string GetDeviceTypeByDeviceHandle(int nDeviceHandle)
         {
-            string strValue;
-            foreach (string strInstanceID in m_DevHandle2DeviceID.Keys)
+            foreach (string strInstanceID in m_DeviceID2DevHandle.Keys)
             {
-                if (m_DevHandle2DeviceID[strInstanceID] == nDeviceHandle)
+                if (m_DeviceID2DevHandle[strInstanceID] == nDeviceHandle)
                 {
-                    strValue = m_USBBusDatabase.GetDeviceTypeByInstanceID(strInstanceID, true);
-                    return strValue;
+                    return m_USBBusDatabase.GetDeviceTypeByInstanceID(strInstanceID, true);
                 }
             }
             return "";
@@ -341,7 +335,7 @@ namespace USBObserver
             if (!string.IsNullOrEmpty(strInstanceID))
             {
                 // On a miss, TryGetValue leaves the handle at 0, the "no device" value.
-                m_DevHandle2DeviceID.TryGetValue(strInstanceID, out nDeviceHandle);
+                m_DeviceID2DevHandle.TryGetValue(strInstanceID, out nDeviceHandle);
             }
             return nDeviceHandle;
         }
@@ -365,7 +359,7 @@ namespace USBObserver
         public void Close()
         {
             // Stops only the WMI watcher; the handle map and the database are kept.
-            w.Stop();
+            watcher.Stop();
         }
 
         /// <summary>
@@ -376,13 +370,11 @@ namespace USBObserver
         public string GetFriendlyNameByDeviceHandle(Int32 nDeviceHandle)
         {
             // Returns an empty string when no device has this handle.
-            string strValue;
-            foreach (string strInstanceID in m_DevHandle2DeviceID.Keys)
+            foreach (string strInstanceID in m_DeviceID2DevHandle.Keys)
             {
-                if (m_DevHandle2DeviceID[strInstanceID] == nDeviceHandle)
+                if (m_DeviceID2DevHandle[strInstanceID] == nDeviceHandle)
                 {
-                    strValue = m_USBBusDatabase.GetFriendlyNameByDeviceByInstanceID(strInstanceID);
-                    return strValue;
+                    return m_USBBusDatabase.GetFriendlyNameByInstanceID(strInstanceID);
                 }
             }
             return "";

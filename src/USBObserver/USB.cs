@@ -372,7 +372,7 @@ namespace USBObserver
             return "";
         }
 
-        public string GetFriendlyNameByDeviceByInstanceID(string strInstanceID)
+        public string GetFriendlyNameByInstanceID(string strInstanceID)
         {
             DeviceNode node;
             lock (m_Nodes)
