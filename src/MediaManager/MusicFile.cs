@@ -68,8 +68,7 @@ namespace MediaManager
             {
                 // Only .mp3 and .wma are accepted; any other extension aborts construction with an
                 // exception.
-                Exception e = new Exception(strExt + " Not Support!");
-                throw e;
+                throw new Exception(strExt + " Not Support!");
             }
 
             // Fields start empty so the default checks below work even when ReadMusicTags fails
@@ -322,10 +321,10 @@ namespace MediaManager
                 m_strGenre = reader.GetFieldByName("WM/Genre");                //genre
                 m_strDuration = reader.GetFieldByName("Duration");             //duration
                 // Parsed separately so a bad track value does not skip reading the composer.
-                string tmp = reader.GetFieldByName("WM/Track");                //trackno
+                string strTrack = reader.GetFieldByName("WM/Track");                //trackno
                 try
                 {
-                    m_nTrackNumber = uint.Parse(tmp);
+                    m_nTrackNumber = uint.Parse(strTrack);
                 }
                 catch{}
                 m_strComposer = reader.GetFieldByName("WM/Composer");          //composer
@@ -354,15 +353,15 @@ namespace MediaManager
         {
             // Builds e.g. "E:" into "E:\MUSIC\Artist\Album\song.mp3"; the backslash is added only
             // when missing.
-            string REL_PATH = strPath.Clone() as string;
+            string strRelPath = strPath;
 
             // An empty strPath makes this index -1 and throws.
-            if (REL_PATH[REL_PATH.Length - 1] != '\\')
-                REL_PATH += "\\";
+            if (strRelPath[strRelPath.Length - 1] != '\\')
+                strRelPath += "\\";
 
-            REL_PATH += @"MUSIC\" + ToPathSegment(m_strArtist) + @"\" + ToPathSegment(m_strAlbum) + @"\" + m_strFileName;
+            strRelPath += @"MUSIC\" + ToPathSegment(m_strArtist) + @"\" + ToPathSegment(m_strAlbum) + @"\" + m_strFileName;
 
-            return REL_PATH;
+            return strRelPath;
         }
 
         /// <summary>
