@@ -248,13 +248,13 @@ namespace MediaManager
             get { return attributeToCompare; }
             set 
             {
-                string[] ss = value.Split(new char[]{','});
-                if(ss.Length>1)
+                string[] strParts = value.Split(new char[]{','});
+                if(strParts.Length>1)
                 {
                     // Only the first two comma-separated parts are used. "a,b,c" gives type "a"
                     // and attribute "b".
-                    m_strComparetType = ss[0];
-                    attributeToCompare = ss[1];
+                    m_strComparetType = strParts[0];
+                    attributeToCompare = strParts[1];
                 }else
                     attributeToCompare = value; 
             }

@@ -53,24 +53,24 @@ namespace WMFMetadataReader
             try
             {
                 //get dword length of value
-                ushort dw_stream = (ushort)0;
-                WMT_ATTR_DATATYPE t;
+                ushort dw_stream = 0;
+                WMT_ATTR_DATATYPE attrType;
                 byte[] pbValue = null;
-                ushort dwValueLen = (ushort)0;
+                ushort dwValueLen = 0;
                 // The cast needs Open to have run first. If it fails or the name is not found, the
                 // exception is caught below and an empty string is returned.
                 HeaderInfo3 = (IWMHeaderInfo3)MetadataEditor;
                 // Stream number 0 asks for attributes of the whole file rather than of one stream.
                 // This first call passes no buffer, so it only fills in the value's length in
                 // bytes.
-                HeaderInfo3.GetAttributeByName(ref dw_stream, attrName, out t, pbValue, ref dwValueLen);
+                HeaderInfo3.GetAttributeByName(ref dw_stream, attrName, out attrType, pbValue, ref dwValueLen);
                 pbValue = new byte[dwValueLen];
                 // Second call with a buffer of the reported length fills in the value bytes and
                 // the data type.
-                HeaderInfo3.GetAttributeByName(ref dw_stream, attrName, out t, pbValue, ref dwValueLen);
+                HeaderInfo3.GetAttributeByName(ref dw_stream, attrName, out attrType, pbValue, ref dwValueLen);
 
 
-                switch (t)
+                switch (attrType)
                 {
                     case WMT_ATTR_DATATYPE.WMT_TYPE_STRING:
                         av = ConvertAttrToString(pbValue, dwValueLen); break;
@@ -85,10 +85,10 @@ namespace WMFMetadataReader
                             // "00:02:03".
                             TimeSpan result = new TimeSpan((long)Duration);
                             strDuration = result.ToString();
-                            int iFirstPeriod = strDuration.LastIndexOf(".");
+                            int iLastPeriod = strDuration.LastIndexOf(".");
                             av = strDuration;
-                            if (iFirstPeriod >= 0)
-                                av = strDuration.Substring(0, iFirstPeriod);
+                            if (iLastPeriod >= 0)
+                                av = strDuration.Substring(0, iLastPeriod);
                         }
 
                         break;
@@ -105,27 +105,27 @@ namespace WMFMetadataReader
         {
             string av = "";
             if (0 == dwValueLen) av = "";
-            else if (0xfe == System.Convert.ToInt16(pbValue[0]) 
-                && 0xff == System.Convert.ToInt16(pbValue[1]))
+            else if (0xfe == pbValue[0]
+                && 0xff == pbValue[1])
             {
                 if (4 <= dwValueLen)
                 {
                     // Characters are read two bytes at a time after the byte-order mark. The last
                     // two bytes, the terminator, are left out.
-                    for (int temp = 2; temp < pbValue.Length - 2; temp += 2)
+                    for (int i = 2; i < pbValue.Length - 2; i += 2)
                     {
-                        av += System.Convert.ToString(System.BitConverter.ToChar(pbValue, temp));
+                        av += System.BitConverter.ToChar(pbValue, i);
                     }
                 }
             }
-            else if (0xff == System.Convert.ToInt16(pbValue[0])
-                && 0xfe == System.Convert.ToInt16(pbValue[1]))
+            else if (0xff == pbValue[0]
+                && 0xfe == pbValue[1])
             {
                 if (4 <= dwValueLen)
                 {
-                    for (int temp = 2; temp < pbValue.Length - 2; temp += 2)
+                    for (int i = 2; i < pbValue.Length - 2; i += 2)
                     {
-                        av += System.Convert.ToString(System.BitConverter.ToChar(pbValue, temp));
+                        av += System.BitConverter.ToChar(pbValue, i);
                     }
                 }
             }
@@ -134,14 +134,14 @@ namespace WMFMetadataReader
                 av = "";
                 if (2 <= dwValueLen)
                 {
-                    for (int temp = 0; temp < pbValue.Length - 2; temp += 2)
+                    for (int i = 0; i < pbValue.Length - 2; i += 2)
                     {
                         // Stops at the first null character.
-                        if (0 == pbValue[temp] && 0 == pbValue[temp + 1])
+                        if (0 == pbValue[i] && 0 == pbValue[i + 1])
                         {
                             break;
                         }
-                        av += System.Convert.ToString(System.BitConverter.ToChar(pbValue, temp));
+                        av += System.BitConverter.ToChar(pbValue, i);
                     }
                 }
             }
