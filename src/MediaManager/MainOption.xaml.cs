@@ -155,12 +155,7 @@ namespace MediaManager
 
             MainWindow pWin = this.Owner as MainWindow;
 
-            string nValue = "";
-
-            if (File.Exists(strLanguageIni))
-            {
-                Locale(wParent, strLanguageIni);
-            }
+            string strValue = "";
 
             if (pWin.m_GlobalSetting.ContainsKey("vcAMVSize"))
                 InitialDic(ref dicAMV, pWin.m_GlobalSetting["vcAMVSize"]);
@@ -187,19 +182,19 @@ namespace MediaManager
             comboBoxClipVideoType.SelectedIndex = 0;
             if (pWin.m_GlobalSetting.ContainsKey("vcVType"))
             {
-                nValue = pWin.m_GlobalSetting["vcVType"];
+                strValue = pWin.m_GlobalSetting["vcVType"];
                 // Any stored value other than AMV, RMVB or WMV selects AVI. This includes the
                 // MPEG_4 and H264 codes that the OK handler writes for AVI, so both come back as
                 // AVI.
-                if (nValue == ((int)ConvertVideoType.VideoType_AMV).ToString())
+                if (strValue == ((int)ConvertVideoType.VideoType_AMV).ToString())
                 {
                     comboBoxClipVideoType.Text = "AMV";
                 }
-                else if (nValue == ((int)ConvertVideoType.VideoType_RMVB).ToString())
+                else if (strValue == ((int)ConvertVideoType.VideoType_RMVB).ToString())
                 {
                     comboBoxClipVideoType.Text = "RMVB";
                 }
-                else if (nValue == ((int)ConvertVideoType.VideoType_WMV).ToString())
+                else if (strValue == ((int)ConvertVideoType.VideoType_WMV).ToString())
                 {
                     comboBoxClipVideoType.Text = "WMV";
                 }
@@ -213,12 +208,12 @@ namespace MediaManager
             if (pWin.m_GlobalSetting.ContainsKey("vcVwidth")
                 && pWin.m_GlobalSetting.ContainsKey("vcVheight"))
             {
-                nValue = pWin.m_GlobalSetting["vcVwidth"];
-                nValue += " X ";
-                nValue += pWin.m_GlobalSetting["vcVheight"];
+                strValue = pWin.m_GlobalSetting["vcVwidth"];
+                strValue += " X ";
+                strValue += pWin.m_GlobalSetting["vcVheight"];
                 // This matches only when the text equals an item built as "{0} X {1}" by the type
                 // handler. If nothing matches, the first size is used.
-                comboBoxClipVideoSize.Text = nValue;
+                comboBoxClipVideoSize.Text = strValue;
                 if (comboBoxClipVideoSize.SelectedItem == null)
                     comboBoxClipVideoSize.SelectedIndex = 0;
             }
@@ -226,8 +221,8 @@ namespace MediaManager
             comboBoxClipVideoConvert.SelectedIndex = 0;
             if (pWin.m_GlobalSetting.ContainsKey("vcZoommode"))
             {
-                nValue = pWin.m_GlobalSetting["vcZoommode"];
-                if (nValue == "0")
+                strValue = pWin.m_GlobalSetting["vcZoommode"];
+                if (strValue == "0")
                 {
                     comboBoxClipVideoConvert.Text = "Normal";
                 }
@@ -236,14 +231,14 @@ namespace MediaManager
             comboBoxClipVideoQuality.SelectedIndex = 0;
             if (pWin.m_GlobalSetting.ContainsKey("vcImagequality"))
             {
-                nValue = pWin.m_GlobalSetting["vcImagequality"];
+                strValue = pWin.m_GlobalSetting["vcImagequality"];
                 // "0" is High and "1" is Middle. Any other stored value selects Low, matching the
                 // codes written by the OK handler.
-                if (nValue == "0")
+                if (strValue == "0")
                 {
                     comboBoxClipVideoQuality.Text = "High";
                 }
-                else if (nValue == "1")
+                else if (strValue == "1")
                 {
                     comboBoxClipVideoQuality.Text = "Middle";
                 }
@@ -256,8 +251,8 @@ namespace MediaManager
             chkVideoSync.IsChecked = false;
             if (pWin.m_GlobalSetting.ContainsKey("vcInsertpic"))
             {
-                nValue = pWin.m_GlobalSetting["vcInsertpic"];
-                if (nValue == "0")
+                strValue = pWin.m_GlobalSetting["vcInsertpic"];
+                if (strValue == "0")
                 {
                     chkVideoSync.IsChecked = false;
                 }
@@ -271,15 +266,15 @@ namespace MediaManager
             comboBoxAudioBitRate.SelectedIndex = 0;
             if (pWin.m_GlobalSetting.ContainsKey("vcAbps"))
             {
-                nValue = pWin.m_GlobalSetting["vcAbps"];
-                comboBoxAudioBitRate.Text = nValue;
+                strValue = pWin.m_GlobalSetting["vcAbps"];
+                comboBoxAudioBitRate.Text = strValue;
             }
 
             chkBoxAudioSync.IsChecked = false;
             if (pWin.m_GlobalSetting.ContainsKey("vcInsertwave"))
             {
-                nValue = pWin.m_GlobalSetting["vcInsertwave"];
-                if (nValue == "0")
+                strValue = pWin.m_GlobalSetting["vcInsertwave"];
+                if (strValue == "0")
                 {
                     chkBoxAudioSync.IsChecked = false;
                 }
@@ -294,8 +289,8 @@ namespace MediaManager
             textBoxFileOutputDir.Text = pWin.m_strCurrentExeDir + "\\VideoConvert\\";
             if (pWin.m_GlobalSetting.ContainsKey("vcObjpath"))
             {
-                nValue = pWin.m_GlobalSetting["vcObjpath"];
-                textBoxFileOutputDir.Text = nValue;
+                strValue = pWin.m_GlobalSetting["vcObjpath"];
+                textBoxFileOutputDir.Text = strValue;
             }
 
             // Saved bit rate and frame rate are read only after the type, size and quality combos
@@ -304,30 +299,30 @@ namespace MediaManager
             // non-numeric stored value.
             if (pWin.m_GlobalSetting.ContainsKey("vcVBitrate"))
             {
-                nValue = pWin.m_GlobalSetting["vcVBitrate"];
-                m_bitrate = uint.Parse(nValue);
+                strValue = pWin.m_GlobalSetting["vcVBitrate"];
+                m_bitrate = uint.Parse(strValue);
             }
             if (pWin.m_GlobalSetting.ContainsKey("vcVFramerate"))
             {
-                nValue = pWin.m_GlobalSetting["vcVFramerate"];
-                m_framerate = uint.Parse(nValue);
+                strValue = pWin.m_GlobalSetting["vcVFramerate"];
+                m_framerate = uint.Parse(strValue);
             }
 
             textBoxPodcastDir.Text = pWin.m_strCurrentExeDir + "\\Podcast\\";
             if (pWin.m_GlobalSetting.ContainsKey("podObjpath"))
             {
-                nValue = pWin.m_GlobalSetting["podObjpath"];
-                textBoxPodcastDir.Text = nValue;
+                strValue = pWin.m_GlobalSetting["podObjpath"];
+                textBoxPodcastDir.Text = strValue;
             }
         }
 
         //主窗口确定按钮
         private void OnMainOptionDlgOK_Click(object sender, RoutedEventArgs e)
         {
-            string nValue = "";
+            string strValue = "";
             string strTemp = "";
             int nPos = 0;
-            bool nResult=false;
+            bool bChecked=false;
             MainWindow pWin = this.Owner as MainWindow;
 
             // A type with no size table leaves the size list empty. Nothing is stored then, and
@@ -337,16 +332,16 @@ namespace MediaManager
                 System.Windows.MessageBox.Show("Video size can not be empty.");
                 return;
             }
-            nValue = comboBoxClipVideoType.Text;
-            if (nValue == "RMVB")
+            strValue = comboBoxClipVideoType.Text;
+            if (strValue == "RMVB")
             {
                 pWin.m_GlobalSetting["vcVType"] = ((int)ConvertVideoType.VideoType_RMVB).ToString();
             }
-            else if (nValue == "AMV")
+            else if (strValue == "AMV")
             {
                 pWin.m_GlobalSetting["vcVType"] = ((int)ConvertVideoType.VideoType_AMV).ToString();
             }
-            else if (nValue == "WMV")
+            else if (strValue == "WMV")
             {
                 pWin.m_GlobalSetting["vcVType"] = ((int)ConvertVideoType.VideoType_WMV).ToString();
             }
@@ -365,19 +360,19 @@ namespace MediaManager
                 }
             }
 
-            nValue = comboBoxClipVideoSize.Text;
+            strValue = comboBoxClipVideoSize.Text;
             // Width is the text before the first space, and height is the text after the second
             // space. "640 X 480" gives "640" and "480".
-            nPos = nValue.IndexOf(" ");
-            strTemp = nValue.Substring(0, nPos);
+            nPos = strValue.IndexOf(" ");
+            strTemp = strValue.Substring(0, nPos);
             pWin.m_GlobalSetting["vcVwidth"] = strTemp;
-            nPos = nValue.IndexOf(" ", nPos + 1);
-            strTemp = nValue.Substring(nPos + 1, nValue.Length - nPos - 1);
+            nPos = strValue.IndexOf(" ", nPos + 1);
+            strTemp = strValue.Substring(nPos + 1, strValue.Length - nPos - 1);
             pWin.m_GlobalSetting["vcVheight"] = strTemp;
 
-            nValue = comboBoxClipVideoConvert.Text;
+            strValue = comboBoxClipVideoConvert.Text;
             // Only "Normal" exists, and both branches store "0".
-            if (nValue == "Normal")
+            if (strValue == "Normal")
             {
                 pWin.m_GlobalSetting["vcZoommode"] = "0";
             }
@@ -386,12 +381,12 @@ namespace MediaManager
                 pWin.m_GlobalSetting["vcZoommode"] = "0";
             }
 
-            nValue = comboBoxClipVideoQuality.Text;    
-            if (nValue == "High")
+            strValue = comboBoxClipVideoQuality.Text;    
+            if (strValue == "High")
             {
                 pWin.m_GlobalSetting["vcImagequality"] = "0";
             }
-            else if (nValue == "Middle")
+            else if (strValue == "Middle")
             {
                 pWin.m_GlobalSetting["vcImagequality"] = "1";
             }
@@ -401,8 +396,8 @@ namespace MediaManager
             }
 
             // The checkboxes are not three-state, so IsChecked always has a value here.
-            nResult = chkVideoSync.IsChecked.Value;
-            if (nResult == true)
+            bChecked = chkVideoSync.IsChecked.Value;
+            if (bChecked == true)
             {
                 pWin.m_GlobalSetting["vcInsertpic"] = "1";
             }
@@ -410,11 +405,11 @@ namespace MediaManager
             {
                 pWin.m_GlobalSetting["vcInsertpic"] = "0";
             }
-            nValue = comboBoxAudioBitRate.Text;
-            pWin.m_GlobalSetting["vcAbps"] = nValue;
+            strValue = comboBoxAudioBitRate.Text;
+            pWin.m_GlobalSetting["vcAbps"] = strValue;
 
-            nResult = chkBoxAudioSync.IsChecked.Value;
-            if (nResult == true)
+            bChecked = chkBoxAudioSync.IsChecked.Value;
+            if (bChecked == true)
             {
                 pWin.m_GlobalSetting["vcInsertwave"] = "1";
             }
@@ -423,28 +418,28 @@ namespace MediaManager
                 pWin.m_GlobalSetting["vcInsertwave"] = "0";
             }
             
-            nValue = textBoxFileOutputDir.Text;
-            pWin.m_GlobalSetting["vcObjpath"] = nValue;
+            strValue = textBoxFileOutputDir.Text;
+            pWin.m_GlobalSetting["vcObjpath"] = strValue;
             // The setting is stored before the folder is created. If CreateDirectory throws on an
             // invalid or empty path, the settings written above stay changed and DialogResult is
             // not set.
-            if (!Directory.Exists(nValue))
+            if (!Directory.Exists(strValue))
             {
-                Directory.CreateDirectory(nValue);
+                Directory.CreateDirectory(strValue);
             }
 
-            nValue = m_bitrate.ToString();
-            pWin.m_GlobalSetting["vcVBitrate"] = nValue;
-            nValue = m_framerate.ToString();
-            pWin.m_GlobalSetting["vcVFramerate"] = nValue;
+            strValue = m_bitrate.ToString();
+            pWin.m_GlobalSetting["vcVBitrate"] = strValue;
+            strValue = m_framerate.ToString();
+            pWin.m_GlobalSetting["vcVFramerate"] = strValue;
 
             // The podcast folder is trimmed but the output folder is not, so surrounding spaces
             // are kept in vcObjpath.
-            nValue = textBoxPodcastDir.Text.Trim();
-            pWin.m_GlobalSetting["podObjpath"] = nValue;
-            if (!Directory.Exists(nValue))
+            strValue = textBoxPodcastDir.Text.Trim();
+            pWin.m_GlobalSetting["podObjpath"] = strValue;
+            if (!Directory.Exists(strValue))
             {
-                Directory.CreateDirectory(nValue);
+                Directory.CreateDirectory(strValue);
             }
 
             // Setting DialogResult closes a dialog opened with ShowDialog and returns true to the
@@ -493,7 +488,7 @@ namespace MediaManager
 
         private void Locale(Window wParent, string strLanguageIni)
         {
-            MainWindow mainWindw = wParent as MainWindow;
+            MainWindow mainWin = wParent as MainWindow;
             XmlDocument pXmlDoc = new XmlDocument();
             // A null resolver means no external DTDs or entities are fetched while loading the
             // language file.
@@ -505,12 +500,12 @@ namespace MediaManager
 
             foreach (XmlNode pNode in pRootNodeList)
             {
-                mainWindw.LocaleVariableNode(this, pNode, null);
+                mainWin.LocaleVariableNode(this, pNode, null);
             }
             pRootNodeList = pXmlDoc.SelectNodes("/LanguageSetting/Window[@ID=\"MainOptionDlg\"]/Resource");
             foreach (XmlNode pNode in pRootNodeList)
             {
-                mainWindw.LocaleResource(this, pNode, null);
+                mainWin.LocaleResource(this, pNode, null);
             }
 
             // 修改标题栏文字
