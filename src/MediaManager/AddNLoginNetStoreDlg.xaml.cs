@@ -22,7 +22,7 @@ namespace MediaManager
         {
             // Both name and URL must be filled; otherwise the click is ignored and the dialog
             // stays open.
-            if ((NetStoreName.Text.ToString() == "") || (NetStoreURL.Text.ToString() == ""))
+            if ((NetStoreName.Text == "") || (NetStoreURL.Text == ""))
                 return;
             if (m_isCheckName)
             {

@@ -38,24 +38,24 @@ namespace MediaManager
 
         private void Locale(Window wParent, string strPath, string strLanguageIni)
         {
-            MainWindow  mw2     = wParent as MainWindow;
+            MainWindow  mainWin = wParent as MainWindow;
 
             XmlDocument xl      = new XmlDocument();
             xl.Load(strLanguageIni);
 
-            XmlNodeList xnl = xl.SelectNodes("/LanguageSetting/Window[@ID=\"" + "AskForDeleteDlg" + "\"]/Variable");
+            XmlNodeList xnl = xl.SelectNodes("/LanguageSetting/Window[@ID=\"AskForDeleteDlg\"]/Variable");
 
             foreach (XmlNode xn in xnl)
             {
-                mw2.LocaleVariableNode(this, xn, null);
+                mainWin.LocaleVariableNode(this, xn, null);
             }
 
             // The name is appended only after the language variables have run, so a translated
             // prompt gets the name as its suffix rather than losing it.
             DeleteLocation.Text  += Path.GetFileName(strPath) + " ?";
 
-            XmlNode xn2 = xl.SelectSingleNode("/LanguageSetting/Window[@ID=\"AskForDeleteDlg\"]");
-            Title = (xn2 as XmlElement).GetAttribute("Title");
+            XmlNode xnWindow = xl.SelectSingleNode("/LanguageSetting/Window[@ID=\"AskForDeleteDlg\"]");
+            Title = (xnWindow as XmlElement).GetAttribute("Title");
             // An empty or absent Title attribute falls back to the owner's title.
             if (string.IsNullOrEmpty(Title))
             {

@@ -62,7 +62,6 @@ namespace MediaManager.Dialog
             strCfg = strCfg.Trim();
             string strTemp;
 
-            int PosBegin = -1;
             int PosEnd = -1;
             // width
             PosEnd = strCfg.IndexOf('X');
@@ -420,12 +419,12 @@ namespace MediaManager.Dialog
         }
         void OnbtnAudioOpenFile_Click(object sender, EventArgs e)
         {
-            string whitelst = "WAV files (*.WAV)|*.WAV|All files (*.*)|*.*||";
-            string pathltsts = "";
+            string strFilter = "WAV files (*.WAV)|*.WAV|All files (*.*)|*.*||";
+            string strInitialDir = "";
             System.Windows.Forms.OpenFileDialog fileDlg = new System.Windows.Forms.OpenFileDialog();
             fileDlg.Multiselect = false;
-            fileDlg.InitialDirectory = pathltsts;
-            fileDlg.Filter = whitelst;
+            fileDlg.InitialDirectory = strInitialDir;
+            fileDlg.Filter = strFilter;
             if (fileDlg.ShowDialog() == System.Windows.Forms.DialogResult.OK)
             {
                 // Only a file that exists is copied into the text box.
@@ -457,11 +456,11 @@ namespace MediaManager.Dialog
             // 3 small sizes, index 4 maps to dicAVIL[1].
             if (strVideoType == "AVI")
             {
-                int high_Num = dicAVIS.Count;
-                if (selectedIndex > high_Num - 1)
+                int nSmallCount = dicAVIS.Count;
+                if (selectedIndex > nSmallCount - 1)
                 {
                     dic = dicAVIL;
-                    index = selectedIndex - high_Num;
+                    index = selectedIndex - nSmallCount;
                 }
                 else
                 {
@@ -499,11 +498,11 @@ namespace MediaManager.Dialog
                     string strSampleRateTemp = "";
                     int posSplit = 0;
                     MainWindow mainWin = Owner as MainWindow;
-                    int high_Num = dicAVIS.Count;
+                    int nSmallCount = dicAVIS.Count;
 
                     // For AVI, the choice of audio-rate list depends on whether the size comes
                     // from the small or the large group.
-                    if (selectedIndex > high_Num - 1)
+                    if (selectedIndex > nSmallCount - 1)
                     {
                         if (mainWin.m_GlobalSetting.ContainsKey("vcAVILAudioSampleRate"))
                         {
