@@ -26,9 +26,9 @@ namespace MediaManager
             public int MidFrameRate;
             public int HiFrameRate;
             //以k为单位
-            public uint lowBitRrate;
-            public uint MidBitRrate;
-            public uint HiBitRrate;
+            public uint LowBitRate;
+            public uint MidBitRate;
+            public uint HiBitRate;
         }
         //当前选中的视频配置
         public stVideoCfg m_CurVideoCfg;
@@ -48,9 +48,9 @@ namespace MediaManager
             stCfg.LowFrameRate = 0;
             stCfg.MidFrameRate = 0;
             stCfg.HiFrameRate = 0;
-            stCfg.lowBitRrate = 0;
-            stCfg.MidBitRrate = 0;
-            stCfg.HiBitRrate = 0;
+            stCfg.LowBitRate = 0;
+            stCfg.MidBitRate = 0;
+            stCfg.HiBitRate = 0;
 
             strCfg = strCfg.Trim();
             string strTemp;
@@ -105,14 +105,14 @@ namespace MediaManager
             if (-1 == nPos)
                 return true;
             strTemp = strCfg.Substring(0, nPos);
-            stCfg.lowBitRrate = uint.Parse(strTemp);
+            stCfg.LowBitRate = uint.Parse(strTemp);
             strCfg = strCfg.Substring(nPos + 1);
 
             nPos = strCfg.IndexOf(';');
             if (-1 == nPos)
                 return true;
             strTemp = strCfg.Substring(0, nPos);
-            stCfg.MidBitRrate = uint.Parse(strTemp);
+            stCfg.MidBitRate = uint.Parse(strTemp);
             strCfg = strCfg.Substring(nPos + 1);
 
             nPos = strCfg.IndexOf(';');
@@ -122,11 +122,11 @@ namespace MediaManager
                 if (-1 == nPos)
                     return true;
                 strTemp = strCfg.Substring(0, nPos);
-                stCfg.HiBitRrate = uint.Parse(strTemp);
+                stCfg.HiBitRate = uint.Parse(strTemp);
                 return true;
             }
             strTemp = strCfg.Substring(0, nPos);
-            stCfg.HiBitRrate = uint.Parse(strTemp);
+            stCfg.HiBitRate = uint.Parse(strTemp);
             strCfg = strCfg.Substring(nPos + 1);
             return true;
         }
@@ -621,17 +621,17 @@ namespace MediaManager
             // the middle values.
             if (nIndex == 0)
             {
-                m_bitrate = m_CurVideoCfg.HiBitRrate;
+                m_bitrate = m_CurVideoCfg.HiBitRate;
                 m_framerate = (uint)m_CurVideoCfg.HiFrameRate;
             }
             else if (nIndex == 2)
             {
-                m_bitrate = m_CurVideoCfg.lowBitRrate;
+                m_bitrate = m_CurVideoCfg.LowBitRate;
                 m_framerate = (uint)m_CurVideoCfg.LowFrameRate;
             }
             else
             {
-                m_bitrate = m_CurVideoCfg.MidBitRrate;
+                m_bitrate = m_CurVideoCfg.MidBitRate;
                 m_framerate = (uint)m_CurVideoCfg.MidFrameRate;
             }
         }

@@ -55,7 +55,7 @@ namespace MediaManager
         // 命令列表文件(command queue file)
         // generate by tack in cmd list queue
         // parse by hardware command interface
-        private XmlDocument m_ComandDocument;
+        private XmlDocument m_CommandDocument;
         #endregion
 
         #region 音乐设备及文件管理
@@ -179,12 +179,12 @@ namespace MediaManager
         /// <summary>
         /// 用于对象缓存
         /// </summary>
-        XmlDocument XmlCurrrentDoc = new XmlDocument();
+        XmlDocument XmlCurrentDoc = new XmlDocument();
 
         private delegate void AddFileDelegate(string strPath);
         private delegate void NoArgDelegate();
         private delegate void OneArgDelegate(MP3NodeOp arg);
-        private delegate void ScanDirecotry(string strPath);
+        private delegate void ScanDirectory(string strPath);
 
         public MainWindow()
         {
@@ -239,10 +239,10 @@ namespace MediaManager
             mrConverter.wParent = this;
         }
 
-        private void IntinalUSBObserver()
+        private void InitialUSBObserver()
         {
             ActUSBObserver = new ActionsUSBObserver();
-            m_ComandDocument = new XmlDocument();
+            m_CommandDocument = new XmlDocument();
             commandManager = new CommandManagerEngine();
             WindowInteropHelper helper = new WindowInteropHelper(this);
             // The observer and upgrade module are bound to this window's handle. That is why this
@@ -365,7 +365,7 @@ namespace MediaManager
                     m_MediaManagerDatabase.RemovePortableDevice(strDevicePath, true);
                     //如果没有其他的连接设备，那么不允许进行排行任务;
                     //如果有设备，那么将该设备设置为当前可使用设备，并进行任务排行;
-                    if (!IsMP3Exits())//_Check If there are any connected PD devices.
+                    if (!IsMP3Exist())//_Check If there are any connected PD devices.
                     {
                         m_CurrentPortableDevice = null;
                         m_MediaManagerDatabase.AddPortableDevice("", "", false);// This will make sure that PCView root is not
@@ -388,7 +388,7 @@ namespace MediaManager
             // No header element is given, because the device node is removed from the database
             // right after this list is queued.
             commandList.XmHeader = null;
-            XmlElement commandItem = m_ComandDocument.CreateElement("Command");
+            XmlElement commandItem = m_CommandDocument.CreateElement("Command");
             commandItem.SetAttribute("Action", "DevCancel");
             commandItem.SetAttribute("DeviceKey", strDeviceKey);
            
@@ -523,14 +523,14 @@ namespace MediaManager
                 {
                     // Each drive gets two scans, one for media files and one for playlist files.
                     // The media scan comes first.
-                    commandItem = m_ComandDocument.CreateElement("Command");
+                    commandItem = m_CommandDocument.CreateElement("Command");
                     commandItem.SetAttribute("Action", "Scan");
                     commandItem.SetAttribute("Source", theDrive);
                     commandItem.SetAttribute("FileExtensions", strExtensions);
                     commandItem.SetAttribute("Type", "Media");
                     commandList.Add(commandItem);
 
-                    commandItem = m_ComandDocument.CreateElement("Command");
+                    commandItem = m_CommandDocument.CreateElement("Command");
                     commandItem.SetAttribute("Action", "Scan");
                     commandItem.SetAttribute("Source", theDrive);
                     commandItem.SetAttribute("FileExtensions", strPlaylistExtension);
@@ -558,7 +558,7 @@ namespace MediaManager
                 // playlist is created on the target.
                 if (!string.IsNullOrEmpty(strPlaylist) && dMedias.Count == 0)
                 {
-                    commandItem = m_ComandDocument.CreateElement("Command");
+                    commandItem = m_CommandDocument.CreateElement("Command");
                     commandItem.SetAttribute("Action", "Syn");
                     commandItem.SetAttribute("Type", "Playlist");
                     commandItem.SetAttribute("Header", strPlaylist);
@@ -569,7 +569,7 @@ namespace MediaManager
 
             foreach (XmlElement xmMedia in dMedias)
             {
-                commandItem = m_ComandDocument.CreateElement("Command");
+                commandItem = m_CommandDocument.CreateElement("Command");
                 commandItem.SetAttribute("Action", "Syn");
                 string strSource = xmMedia.GetAttribute("Location");
                 commandItem.SetAttribute("Source", strSource);
@@ -599,14 +599,14 @@ namespace MediaManager
         /// <param name="dMedias">Medias to delete...</param>
         /// <param name="xmParent">Device element.</param>
         /// <param name="bIsDelMediaElement">check whether delete element from database.</param>
-        private void DeleteMeida(Details dMedias, XmlElement xmParent, bool bIsDelMediaElement)
+        private void DeleteMedia(Details dMedias, XmlElement xmParent, bool bIsDelMediaElement)
         {
             CommandList commandList = new CommandList();
             commandList.XmHeader = xmParent;
             XmlElement commandItem = null;
             foreach (XmlElement item in dMedias)
             {
-                commandItem = m_ComandDocument.CreateElement("Command");
+                commandItem = m_CommandDocument.CreateElement("Command");
                 commandItem.SetAttribute("Action", "Del");
                 string strSource = item.GetAttribute("Location");
                 commandItem.SetAttribute("Source", strSource);
@@ -731,9 +731,9 @@ namespace MediaManager
 
                 foreach (String key in ddMedia.Keys)
                 {
-                    commandItem = m_ComandDocument.CreateElement("Command");
+                    commandItem = m_CommandDocument.CreateElement("Command");
                     commandItem.SetAttribute("Action", "Save");
-                    playlistXmElement = m_ComandDocument.CreateElement("Playlist");
+                    playlistXmElement = m_CommandDocument.CreateElement("Playlist");
                     // The name is the first TargetFormat entry followed directly by "Playlists\".
                     // With E:\ as that entry, it becomes E:\Playlists\Artist.pla.
                     playlistXmElement.SetAttribute("Name", string.Format("{0}Playlists\\{1}.pla", strDeviceDrive, key));
@@ -741,7 +741,7 @@ namespace MediaManager
 
                     foreach (XmlElement item in ddMedia[key])
                     {
-                        mediaXmElement = m_ComandDocument.CreateElement("Media");
+                        mediaXmElement = m_CommandDocument.CreateElement("Media");
                         string strSource = item.GetAttribute("Location");
                         mediaXmElement.SetAttribute("Location", strSource);
                         // Category holds the media's attribute named by the list key. For a
@@ -778,15 +778,15 @@ namespace MediaManager
                 string strDeviceDrive = targetInfo[0];
                 foreach (string strHeader in strColl)
                 {
-                    commandItem = m_ComandDocument.CreateElement("Command");
+                    commandItem = m_CommandDocument.CreateElement("Command");
                     commandItem.SetAttribute("Action", "Save");
-                    playlistXmElement = m_ComandDocument.CreateElement("Playlist");
+                    playlistXmElement = m_CommandDocument.CreateElement("Playlist");
                     playlistXmElement.SetAttribute("Name", strHeader);
                     playlistXmElement.SetAttribute("Drive", strDeviceDrive);
 
                     foreach (XmlElement item in dResource)
                     {
-                        mediaXmElement = m_ComandDocument.CreateElement("Media");
+                        mediaXmElement = m_CommandDocument.CreateElement("Media");
                         string strSource = item.GetAttribute("Location");
                         mediaXmElement.SetAttribute("Location", strSource);
                         string strCategory = item.GetAttribute(strHeader);
@@ -799,9 +799,9 @@ namespace MediaManager
 
                 Details playlists = new Details();
 
-                commandItem = m_ComandDocument.CreateElement("Command");
+                commandItem = m_CommandDocument.CreateElement("Command");
                 commandItem.SetAttribute("Action", "Save");
-                playlistXmElement = m_ComandDocument.CreateElement("Playlist");
+                playlistXmElement = m_CommandDocument.CreateElement("Playlist");
 
                 // 播放列表在DRM的格式是,保持原始列表的名称，对于不确定的OFFSET,使用PlaylistIndex/Playlist/Media
                 // 没有很好地指定和保存原始的播放列表的名称信息,在存储播放列表文件时，通过特定的Nodes结构将某个确定的播放列表信息保存到设备的物理存储媒质表中
@@ -817,7 +817,7 @@ namespace MediaManager
 
                       foreach (XmlElement item in tmp)
                       {
-                          mediaXmElement = m_ComandDocument.CreateElement("Media");
+                          mediaXmElement = m_CommandDocument.CreateElement("Media");
                           string strSource = item.GetAttribute("Location");
                           mediaXmElement.SetAttribute("Location", strSource);
                           // Inside MYLIST, each entry's Category is the name of its playlist, and
@@ -829,7 +829,7 @@ namespace MediaManager
                     // appears in MYLIST.
                     if (tmp.Count == 0)
                     {
-                         mediaXmElement = m_ComandDocument.CreateElement("Media");
+                         mediaXmElement = m_CommandDocument.CreateElement("Media");
                          mediaXmElement.SetAttribute("Source", "");
                          mediaXmElement.SetAttribute("Category", strPlaylist);
                          playlistXmElement.AppendChild(mediaXmElement);
@@ -851,7 +851,7 @@ namespace MediaManager
         private void ExitWindow()
         {
             CommandList commandList = new CommandList();
-            XmlElement commandItem = m_ComandDocument.CreateElement("Command");
+            XmlElement commandItem = m_CommandDocument.CreateElement("Command");
             commandItem.SetAttribute("Action", "Exit");
             commandList.Add(commandItem);
             commandManager.Add(null, commandList, this, m_MediaManagerDatabase);
@@ -882,7 +882,7 @@ namespace MediaManager
 
                 CommandList commandList = new CommandList();
                 commandList.XmHeader = xmSelectDev;
-                XmlElement commandElement = m_ComandDocument.CreateElement("Command");
+                XmlElement commandElement = m_CommandDocument.CreateElement("Command");
                 commandElement.SetAttribute("Action", "Upgrade");
                 string strDevType = xmSelectDev.GetAttribute("ExtType");
                 commandElement.SetAttribute("DeviceType", strDevType);
@@ -939,7 +939,7 @@ namespace MediaManager
         {
             CommandList commandList = new CommandList();
             commandList.XmHeader = null;
-            XmlElement commandItem = m_ComandDocument.CreateElement("Command");
+            XmlElement commandItem = m_CommandDocument.CreateElement("Command");
             commandItem.SetAttribute("Action", "Refresh");
             commandItem.SetAttribute("DeviceKey", strDeviceKey);
             // Refresh comes first in the list, followed by the save commands for the same device,
@@ -950,7 +950,7 @@ namespace MediaManager
         }
 
         ///检查设备是否连接
-        public bool IsMP3Exits()
+        public bool IsMP3Exist()
         {
             return m_MediaManagerDatabase.IsPortableDeviceExist("All");
         }
@@ -988,10 +988,10 @@ namespace MediaManager
             // only from Loaded onward.
             HookWin32Message();
             InitialDownloadModule();
-            IntinalUSBObserver();
+            InitialUSBObserver();
             // With no device connected, the placeholder entry is added so the portable device part
             // of the tree is not left empty.
-            if (!IsMP3Exits())
+            if (!IsMP3Exist())
             {
                 m_MediaManagerDatabase.AddPortableDevice("", "", false);
             }
@@ -1009,7 +1009,7 @@ namespace MediaManager
             base.OnClosing(e);
             // With no portable device connected, nothing needs saving and the close goes ahead
             // unchanged.
-            if (!IsMP3Exits())
+            if (!IsMP3Exist())
             {
                 return;
             }
@@ -1064,7 +1064,7 @@ namespace MediaManager
             m_MediaManagerDatabase.SaveDatabase();
             ActUSBObserver.Close();
             theMediaPlayer.Close();
-            FinalizeNetMoudule();
+            FinalizeNetModule();
             MediaManagerCoreWrapper.ReleaseUpgradeModule();
         }
 
@@ -1768,7 +1768,7 @@ namespace MediaManager
             // does the work. Otherwise only the database entries are removed.
             if (bIsDelFile)
             {
-                DeleteMeida(dMedias, xmParent, true);
+                DeleteMedia(dMedias, xmParent, true);
                 return;
             }
             m_MediaManagerDatabase.DeleteMedias(dMedias, xmParent, true);
@@ -1799,7 +1799,7 @@ namespace MediaManager
             XmlElement commandItem = null;
             foreach (object item in CommonView.SelectedItems)
             {
-                commandItem = m_ComandDocument.CreateElement("Command");
+                commandItem = m_CommandDocument.CreateElement("Command");
                 commandItem.SetAttribute("Action", "VConvert");
                 string strSource = (item as XmlElement).GetAttribute("Location");
                 commandItem.SetAttribute("Source", strSource);
@@ -1914,7 +1914,7 @@ namespace MediaManager
             XmlElement commandItem = null;
             foreach (object item in CommonView.SelectedItems)
             {
-                commandItem = m_ComandDocument.CreateElement("Command");
+                commandItem = m_CommandDocument.CreateElement("Command");
                 commandItem.SetAttribute("Action", "VConvert");
                 string strSource = (item as XmlElement).GetAttribute("Location");
                 commandItem.SetAttribute("Source", strSource);
@@ -2220,7 +2220,7 @@ namespace MediaManager
             XmlElement xmSelected = treeView.SelectedItem as XmlElement;
             // Within one device the media are only added to the target node. Across devices they
             // are copied through sync commands.
-            if (m_MediaManagerDatabase.IsInTheSameDevcieNode(xmTarget, xmSelected))
+            if (m_MediaManagerDatabase.IsInTheSameDeviceNode(xmTarget, xmSelected))
             {
                 m_MediaManagerDatabase.AddMedia(dMedias, xmTarget);
                 return;
@@ -3383,7 +3383,7 @@ namespace MediaManager
             // written, as selecting it does.
             XmlElement xmSelected = treeView.SelectedItem as XmlElement;
             string strType = (xmSelected == null) ? "" : xmSelected.GetAttribute("Type");
-            if ((strType == "InternetStore" || strType == "Podcast") && m_MediaManagerDatabase.GetCurrrentInternetDetailsLoc(xmSelected) == strXmlPath)
+            if ((strType == "InternetStore" || strType == "Podcast") && m_MediaManagerDatabase.GetCurrentInternetDetailsLoc(xmSelected) == strXmlPath)
             {
                 m_MediaManagerDatabase.Details.Clear();
                 m_MediaManagerDatabase.UpdateDetails(xmSelected);
@@ -3491,7 +3491,7 @@ namespace MediaManager
             {
                 xmStore.SetAttribute("URL", strNewUrl);
             }
-            m_MediaManagerDatabase.UpdateStoteProperties(xmStore);
+            m_MediaManagerDatabase.UpdateStoreProperties(xmStore);
         }
 
         private void OnDeleteStore(object sender, RoutedEventArgs e)
@@ -3607,7 +3607,7 @@ namespace MediaManager
             MediaManagerCoreWrapper.InitialDownloadModule();
         }
 
-        private void FinalizeNetMoudule()
+        private void FinalizeNetModule()
         {
             MediaManagerCoreWrapper.FinalizeDownloadModule();
         }

@@ -20,7 +20,7 @@ namespace MediaManager
         #region Private Data Members
         private XmlDocument m_MMDatabase;
         
-        private string m_strMediaDatabsePathname = "";
+        private string m_strMediaDatabasePathname = "";
         private string m_strMMTemplatePathname = "";
         private string m_strCurrentIni = "";
         public XmlDataProvider m_DataMaster;
@@ -156,10 +156,10 @@ namespace MediaManager
         private void Localize(XmlDocument xmlDocument, string strCurrentIni, string strAttributeName, string strTargetName)
         {
             if (!File.Exists(strCurrentIni)) return;
-            XmlDocument xmMMTempalteLocIni = new XmlDocument();
-            xmMMTempalteLocIni.Load(strCurrentIni);
+            XmlDocument xmMMTemplateLocIni = new XmlDocument();
+            xmMMTemplateLocIni.Load(strCurrentIni);
             string strQueryText = string.Format("//MMTemplateLoc/Property");
-            XmlNodeList xnList = xmMMTempalteLocIni.SelectNodes(strQueryText);
+            XmlNodeList xnList = xmMMTemplateLocIni.SelectNodes(strQueryText);
             foreach (XmlNode xmNode in xnList)
             {
                 XmlElement xmProperty = xmNode as XmlElement;
@@ -194,7 +194,7 @@ namespace MediaManager
         /// </summary>
         public MediaManagerDatabase(string strDatabasePathname, string strTPathname,  Dictionary<string, string> GlobalSetting, string strCurIni)
         {
-            m_strMediaDatabsePathname = strDatabasePathname;
+            m_strMediaDatabasePathname = strDatabasePathname;
             m_strMMTemplatePathname = strTPathname;
             m_strCurrentIni = strCurIni;
             m_MMDatabase = new XmlDocument();
@@ -815,7 +815,7 @@ namespace MediaManager
         /// Returns the XML file of the store or podcast under this header. Returns "" when there is
         /// no MediaRef or the file does not exist.
         /// </summary>
-        public string GetCurrrentInternetDetailsLoc(XmlElement xmHeader)
+        public string GetCurrentInternetDetailsLoc(XmlElement xmHeader)
         {
             String loc = "";
             string strQueryText = string.Format(".//MediaRef");
@@ -866,7 +866,7 @@ namespace MediaManager
             if (xmMediaExist.Equals(xmMedia))
                 return true;
             
-            return IsInTheSameDevcieNode(xmMedia, xmMediaExist);
+            return IsInTheSameDeviceNode(xmMedia, xmMediaExist);
         }
         /// <summary>
         /// Exact, case-sensitive Location match; compare GetExistMedia, which ignores case.
@@ -899,7 +899,7 @@ namespace MediaManager
         /// </summary>
         public void SaveDatabase()
         {
-            m_MMDatabase.Save(m_strMediaDatabsePathname);
+            m_MMDatabase.Save(m_strMediaDatabasePathname);
             m_DataMaster.Document.Save(m_strMMTemplatePathname);
         }
         
@@ -928,7 +928,7 @@ namespace MediaManager
                 }
             }
 
-            strCond = GetContexMenuTargetsQueryText(xmPDevice);
+            strCond = GetContextMenuTargetsQueryText(xmPDevice);
             if (string.IsNullOrEmpty(strCond))
                 return;
 
@@ -998,7 +998,7 @@ namespace MediaManager
             return xmNew;
         }
 
-        private string GetContexMenuTargetsQueryText(XmlElement xmDeviceParent)
+        private string GetContextMenuTargetsQueryText(XmlElement xmDeviceParent)
         {
             string strType = xmDeviceParent.GetAttribute("CMTarget");
             string strText = "";
@@ -1755,7 +1755,7 @@ namespace MediaManager
         /// </summary>
         public void DeleteMediaFromStore(XmlElement xmHeader, string strID)
         {
-            string locationPath = GetCurrrentInternetDetailsLoc(xmHeader);
+            string locationPath = GetCurrentInternetDetailsLoc(xmHeader);
 
             XmlDocument xmDoc = new XmlDocument();
             xmDoc.Load(locationPath);
@@ -1777,7 +1777,7 @@ namespace MediaManager
         /// <summary>
         /// Copies the store's Name onto the header of the leaf that references it.
         /// </summary>
-        public bool UpdateStoteProperties(XmlElement xm)
+        public bool UpdateStoreProperties(XmlElement xm)
         {
             string strKey = xm.GetAttribute("Key");
             string strQueryText = string.Format(".//MediaRef[@Key=\"{0}\"]", strKey);
@@ -1983,7 +1983,7 @@ namespace MediaManager
             xmNode.ParentNode.AppendChild(xmMedia);
             UpdateMaster(xmMedia, xmHeader);
             // The copy is shown straight away only when it lands on the device being viewed.
-            if (m_CurrentMaster != null && IsInTheSameDevcieNode(m_CurrentMaster, xmHeader))
+            if (m_CurrentMaster != null && IsInTheSameDeviceNode(m_CurrentMaster, xmHeader))
             {
                 m_DataDetails.Add(xmMedia);
             }
@@ -2031,7 +2031,7 @@ namespace MediaManager
         /// <summary>
         /// True when both nodes sit under the same nearest DeviceKey ancestor.
         /// </summary>
-        internal bool IsInTheSameDevcieNode(XmlElement xmFirst, XmlElement xmSecond)
+        internal bool IsInTheSameDeviceNode(XmlElement xmFirst, XmlElement xmSecond)
         {
             string strQueryText = string.Format("ancestor-or-self::*[@DeviceKey]");
             XmlNode xmDevice1 = xmFirst.SelectSingleNode(strQueryText);

@@ -458,9 +458,9 @@ namespace MediaManager
         /// <summary>
         /// Returns strDefault for a null or empty tag value, otherwise the value unchanged.
         /// </summary>
-        internal static string GetDescription(ref MetaDataReader MReader, string strFiled, string strDefault)
+        internal static string GetDescription(ref MetaDataReader MReader, string strField, string strDefault)
         {
-            string strTmp = MReader.GetFieldByName(strFiled);
+            string strTmp = MReader.GetFieldByName(strField);
             if (string.IsNullOrEmpty(strTmp))
                 return strDefault;
             else

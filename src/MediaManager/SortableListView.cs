@@ -242,7 +242,7 @@ namespace MediaManager
         string attributeToCompare;
         private ListSortDirection m_direction;
 
-        string m_strComparetType;
+        string m_strCompareType;
         public string AttributeToCompare
         {
             get { return attributeToCompare; }
@@ -253,7 +253,7 @@ namespace MediaManager
                 {
                     // Only the first two comma-separated parts are used. "a,b,c" gives type "a"
                     // and attribute "b".
-                    m_strComparetType = strParts[0];
+                    m_strCompareType = strParts[0];
                     attributeToCompare = strParts[1];
                 }else
                     attributeToCompare = value; 
@@ -292,7 +292,7 @@ namespace MediaManager
                 }
                 else
                 {
-                    switch (m_strComparetType)
+                    switch (m_strCompareType)
                     {
                         case "string":
                             // Culture-sensitive and case-sensitive comparison.

@@ -28,9 +28,9 @@ namespace MediaManager.Dialog
             public Int32 LowFrameRate;
             public Int32 MidFrameRate;
             public Int32 HiFrameRate;
-            public UInt32 lowBitRrate;
-            public UInt32 MidBitRrate;
-            public UInt32 HiBitRrate;
+            public UInt32 LowBitRate;
+            public UInt32 MidBitRate;
+            public UInt32 HiBitRate;
         }
         public stVideoCfg m_CurVideoCfg;
         Dictionary<Int32, stVideoCfg> dicAMV = new Dictionary<Int32, stVideoCfg>();
@@ -56,9 +56,9 @@ namespace MediaManager.Dialog
             stCfg.LowFrameRate = 0;
             stCfg.MidFrameRate = 0;
             stCfg.HiFrameRate = 0;
-            stCfg.lowBitRrate = 0;
-            stCfg.MidBitRrate = 0;
-            stCfg.HiBitRrate = 0;
+            stCfg.LowBitRate = 0;
+            stCfg.MidBitRate = 0;
+            stCfg.HiBitRate = 0;
             strCfg = strCfg.Trim();
             string strTemp;
 
@@ -112,13 +112,13 @@ namespace MediaManager.Dialog
             if (PosEnd == -1)
                 return true;
             strTemp = strCfg.Substring(0, PosEnd);
-            stCfg.lowBitRrate = UInt32.Parse(strTemp);
+            stCfg.LowBitRate = UInt32.Parse(strTemp);
             strCfg = strCfg.Substring(PosEnd + 1);
             PosEnd = strCfg.IndexOf(';');
             if (PosEnd == -1)
                 return true;
             strTemp = strCfg.Substring(0, PosEnd);
-            stCfg.MidBitRrate = UInt32.Parse(strTemp);
+            stCfg.MidBitRate = UInt32.Parse(strTemp);
             strCfg = strCfg.Substring(PosEnd + 1);
 
             PosEnd = strCfg.IndexOf(';');
@@ -128,11 +128,11 @@ namespace MediaManager.Dialog
                 if (PosEnd == -1)
                     return true;
                 strTemp = strCfg.Substring(0, PosEnd);
-                stCfg.HiBitRrate = UInt32.Parse(strTemp);
+                stCfg.HiBitRate = UInt32.Parse(strTemp);
                 return true;
             }
             strTemp = strCfg.Substring(0, PosEnd);
-            stCfg.HiBitRrate = UInt32.Parse(strTemp);
+            stCfg.HiBitRate = UInt32.Parse(strTemp);
             strCfg = strCfg.Substring(PosEnd + 1);
 
             return true;
@@ -549,17 +549,17 @@ namespace MediaManager.Dialog
             int selectedIndex = comboBoxClipVideoQuality.SelectedIndex;
             if (selectedIndex == 0)//high
             {
-                m_bitrate = m_CurVideoCfg.HiBitRrate;
+                m_bitrate = m_CurVideoCfg.HiBitRate;
                 m_framerate = (uint)m_CurVideoCfg.HiFrameRate;
             }
             else if (selectedIndex == 2)//low
             {
-                m_bitrate = m_CurVideoCfg.lowBitRrate;
+                m_bitrate = m_CurVideoCfg.LowBitRate;
                 m_framerate = (uint)m_CurVideoCfg.LowFrameRate;
             }
             else  //middle
             {
-                m_bitrate = m_CurVideoCfg.MidBitRrate;
+                m_bitrate = m_CurVideoCfg.MidBitRate;
                 m_framerate = (uint)m_CurVideoCfg.MidFrameRate;
             }
         }
