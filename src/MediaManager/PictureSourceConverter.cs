@@ -8,7 +8,7 @@ namespace MediaManager
     /// <summary>
     /// Turns the Location of the selected row into the preview picture. The picture is read
     /// whole when it loads, so the file is not kept open while it is shown and can be deleted.
-    /// A Location that is no picture gives no image, as the plain binding did.
+    /// A Location that is no picture gives no image.
     /// It is read past WPF's picture cache, so a picture saved turned shows as saved.
     /// </summary>
     public class PictureSourceConverter : IValueConverter
