@@ -109,7 +109,7 @@ namespace MediaManager
         /// <summary>
         /// 媒体播放器滑块的时间间隔
         /// </summary>
-        DispatcherTimer MediaPlayerSlderTimer = new DispatcherTimer();
+        DispatcherTimer MediaPlayerSliderTimer = new DispatcherTimer();
         /// <summary>
         /// 图片播放器每张图片的停留时间
         /// </summary>
@@ -2298,7 +2298,7 @@ namespace MediaManager
             theMediaPlayer.MediaOpened += new EventHandler(theMediaPlayer_MediaOpened);
             // The slider and time text refresh twice a second while the timer runs. OnPlayMedia
             // starts and stops it with playback.
-            MediaPlayerSlderTimer.Interval = new TimeSpan(0, 0, 0, 0, 500);
+            MediaPlayerSliderTimer.Interval = new TimeSpan(0, 0, 0, 0, 500);
             // Each picture stays up 4 seconds. The tick reuses the MediaEnded handler to pick the
             // next item by play mode.
             m_PhotoTimer.Interval = new TimeSpan(0, 0, 0, 4);
@@ -2309,7 +2309,7 @@ namespace MediaManager
             // size.
             m_VideoDrawing.Rect = new Rect(0, 0, 800, 800);
             m_VideoBrush = new DrawingBrush(m_VideoDrawing);
-            MediaPlayerSlderTimer.Tick += (sender, e) =>
+            MediaPlayerSliderTimer.Tick += (sender, e) =>
             {
                 TimeLineSlider.Value = theMediaPlayer.Position.TotalMilliseconds;
                 string strDuration = "";
@@ -2459,7 +2459,7 @@ namespace MediaManager
                         theMediaPlayer.Open(new Uri(strLocation));
                         theMediaPlayer.Play();
                     }
-                    MediaPlayerSlderTimer.Start();
+                    MediaPlayerSliderTimer.Start();
                     m_CurrentPlayingMedia = SelectedObject;
                     m_PlayState = PlayState.PlayState;
                     break;
@@ -2469,12 +2469,12 @@ namespace MediaManager
                     break;
                 case PlayOperation.Resume:
                     theMediaPlayer.Play();
-                    MediaPlayerSlderTimer.Start();
+                    MediaPlayerSliderTimer.Start();
                     m_PlayState = PlayState.PlayState;
                     break;
                 case PlayOperation.Pause:
                     theMediaPlayer.Pause();
-                    MediaPlayerSlderTimer.Stop();
+                    MediaPlayerSliderTimer.Stop();
                     m_PhotoTimer.Stop();
                     m_PlayState = PlayState.PauseState;
                     break;
@@ -2482,7 +2482,7 @@ namespace MediaManager
                     theMediaPlayer.Stop();
                     theMediaPlayer.Close();
                     TimeLineSlider.Value = 0;
-                    MediaPlayerSlderTimer.Stop();
+                    MediaPlayerSliderTimer.Stop();
                     m_PhotoTimer.Stop();
                     m_PlayState = PlayState.None;
                     break;

@@ -21,7 +21,7 @@ namespace MediaManager.Media
         System.Windows.Media.MediaPlayer theMediaPlayer = new MediaPlayer();
 
         //creat a timer for slider
-        System.Windows.Threading.DispatcherTimer MediaPlayerSlderTimer = new System.Windows.Threading.DispatcherTimer();
+        System.Windows.Threading.DispatcherTimer MediaPlayerSliderTimer = new System.Windows.Threading.DispatcherTimer();
 
         //creat a timer for phto
         System.Windows.Threading.DispatcherTimer m_PhotoTimer = new System.Windows.Threading.DispatcherTimer();
@@ -37,7 +37,7 @@ namespace MediaManager.Media
         public MediaManagerPlayer()
         {
             //create a timer of slider and  picture 
-            this.MediaPlayerSlderTimer.Interval = new TimeSpan(0, 0, 0, 0, 500);
+            this.MediaPlayerSliderTimer.Interval = new TimeSpan(0, 0, 0, 0, 500);
             this.m_PhotoTimer.Interval = new TimeSpan(0, 0, 0, 4);
         }
     }
